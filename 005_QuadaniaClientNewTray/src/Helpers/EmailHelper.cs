@@ -1,0 +1,19 @@
+using System.Text.RegularExpressions;
+using Quadania.Client.NewTray.Interfaces.Helpers;
+
+namespace Quadania.Client.NewTray.Helpers
+{
+    public class EmailHelper : IEmailHelper
+    {
+        /// <summary>
+        /// The pattern is unanchored and lowercase only, so it succeeds when any part of the input
+        /// looks like an address; a null input throws.
+        /// </summary>
+        public bool IsValidEmail(string emailAddress)
+        {
+            var actualMatch = Regex.Match(emailAddress,
+                @"[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?");
+            return actualMatch.Success;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using Quadania.Client.NewTray.Interfaces.Views;
+
+namespace Quadania.Client.NewTray.Interfaces.Factories
+{
+    public interface IRestartWindowFactory
+    {
+        /// <summary>
+        /// RestartWindowFactory reuses one injected window and rebinds it on every call.
+        /// </summary>
+        IRestartWindow CreateRestartWindow(string applicationName);
+    }
+}

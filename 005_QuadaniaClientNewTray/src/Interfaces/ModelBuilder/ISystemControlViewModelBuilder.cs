@@ -1,0 +1,9 @@
+using Quadania.Client.NewTray.Interfaces.ViewModel;
+
+namespace Quadania.Client.NewTray.Interfaces.ModelBuilder
+{
+    public interface ISystemControlViewModelBuilder
+    {
+        ISystemControlViewModel Build();
+    }
+}

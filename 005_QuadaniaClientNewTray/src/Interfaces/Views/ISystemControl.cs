@@ -1,0 +1,12 @@
+using Quadania.Client.NewTray.Interfaces.ViewModel;
+
+namespace Quadania.Client.NewTray.Interfaces.Views
+{
+	/// <summary>
+	/// Page contract exposing a typed view model in place of the untyped DataContext.
+	/// </summary>
+	public interface ISystemControl : IPage
+	{
+		ISystemControlViewModel DataContext { get; set; }
+	}
+}
