@@ -9,6 +9,7 @@ namespace Quadania.Client.Repository
     {
         string GetProperty(string key);
 
+        string GetSetting(string key);
         string GetSetting(string key, bool isPolicyEnabled);
         int GetSetting(string key, int defaultValue);
         void Save(string key, string value);

@@ -7,6 +7,9 @@ namespace Quadania.Common
     {
         GET,    // The HttpMethod that represents a standard HTTP 'GET' request for retrieving a document.
         POST,   // The HttpMethod that represents a standard HTTP 'POST' request for creating a document.
-        PUT     // The HttpMethod that represents a standard HTTP 'PUT' request for updating a document.
+        PUT,    // The HttpMethod that represents a standard HTTP 'PUT' request for updating a document.
+        Get = GET,
+        Post = POST,
+        Put = PUT
     }
 }

@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+// The tests share one registry (MONO_REGISTRY_PATH) and start servers, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Quadania.Tests
+{
+    /// <summary>A server stand-in on a free port with answers and a request log in a temporary folder.</summary>
+    public sealed class TestServer : IDisposable
+    {
+        private readonly QuadaniaServer.Server _server;
+
+        public TestServer(object answers, string distributionPoint = null)
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "quadania-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            SetAnswers(answers);
+            _server = new QuadaniaServer.Server(QuadaniaServer.Server.FreePort(), AnswersFile, LogFile, distributionPoint);
+            _server.Start();
+        }
+
+        public string Folder { get; }
+        public string AnswersFile => Path.Combine(Folder, "answers.json");
+        public string LogFile => Path.Combine(Folder, "requests.jsonl");
+        public string Endpoint => _server.BaseAddress + "api";
+
+        public void SetAnswers(object answers)
+        {
+            File.WriteAllText(AnswersFile, JsonConvert.SerializeObject(answers));
+        }
+
+        /// <summary>The logged requests, optionally only those to one method.</summary>
+        public List<JObject> Requests(string method = null)
+        {
+            if (!File.Exists(LogFile))
+                return new List<JObject>();
+            return File.ReadAllLines(LogFile).Select(JObject.Parse)
+                .Where(r => method == null || (string)r["method"] == method).ToList();
+        }
+
+        public void Dispose()
+        {
+            _server.Dispose();
+        }
+    }
+
+    public static class TestRegistry
+    {
+        // Mono's registry caches keys by the path text, so these are written as RegistryLocalRepository names them.
+        public const string Client = @"SOFTWARE\quadaNia\Client\";
+
+        /// <summary>Removes every value the client keeps, then points the endpoints at the given URLs.</summary>
+        public static void Reset(params string[] endpoints)
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\quadaNia", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Policies\quadaNia", false);
+            for (int i = 0; i < endpoints.Length; i++)
+                Set(@"Endpoints\", "endpoint" + i, endpoints[i]);
+        }
+
+        /// <summary>Sets a value below the client's key, e.g. Set(@"Settings\", "ComputerId", id).</summary>
+        public static void Set(string subKey, string name, object value)
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(Client + subKey))
+                key.SetValue(name, value);
+        }
+
+        public static void SetSetting(string name, object value)
+        {
+            Set(@"Settings\", name, value);
+        }
+    }
+
+    public static class TestProcess
+    {
+        /// <summary>Runs a program of the build under Mono and returns its exit code and output.</summary>
+        public static (int, string) Run(string exe, string arguments)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            using (var process = Process.Start(info))
+            {
+                var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return (process.ExitCode, output);
+            }
+        }
+    }
+}
