@@ -17,7 +17,7 @@ namespace Quadania.Client.Repository
         UltraVncSettings GetUltraVncSettings(Guid computerId);
         void Log(int level, string message, Guid computerId);
         UserApplicationStatus GetApplicationStatusForUser(Guid computerId, Guid applicationId, string sid);
-        void Log(int level, string message, Guid computerId, Guid applicationId, string username);
+        void Log(int level, string message, Guid computerId, Guid applicationId, string username = null);
         bool ApplicationReport(Guid computerId, Guid applicationId, int action, int exitCode);
         bool ApplicationReportUser(Guid computerId, Guid applicationId, int action, int exitCode, string sid, string username);
         bool ValidateApplicationImage(Guid applicationId, Guid computerId, string packageChecksum);

@@ -142,7 +142,7 @@ namespace Quadania.Client.Repository
 		/// Send failures are only written to the local log and swallowed, so a broken connection
 		/// cannot make logging throw.
 		/// </summary>
-		public void Log(int level, string message, Guid computerId, Guid applicationId, string username)
+		public void Log(int level, string message, Guid computerId, Guid applicationId, string username = null)
 		{
 		    try
 			{

@@ -107,7 +107,7 @@ namespace Quadania.Client.Repository
             this.Log(level, message, computerId, Guid.Empty, null);
         }
 
-        public void Log(int level, string message, Guid computerId, Guid applicationId, string username)
+        public void Log(int level, string message, Guid computerId, Guid applicationId, string username = null)
         {
             try
             {
