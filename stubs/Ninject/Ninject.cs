@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using Ninject.Extensions.Logging;
 using Ninject.Modules;
+using Ninject.Planning.Bindings;
 
 namespace Ninject
 {
@@ -25,13 +26,16 @@ namespace Ninject
         object Get(Type service);
     }
 
-    /// <summary>One binding: the type it gives, whether it is shared, and the properties set after construction.</summary>
-    public class Binding
+    namespace Planning.Bindings
     {
-        internal Type Implementation;
-        internal bool Singleton;
-        internal object Instance;
-        internal readonly Dictionary<string, object> Properties = new Dictionary<string, object>();
+        /// <summary>One binding: the type it gives, whether it is shared, and the properties set after construction.</summary>
+        public class Binding
+        {
+            internal Type Implementation;
+            internal bool Singleton;
+            internal object Instance;
+            internal readonly Dictionary<string, object> Properties = new Dictionary<string, object>();
+        }
     }
 
     public class BindingSyntax<T> : Binding
