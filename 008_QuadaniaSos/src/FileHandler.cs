@@ -12,7 +12,6 @@ using log4net.Repository.Hierarchy;
 using Ninject.Extensions.Logging;
 using Quadania.Client.Services;
 using Quadania.Common;
-using Quadania.Sos.Repository.Service;
 using System.Runtime.InteropServices; 
 
 namespace Quadania.Sos

@@ -15,6 +15,7 @@ using Quadania.Common.DataContract;
 using Quadania.Sos.Exceptions;
 using Quadania.Sos.Repository;
 using Quadania.Sos.Properties;
+using Quadania.Client.Manager;
 
 namespace Quadania.Sos
 {
