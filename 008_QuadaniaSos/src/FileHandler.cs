@@ -145,7 +145,7 @@ namespace Quadania.Sos
         {
             var directoryPath = Path.GetDirectoryName(path);
 
-            if (!Directory.Exists(directoryPath))
+            if (!string.IsNullOrEmpty(directoryPath) && !Directory.Exists(directoryPath))
             {
                 _logger.Info("Create directory structure. Path: {0}", Path.GetDirectoryName(directoryPath));
                 Directory.CreateDirectory(directoryPath);
