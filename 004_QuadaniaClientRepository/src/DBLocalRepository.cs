@@ -401,7 +401,7 @@ namespace Quadania.Client.Repository
                         // of these three finds no row and updates nothing.
                         cmd.CommandText = @"UPDATE app_inventory SET
                             Size = @Size,
-                            CompanyName = @Companyname,
+                            CompanyName = @CompanyName,
                             ProductName = @ProductName,
                             FileDescription = @FileDescription,
                             FileVersion = @FileVersion,
@@ -672,7 +672,7 @@ namespace Quadania.Client.Repository
                         // Matches on Id only, so every file row sharing that Id is marked
                         // reported, not just the one passed in.
                         cmd.CommandText = @"UPDATE app_inventory SET Reported = @Now
-                            WHERE Id = @Id ";
+                            WHERE Id = @id ";
                         // One parameter is reused for all rows. An empty list commits without
                         // changes.
                         cmd.Parameters.Add("@id", DbType.Int32);
@@ -793,7 +793,7 @@ namespace Quadania.Client.Repository
                     using (SQLiteCommand cmd = cnn.CreateCommand())
                     {
                         cmd.CommandText = @"SELECT Id, FullPath, Filename, Size, CompanyName, ProductName, FileDescription, FileVersion, Language, Added, Deleted, Reported from app_inventory
-                            where Id = @id";
+                            where Id = @Id";
                         cmd.Parameters.Add("@Id", DbType.Int32).Value = id;
                         SQLiteDataReader dr = cmd.ExecuteReader();
 

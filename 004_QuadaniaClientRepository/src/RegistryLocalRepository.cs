@@ -504,7 +504,7 @@ namespace Quadania.Client.Repository
                 {
                     // The DateTime is written as a String value, so it is stored as text in the
                     // same culture-dependent form as the dates written by SaveTask.
-                    subKey.SetValue("NextRun", nextRun, RegistryValueKind.String);
+                    subKey.SetValue("NextRun", nextRun + "", RegistryValueKind.String);
                     subKey.Flush();
                 }
             }
@@ -537,7 +537,7 @@ namespace Quadania.Client.Repository
                 subKey = localMachine.OpenSubKey(subtree, true);
                 if (subKey != null)
                 {
-                    subKey.SetValue("LastRun", lastRun, RegistryValueKind.String);
+                    subKey.SetValue("LastRun", lastRun + "", RegistryValueKind.String);
                     subKey.Flush();
                 }
             }
