@@ -60,6 +60,10 @@ namespace Quadania.Tests
         /// <summary>Removes every value the client keeps, then points the endpoints at the given URLs.</summary>
         public static void Reset(params string[] endpoints)
         {
+            // The repository leaves its written keys open; only deleting them under its own path forms drops those cached
+            // handles, which would otherwise keep their old values and fail to save once the folders are gone.
+            Registry.LocalMachine.DeleteSubKeyTree(Client + @"Settings\", false);
+            Registry.LocalMachine.DeleteSubKeyTree(Client, false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\quadaNia", false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Policies\quadaNia", false);
             for (int i = 0; i < endpoints.Length; i++)
