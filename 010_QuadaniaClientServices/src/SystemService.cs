@@ -78,7 +78,8 @@ namespace Quadania.Client.Services
                     return RunAsUser(userToken, file, arguments, workingDirectory, waitForExit, timeout);
                 }
 
-                var startInfo = new ProcessStartInfo(file, arguments) { UseShellExecute = false };
+                // Mono on Unix splits the arguments like a shell, where a backslash escapes; Windows paths keep theirs.
+                var startInfo = new ProcessStartInfo(file, Path.DirectorySeparatorChar == '/' ? arguments.Replace(@"\", @"\\") : arguments) { UseShellExecute = false };
                 if (workingDirectory != null)
                 {
                     startInfo.WorkingDirectory = workingDirectory;
@@ -318,6 +319,9 @@ namespace Quadania.Client.Services
             if (!found)
             {
                 _logger.Warn("GetUUID() Could not read the UUID: {0}", Util.GetExceptionMessage(error));
+                // Without WMI (Mono on Linux): the firmware UUID as the kernel shows it, else the installation's machine id.
+                var idFile = new[] { "/sys/class/dmi/id/product_uuid", "/etc/machine-id" }.FirstOrDefault(File.Exists);
+                Guid.TryParse(idFile == null ? "" : File.ReadAllText(idFile).Trim(), out uuid);
             }
             return uuid;
         }
