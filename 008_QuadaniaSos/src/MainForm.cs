@@ -1092,7 +1092,7 @@ namespace Quadania.Sos
                     }
                     else
                     {
-                        var source = Path.GetDirectoryName(imageWimPath);
+                        var source = imageWimPath.Substring(0, imageWimPath.LastIndexOf('/'));
                         source = source.Replace('\\', '/');
 
                         var destination = Path.GetDirectoryName(localImageWimPath);
@@ -1197,7 +1197,7 @@ namespace Quadania.Sos
                 }
                 else
                 {
-                    var source = Path.GetDirectoryName(imageWimPath);
+                    var source = imageWimPath.Substring(0, imageWimPath.LastIndexOf('/'));
                     source = source.Replace('\\', '/');
                     source += "/Commands";
                     SetStatus($"Copy commands catalog from server (from {source})", null, 3, false);
