@@ -590,7 +590,8 @@ namespace Quadania.Sos
 
                 _logger.Info("Files " + string.Join("\r\n", files) + " ");
 
-                //create local folders
+                //create local folders; the listed folder itself is left out of folders
+                Directory.CreateDirectory(destFolder);
                 foreach (var folder in folders)
                 {
                     // Turns an href into a relative local path: URL-decode it, remove the address

@@ -142,7 +142,7 @@ namespace Quadania.Sos
 
             var group = (GroupData)comboBoxGroups.SelectedItem;
 
-            var computers = _serverRepository.GetComputers(group.OrganizationId, group.Id);
+            var computers = _serverRepository.GetComputers(group.OrganizationId, group.Id) ?? new System.Collections.Generic.List<ComputerData>();
 
             comboBoxComputers.DisplayMember = "Name";
             comboBoxComputers.ValueMember = "Id";

@@ -1334,7 +1334,7 @@ namespace Quadania.Sos
                 }
                 else
                 {
-                    this._fileHandler.HttpCopyFolders($"{pathToSos}/", $"{LOCALSOSPATH}\\*.*", this._computerInformation.Id.ToString(), this._computerInformation.OrganizationId.ToString());
+                    this._fileHandler.HttpCopyFolders($"{pathToSos}/", LOCALSOSPATH, this._computerInformation.Id.ToString(), this._computerInformation.OrganizationId.ToString());
                     this._fileHandler.XCopy($"{LOCALSOSPATH}\\Boot\\*.*", $"{SERIVCEOSDRIVELETTER}\\Boot\\*.*");
                     this._fileHandler.XCopy($"{LOCALSOSPATH}\\bootmgr", $"{SERIVCEOSDRIVELETTER}\\");
 

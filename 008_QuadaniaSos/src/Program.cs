@@ -13,13 +13,16 @@ namespace Quadania.Sos
         private static void Main()
         {
             XmlConfigurator.Configure();
+            Application.Run(CreateKernel().Get<MainForm>());
+        }
 
+        internal static IKernel CreateKernel()
+        {
             var kernel = new StandardKernel();
             kernel.Bind<ISystemService>().To<SystemService>().InSingletonScope();
             kernel.Bind<IServerRepository>().To<RestServerRepository>().InSingletonScope();
             kernel.Bind<IFileHandler>().To<FileHandler>().InSingletonScope();
-
-            Application.Run(kernel.Get<MainForm>());
+            return kernel;
         }
     }
 }
