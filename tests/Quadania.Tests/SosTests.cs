@@ -239,6 +239,7 @@ namespace Quadania.Tests
                 {
                     var form = KnownComputerForm(server);
                     Field(form, "_postCommand").SetValue(form, "cmd.exe /C echo post");
+                    Directory.CreateDirectory("s:"); // the SOS partition, as MONO_IOMAP maps s:\soslog.txt
 
                     Call(form, "Finish", new object[] { null });
 
