@@ -51,6 +51,7 @@ namespace Quadania.Tests
         {
             Environment.CurrentDirectory = _directory;
             Environment.SetEnvironmentVariable("PATH", _path);
+            File.Delete(Path.Combine(Application.StartupPath, "diskpart.ini")); // written beside the test runner
         }
 
         /// <summary>Sets an appSetting in Mono's loaded configuration of the test run.</summary>
