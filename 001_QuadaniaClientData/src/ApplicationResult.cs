@@ -31,6 +31,10 @@ namespace Quadania.Client.Data
     {
         NoReboot = 0,
         ByProgram = 1,
-        ByQuadania = 2
+        ByQuadania = 2,
+        // The names the manager uses: Enforced = the program reboots, Automatic = the service reboots.
+        None = NoReboot,
+        Enforced = ByProgram,
+        Automatic = ByQuadania
     }
 }

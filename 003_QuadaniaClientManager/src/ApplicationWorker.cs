@@ -363,7 +363,7 @@ namespace Quadania.Client.Manager
         {
             try
             {
-                if (application.Reboot == RebootMode.Enforced)
+                if ((RebootMode)application.Reboot == RebootMode.Enforced)
                 {
                     _serverRepository.ApplicationReport(ComputerId, application.Id, application.Action, 0);
                 }

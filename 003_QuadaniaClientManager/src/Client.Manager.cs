@@ -371,6 +371,7 @@ namespace Quadania.Client.Manager
     internal enum MsiInstallMessage : long
     {
         FatalExit = 0x00000000L, // premature termination, possibly fatal OOM
+        Fatal = FatalExit,
         Error = 0x01000000L, // formatted error message
         Warning = 0x02000000L, // formatted warning message
         User = 0x03000000L, // user request message

@@ -9,6 +9,7 @@ using Quadania.Client.Manager.Interfaces;
 using Quadania.Client.Repository;
 using Quadania.Common.DataContract;
 using WUApiLib;
+using EventTypes = Quadania.Client.LogLevel;
 
 namespace Quadania.Client.Manager
 {

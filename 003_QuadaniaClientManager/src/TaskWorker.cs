@@ -15,6 +15,7 @@ using Quadania.Common.DataContract;
 using Quadania.Common.WakeOnLan;
 using System.Collections.Generic;
 using Quadania.Common.Data;
+using ShutdownFlag = Quadania.Client.EShutDownTypes;
 
 
 namespace Quadania.Client.Manager

@@ -17,6 +17,10 @@ using Quadania.Client.Repository;
 using Quadania.Client.Services;
 using Quadania.Common;
 using Quadania.Common.DataContract;
+using ActionType = Quadania.Client.Manager.ApplicationAction;
+using ImageType = Quadania.Common.DataContract.PlatformTypeEnumData;
+using LogType = Quadania.Client.LogLevel;
+using RunningProcessesMode = Quadania.Common.RunningProcessesModes;
 
 namespace Quadania.Client.Manager
 {

@@ -26,7 +26,11 @@ namespace Quadania.Common
     {
         WaitOnProcesses,
         KillProcesses,
-        AskUserToCloseProcesses
+        AskUserToCloseProcesses,
+        // The names the manager uses for the same modes.
+        Ignore = WaitOnProcesses,
+        Close = KillProcesses,
+        WaitForUser = AskUserToCloseProcesses
     }
 
     namespace Enums

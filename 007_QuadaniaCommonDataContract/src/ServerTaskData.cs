@@ -24,7 +24,18 @@ namespace Quadania.Common.DataContract
         // over 100 is computer tasks
         RenameComputer = 101,
 		ClientWOL = 102,
-		StartUltraVnc = 103
+		StartUltraVnc = 103,
+		// The names the client manager uses for the same functions.
+		Command = ClientCommand,
+		DoNotRestart = DoNotShutdown,
+		DoNotInstall = DoNotInstallApplications,
+		RestartToSOS = RestartToServiceOS,
+		CancelTask = CancelInstallation,
+		VncStart = StartUltraVnc,
+		WakeUp = ClientWOL,
+		// Known to the client manager only; it does nothing for them.
+		Individual = 11,
+		LockMachine = 104
 	}
 
 	/// <summary>
@@ -44,6 +55,16 @@ namespace Quadania.Common.DataContract
 		Once = 10,
 		SpecificDaysEveryWeek = 11,		
 		Now = 12,
+		// The names the client manager's scheduling (TaskUtils) uses for the same schemas.
+		OneTimeOnly = SpecifiedDateAndTime,
+		VariableDays = RandomizeWithinSpecifiedInterval,
+		Intervals = RandomizeWithinSpecifiedTimeIntervalEveryDay,
+		Policy = ApplyBetweenSpecifiedInterval,
+		UpdateWindow = ApplyBetweenSpecifiedIntervalEveryDay,
+		Days = EveryWorkDay,
+		Months = SpecificDaysEveryMonth,
+		Weeks = SpecificDaysEveryWeek,
+		AsSoonAsPossible = Now,
 	}
 
 	/// <summary>

@@ -153,4 +153,90 @@ namespace WUApiLib
         [return: MarshalAs(UnmanagedType.Interface)]
         ISearchResult Search([In] [MarshalAs(UnmanagedType.BStr)] string criteria);
     }
+
+    /// <summary>
+    /// The zero-based indexer runs up to Count - 1.
+    /// </summary>
+    [ComImport]
+    [Guid("EFF90582-2DDC-480F-A06D-60F3FBC362C3")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface StringCollection : IEnumerable
+    {
+        [DispId(0)]
+        string this[[In] int index]
+        {
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [DispId(1610743809)]
+        int Count { get; }
+    }
+
+    /// <summary>
+    /// Created empty by CLSID 13639463-00DB-4646-803D-528026140D88; the zero-based indexer runs
+    /// up to Count - 1.
+    /// </summary>
+    [ComImport]
+    [Guid("07F7438C-7709-4CA5-B518-91279288134E")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface UpdateCollection : IEnumerable
+    {
+        [DispId(0)]
+        IUpdate this[[In] int index]
+        {
+            [return: MarshalAs(UnmanagedType.Interface)]
+            get;
+        }
+
+        [DispId(1610743809)]
+        int Count { get; }
+
+        [DispId(1610743811)]
+        int Add([In] [MarshalAs(UnmanagedType.Interface)] IUpdate value);
+    }
+
+    /// <summary>
+    /// Set Updates before calling Download, which blocks until the download finishes.
+    /// </summary>
+    [ComImport]
+    [Guid("68F1C6F9-7ECC-4666-A464-247FE12496C3")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface UpdateDownloader
+    {
+        [DispId(1610743812)]
+        UpdateCollection Updates
+        {
+            [return: MarshalAs(UnmanagedType.Interface)]
+            get;
+            [param: In]
+            [param: MarshalAs(UnmanagedType.Interface)]
+            set;
+        }
+
+        [DispId(1610743814)]
+        void Download();
+    }
+
+    /// <summary>
+    /// Created by CLSID 4CB43D7F-7EEE-4906-8698-60DA1C38F2FE; hands out the searcher, downloader
+    /// and installer.
+    /// </summary>
+    [ComImport]
+    [Guid("816858A4-260D-4260-933A-2585F1ABC76B")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface UpdateSession
+    {
+        [DispId(1610743812)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        IUpdateSearcher CreateUpdateSearcher();
+
+        [DispId(1610743813)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        UpdateDownloader CreateUpdateDownloader();
+
+        [DispId(1610743814)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        IUpdateInstaller CreateUpdateInstaller();
+    }
 }

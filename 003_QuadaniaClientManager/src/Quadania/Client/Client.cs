@@ -10,19 +10,26 @@ namespace Quadania.Client
         EWX_REBOOT = 2,
         EWX_FORCE = 4,
         EWX_POWEROFF = 8,
-        EWX_FORCEIFHUNG = 10,
-        EWX_RESET = 6
+        EWX_FORCEIFHUNG = 0x10,
+        EWX_RESET = 6,
+        // The names the task worker uses (ShutdownFlag).
+        Shutdown = EWX_SHUTDOWN,
+        Reboot = EWX_REBOOT,
+        ForceIfHung = EWX_FORCEIFHUNG
     }
 
     /// <summary>
     /// Ordered by severity from 1 to 5, so levels compare numerically. No member is 0.
+    /// Constants, because the server's Log takes the level as an int.
     /// </summary>
-    public enum LogLevel : int
+    public static class LogLevel
     {
-        Debug = 1,
-        Info = 2,
-        Warn = 3,
-        Error = 4,
-        Fatal = 5
+        public const int Debug = 1;
+        public const int Info = 2;
+        public const int Warn = 3;
+        public const int Error = 4;
+        public const int Fatal = 5;
+        public const int Information = Info;
+        public const int Warning = Warn;
     }
 }
