@@ -64,8 +64,8 @@ namespace Quadania.Client.Manager
 
                 switch (task.SchemaTypeValue)
                 {
-                    // Once leaves the base date from SetRecurringBaseDate unchanged.
-                    case SchemaType.Once:
+                    // Every day leaves the base date from SetRecurringBaseDate unchanged.
+                    case SchemaType.EveryDay:
                         break;
                     // DaysOfWeek bit 0 is Sunday; an empty mask would loop forever, so it yields
                     // MaxDate.
@@ -131,8 +131,10 @@ namespace Quadania.Client.Manager
                     case SchemaType.OneTimeOnly:
                         task.NextRun = task.SchemaStartDate;
                         break;
+                    // Policies and update windows (EnforcePolicies) and any schema this client
+                    // does not schedule are never due.
                     default:
-                        throw new Exception("Unknown schema type detected");
+                        break;
                 }
             }
 

@@ -52,7 +52,7 @@ namespace Quadania.Client.Manager
 
         bool ITaskWorker.IsBusy()
         {
-            return _isBusy;
+            return IsBusy;
         }
 
         protected override void OnDoWork(DoWorkEventArgs e)
@@ -116,6 +116,11 @@ namespace Quadania.Client.Manager
                         break;
                     case (byte)FunctionType.WOL:
                         SendWOL(Task);
+                        break;
+                    // Done by Worker.ExecuteTasks before the task is handed on; only reported here.
+                    case (byte)FunctionType.Individual:
+                    case (byte)FunctionType.WakeUp:
+                    case (byte)FunctionType.VncStart:
                         break;
                     default:
                         throw new Exception(string.Format("Unknown function type: {0}, Task: {1}", Task.FunctionType, Task.Name));

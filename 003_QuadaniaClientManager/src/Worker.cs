@@ -800,7 +800,7 @@ namespace Quadania.Client.Manager
 
             var vncSettings = _serverRepository.GetUltraVncSettings(computerId);
 
-            if (String.IsNullOrWhiteSpace(vncSettings.UltraVncExecutablePath))
+            if (String.IsNullOrWhiteSpace(vncSettings?.UltraVncExecutablePath))
             {
                 _logger.Info("Ultra VNC settings not found. Skipping check.");
                 return;
@@ -1013,8 +1013,8 @@ namespace Quadania.Client.Manager
                 message = string.Format("HandleApplication() Unable to install application: '{0}' due to policy DoNotInstall.", application.Name);
             }
 
-            // This check compares the Reboot setting against ActionType.Uninstall.
-            if (_doNotRestart && application.Reboot != (int)ActionType.Uninstall)
+            // Under DoNotRestart only applications that need no reboot are installed.
+            if (_doNotRestart && application.Reboot != (byte)RebootMode.None)
             {
                 message = string.Format("HandleApplication() Unable to install application: '{0}' due to policy DoNotRestart.", application.Name);
             }
