@@ -96,6 +96,9 @@ namespace Quadania.Client.Manager
 
             // LastEndpoint is emptied on every service start.
             _localRepository.Save("LastEndpoint", "");
+            // The stored id, so the two messages below name this computer; it is reset and loaded
+            // again further down.
+            Guid.TryParse(_localRepository.GetSetting("ComputerId"), out _computerId);
             // The EnergyShutdown setting surviving into a new service start is read as a resume
             // after an energy shutdown. It is deleted so the message is logged once.
             if (!string.IsNullOrEmpty(_localRepository.GetSetting("EnergyShutdown")))

@@ -242,10 +242,12 @@ namespace Quadania.Client.Services
 
         #region Registry
 
+        // Keys are opened as RegistryLocalRepository names them, with a trailing backslash: Mono's registry caches a key
+        // per spelling, and two caches of one key write back each other's deleted values.
         public bool CheckRegistryValue(RegistryHive hive, string keyName, string valueName)
         {
             using (var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
-            using (var key = baseKey.OpenSubKey(keyName))
+            using (var key = baseKey.OpenSubKey(keyName.TrimEnd('\\') + "\\"))
             {
                 return key?.GetValue(valueName) != null;
             }
@@ -254,7 +256,7 @@ namespace Quadania.Client.Services
         public void DeleteRegistryValue(RegistryHive hive, string keyName, string valueName)
         {
             using (var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
-            using (var key = baseKey.OpenSubKey(keyName, true))
+            using (var key = baseKey.OpenSubKey(keyName.TrimEnd('\\') + "\\", true))
             {
                 key?.DeleteValue(valueName, false);
             }

@@ -16,7 +16,6 @@ using Quadania.Client.Infrastructure.Services;
 using Quadania.Client.Manager;
 using Quadania.Client.Manager.Interfaces;
 using Quadania.Client.Repository;
-using Quadania.Client.Services;
 using Quadania.Common;
 using Quadania.Common.DataContract;
 using Quadania.Common.WakeOnLan;
@@ -187,13 +186,16 @@ namespace Quadania.Tests
                     TestRegistry.Set("", flag, "1");
                 var download = Quadania.Client.Settings.GetDownloadPath();
                 File.WriteAllText(Path.Combine(download, "old.wim"), "old");
+                var local = new RegistryLocalRepository(new Log4NetLoggerFactory().GetLogger(typeof(ManagerTests)));
+                local.Save("LastEndpoint", "");
 
                 Call(worker, "StartupOptions");
+                local.Save("LastEndpoint", server.Endpoint);
 
                 Assert.Equal(ComputerId, (Guid)Body(Assert.Single(server.Requests("ResetComputerApplications")))["computerId"]);
                 Assert.Empty(Directory.GetFiles(download));
-                var system = new SystemService(new Log4NetLoggerFactory().GetLogger(typeof(ManagerTests)));
-                Assert.DoesNotContain(flags, f => system.CheckRegistryValue(Microsoft.Win32.RegistryHive.LocalMachine, @"SOFTWARE\quadaNia\Client", f));
+                // Deleted for the repository too, which keeps the key open and saves to it (as the service does).
+                Assert.All(flags, f => Assert.Null(local.GetProperty(f)));
                 // The inventory flag adds an instant inventory task to the next work.
                 Call(worker, "GetWork");
                 var tasks = (List<TaskData>)worker.GetType().GetField("_tasks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(worker);

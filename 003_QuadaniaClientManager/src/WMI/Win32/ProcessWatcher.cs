@@ -9,15 +9,29 @@ namespace WMI.Win32
     /// Raises ProcessCreated and ProcessDeleted for every process started and ended, from the WMI
     /// instance creation and deletion events of Win32_Process (polled every second).
     /// </summary>
-    public class ProcessWatcher : ManagementEventWatcher
+    public class ProcessWatcher
     {
+        private ManagementEventWatcher _watcher;
+
         public event ProcessEventHandler ProcessCreated;
         public event ProcessEventHandler ProcessDeleted;
 
-        public ProcessWatcher()
+        public void Start()
         {
-            Query = new WqlEventQuery("__InstanceOperationEvent", TimeSpan.FromSeconds(1), "TargetInstance ISA 'Win32_Process'");
-            EventArrived += OnEventArrived;
+            // WMI events exist on Windows only; elsewhere System.Management's event watcher throws
+            // even from its finalizer, so none is created there.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                throw new PlatformNotSupportedException("WMI process events are only available on Windows.");
+            }
+            _watcher = new ManagementEventWatcher(new WqlEventQuery("__InstanceOperationEvent", TimeSpan.FromSeconds(1), "TargetInstance ISA 'Win32_Process'"));
+            _watcher.EventArrived += OnEventArrived;
+            _watcher.Start();
+        }
+
+        public void Stop()
+        {
+            _watcher?.Stop();
         }
 
         private void OnEventArrived(object sender, EventArrivedEventArgs e)
