@@ -8,7 +8,6 @@ using Quadania.Client.NewTray.Exceptions;
 using Quadania.Client.NewTray.Interfaces.Helpers;
 using Quadania.Client.NewTray.Interfaces.Factories;
 using Quadania.Client.NewTray.Resources;
-using Quadania.Common.Exceptions;
 
 namespace Quadania.Client.NewTray
 {

@@ -326,10 +326,11 @@ namespace Quadania.Client.NewTray
 
             message = _localRepository.GetProperty(Postponable_Application);
 
-            // Raised again on every pass while the property holds a GUID, so handlers see repeats.
-            if (!string.IsNullOrEmpty(message) && Guid.TryParse(message, out Guid postponableApplicationId)) 
+            // Raised again on every pass while the property holds a GUID and PostponeAction a number (the
+            // service may not have written it yet), so handlers see repeats.
+            if (!string.IsNullOrEmpty(message) && Guid.TryParse(message, out Guid postponableApplicationId) && int.TryParse(_localRepository.GetProperty(Postponable_ApplicationAction), out var postponeAction))
             {
-                PostponableApplication.Invoke(this,new PostponeApplicationArgs(postponableApplicationId, _localRepository.GetProperty(Postponable_ApplicationName), int.Parse(_localRepository.GetProperty(Postponable_ApplicationAction))));
+                PostponableApplication.Invoke(this,new PostponeApplicationArgs(postponableApplicationId, _localRepository.GetProperty(Postponable_ApplicationName), postponeAction));
             }
 
             message = _localRepository.GetProperty(APPLICATION_CHANGE);

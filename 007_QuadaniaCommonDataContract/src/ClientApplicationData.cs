@@ -44,6 +44,26 @@ namespace Quadania.Common.DataContract
 		public bool PostponeTimePassed { get; set; }
 
 		/// <summary>
+		/// Values of Status. The server's codes are in no folder here: not installed 0, installed 1,
+		/// repairing 2.
+		/// </summary>
+		public static class ApplicationStatus
+		{
+			public const byte NotInstalled = 0;
+			public const byte Installed = 1;
+			public const byte Repairing = 2;
+		}
+
+		/// <summary>
+		/// Values of Assignment: not assigned 0, assigned 1.
+		/// </summary>
+		public static class AssignmentState
+		{
+			public const byte NotAssigned = 0;
+			public const byte Assigned = 1;
+		}
+
+		/// <summary>
 		/// Equality compares Name, Status, Version and Assignment only. ApplicationId and the other
 		/// flags are ignored, so two different ids can compare equal.
 		/// </summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Ninject;
 using Quadania.Client.NewTray.Interfaces.Factories;
 using Quadania.Client.NewTray.Interfaces.Views;
 using Quadania.Client.NewTray.ViewModel;
@@ -7,23 +8,26 @@ using Quadania.Client.NewTray.ViewModel;
 namespace Quadania.Client.NewTray.Factories
 {
     /// <summary>
-    /// Reuses the single injected window for every call, so each call replaces the data shown by
-    /// the previous one.
+    /// Reuses one window until it is closed, so each call replaces the data shown by the previous
+    /// one.
     /// </summary>
     public class CloseProcessesWindowFactory : ICloseProcessesWindowFactory
     {
-        private readonly ICloseProcessesWindow _window;
+        private ICloseProcessesWindow _window;
+        private readonly IKernel _kernel;
         private DateTime _userClosedDialogAt = DateTime.MinValue;
 
-        public CloseProcessesWindowFactory(ICloseProcessesWindow closeProcessesWindow)
+        public CloseProcessesWindowFactory(IKernel kernel)
         {
-            _window = closeProcessesWindow;
+            _kernel = kernel;
         }
 
 
         public ICloseProcessesWindow CreateCloseProcessesWindow(string processesToClose,
             string processesBlockingApplicationName, Action OkDelegate)
         {
+            // A closed window cannot be shown again, so after one is closed the next call makes a new one.
+            if (_window == null) { _window = _kernel.Get<ICloseProcessesWindow>(); _window.Closed += (s, e) => _window = null; }
             var window = _window;
             var viewModel = new CloseProcessesViewModel
             {

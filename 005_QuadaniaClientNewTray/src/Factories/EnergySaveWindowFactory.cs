@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Windows.Threading;
 using Microsoft.Win32;
+using Ninject;
 using Ninject.Extensions.Logging;
 using Quadania.Client.NewTray.Interfaces.Factories;
 using Quadania.Client.NewTray.Interfaces.ModelBuilder;
@@ -34,18 +35,19 @@ namespace Quadania.Client.NewTray.Factories
         private int _waitTicks;
         private IEnergySaveViewModel _viewModel;
         private IEnergySaveWindow _window;
+        private readonly IKernel _kernel;
 
         [DllImport("Powrprof.dll", CharSet = CharSet.Auto, ExactSpelling = true)]
         private static extern bool SetSuspendState(bool hiberate, bool forceCritical, bool disableWakeEvent);
 
         public EnergySaveWindowFactory(ILogger logger, ISystemService systemService,
             IEnergySaveViewModelBuilder EnergySaveViewModelBuilder,
-            IEnergySaveWindow energySaveWindow)
+            IKernel kernel)
         {
             _logger = logger;
             _systemService = systemService;
             _energySaveViewModelBuilder = EnergySaveViewModelBuilder;
-            _window = energySaveWindow;
+            _kernel = kernel;
         }
 
         /// <summary>
@@ -54,6 +56,8 @@ namespace Quadania.Client.NewTray.Factories
         /// </summary>
         public IEnergySaveWindow CreateEnergySaveWindow()
         {
+            // A closed window cannot be shown again, so after one is closed the next call makes a new one.
+            if (_window == null) { _window = _kernel.Get<IEnergySaveWindow>(); _window.Closed += (s, e) => _window = null; }
             _wait = 0;
             _countDown = 0;
             _postpone = 0;

@@ -1,3 +1,4 @@
+using Ninject;
 using Quadania.Client.NewTray.Interfaces.Factories;
 using Quadania.Client.NewTray.Interfaces.ViewModel;
 using Quadania.Client.NewTray.Interfaces.Views;
@@ -6,15 +7,17 @@ using Quadania.Client.NewTray.ViewModel;
 namespace Quadania.Client.NewTray.Factories
 {
     /// <summary>
-    /// Reuses the single injected window; each call replaces its data context but does not show it.
+    /// Reuses one window until it is closed; each call replaces its data context but does not show
+    /// it.
     /// </summary>
     public class InstallationProgressWindowFactory : IInstallationProgressWindowFactory
     {
-        private readonly IInstallationProgressWindow _window;
+        private IInstallationProgressWindow _window;
+        private readonly IKernel _kernel;
 
-        public InstallationProgressWindowFactory(IInstallationProgressWindow installationProgressWindow)
+        public InstallationProgressWindowFactory(IKernel kernel)
         {
-            _window = installationProgressWindow;
+            _kernel = kernel;
         }
 
         /// <summary>
@@ -22,6 +25,8 @@ namespace Quadania.Client.NewTray.Factories
         /// </summary>
         public IInstallationProgressWindow CreateInstallProgressWindow(string installAppName, string action, int max, int value)
         {
+            // A closed window cannot be shown again, so after one is closed the next call makes a new one.
+            if (_window == null) { _window = _kernel.Get<IInstallationProgressWindow>(); _window.Closed += (s, e) => _window = null; }
             _window.DataContext = new InstallationViewModel
             {
                 InstallAppName = installAppName,

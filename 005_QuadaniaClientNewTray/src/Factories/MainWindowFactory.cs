@@ -34,7 +34,7 @@ namespace Quadania.Client.NewTray.Factories
         private const int MESSAGE_GET_INTERVAL = 300000;
         private const int MESSAGE_POPUP_TIMEOUT = 10000;
         private const int MESSAGE_SHOW_FACTOR = 6;
-        private const string SERVICENAME = "quadaNiaClientService";
+        private const string SERVICENAME = "quadaNia Client 4";
         private readonly IEnergySaveWindowFactory _energySaveWindowFactory;
         private readonly ILocalRepository _localRepository;
         private readonly ILogger _logger;
@@ -596,11 +596,13 @@ namespace Quadania.Client.NewTray.Factories
 
         private void ShowEnergyForm(bool shutdown)
         {
-            // A true flag shows the energy-save window, creating it only once. A false flag closes
-            // an open one and forgets it, so the next shutdown creates a fresh window.
+            // A true flag shows the energy-save window, creating it only once until it closes. A
+            // false flag closes an open one and forgets it, so the next shutdown creates a fresh window.
             if (shutdown)
             {
-                (_energySaveWindow ?? (_energySaveWindow = _energySaveWindowFactory.CreateEnergySaveWindow())).Show();
+                if (_energySaveWindow == null)
+                    (_energySaveWindow = _energySaveWindowFactory.CreateEnergySaveWindow()).Closed += (s, e) => _energySaveWindow = null;
+                _energySaveWindow.Show();
 
                 _logger.Debug("quadaNia Energy open");
                 return;
@@ -682,6 +684,8 @@ namespace Quadania.Client.NewTray.Factories
                     _postponeWindow = Application.Current.Dispatcher.Invoke(() => _postponeWindowFactory.CreatePostponeWindow(args.ApplicationName, args.ApplicationId, args.Action));
 
                     Application.Current.Dispatcher.Invoke(() => _postponeWindow.Show());
+                    // A window the user closed is forgotten, so the next request makes a new one.
+                    _postponeWindow.Closed += (sender, e) => _postponeWindow = null;
 
                     // When the window becomes invisible, the application and action it showed are
                     // remembered. That suppresses an identical request for the next 60 seconds.
@@ -722,6 +726,7 @@ namespace Quadania.Client.NewTray.Factories
                                                                                                                                                      args.InstallProgressBarMax,
                                                                                                                                                      args.InstallProgressBarValue));
                 Application.Current.Dispatcher.Invoke(() => _installationProgressWindow.Show());
+                _installationProgressWindow.Closed += (sender, e) => _installationProgressWindow = null;
             }
             else
             {
@@ -761,6 +766,7 @@ namespace Quadania.Client.NewTray.Factories
             if (_closeProcessesWindow == null)
             {
                 _closeProcessesWindow = _closeProcessesWindowFactory.CreateCloseProcessesWindow(args.ProcessesToClose, args.ProcessesBlockingApplicationName, UserOKCommandCloseProcesses);
+                _closeProcessesWindow.Closed += (sender, e) => _closeProcessesWindow = null;
                 // ProcessesToClose is a semicolon-separated list, split here into one entry per
                 // process.
                 _closeProcessesWindow.DataContext.ProcessesToCloseList = args.ProcessesToClose.Split(';').ToList();

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Ninject;
 using Ninject.Extensions.Logging;
 using Quadania.Client.NewTray.Interfaces.Factories;
 using Quadania.Client.NewTray.Interfaces.Helpers;
@@ -17,12 +18,13 @@ using Quadania.Common.DataContract;
 namespace Quadania.Client.NewTray.Factories
 {
     /// <summary>
-    /// Shows staff notices in the single window injected at construction, so every call rebinds
-    /// that same window to a new view model.
+    /// Shows staff notices in one window, so every call rebinds that same window to a new view
+    /// model; a new window is made only after the last one was closed.
     /// </summary>
     public class MessageWindowFactory : IMessageWindowFactory
     {
         private IMessageWindow _window;
+        private readonly IKernel _kernel;
         private IMessagesViewModel _messagesViewModel;
         private readonly IMessagesViewModelBuilder _messagesViewModelBuilder;
         private readonly ILogger _logger;
@@ -39,13 +41,13 @@ namespace Quadania.Client.NewTray.Factories
                                     ILogger logger,
                                     ILocalRepository localRepository,
                                     ISettingsHelper settingsHelper,
-                                    IMessageWindow messageWindow)
+                                    IKernel kernel)
         {
             _messagesViewModelBuilder = messagesViewModelBuilder;
             _logger = logger;
             _localRepository = localRepository;
             _settingsHelper = settingsHelper;
-            _window = messageWindow;
+            _kernel = kernel;
 
             _colorScheme = _settingsHelper.ColorScheme();
         }
@@ -55,6 +57,9 @@ namespace Quadania.Client.NewTray.Factories
             // A null or empty list shows nothing and returns null, and callers must handle that.
             if (p.Messages?.Any() != true)
                 return null;
+
+            // A closed window cannot be shown again, so after one is closed the next call makes a new one.
+            if (_window == null) { _window = _kernel.Get<IMessageWindow>(); _window.Closed += (s, e) => _window = null; }
 
             // Replaces any earlier view model. The hide and OK buttons are wired to this factory's
             // handlers.

@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlTypes;
 using System.Windows.Threading;
+using Ninject;
 using Quadania.Client.NewTray.Interfaces.Factories;
 using Quadania.Client.NewTray.Interfaces.Helpers;
 using Quadania.Client.NewTray.Interfaces.ModelBuilder;
@@ -17,6 +18,7 @@ namespace Quadania.Client.NewTray.Factories
         private readonly IPostponeViewModelBuilder _viewModelBuilder;
 
         private IPostponeInstallationWindow _window;
+        private readonly IKernel _kernel;
         private IPostponeViewModel _viewModel;
         private int _countDown;
         private DispatcherTimer _timerCountDown;
@@ -24,18 +26,20 @@ namespace Quadania.Client.NewTray.Factories
         private readonly ISettingsHelper _settingsHelper;
         private Guid _applicationId;
 
-        public PostponeWindowFactory(IPostponeViewModelBuilder viewModelBuilder, IServerRepository serverRepository, ISettingsHelper settingsHelper, IPostponeInstallationWindow postponeInstallationWindow)
+        public PostponeWindowFactory(IPostponeViewModelBuilder viewModelBuilder, IServerRepository serverRepository, ISettingsHelper settingsHelper, IKernel kernel)
         {
             _viewModelBuilder = viewModelBuilder;
             _serverRepository = serverRepository;
             _settingsHelper = settingsHelper;
-            _window = postponeInstallationWindow;
+            _kernel = kernel;
         }
 
         public IPostponeInstallationWindow CreatePostponeWindow(string applicationName, Guid applicationId, int action)
         {
-            // The factory reuses one injected window and resets its state on every call. A timer
-            // from an earlier call is not stopped here, so both can tick at once.
+            // The factory reuses its window until it is closed and resets its state on every call. A
+            // timer from an earlier call is not stopped here, so both can tick at once.
+            // A closed window cannot be shown again, so after one is closed the next call makes a new one.
+            if (_window == null) { _window = _kernel.Get<IPostponeInstallationWindow>(); _window.Closed += (s, e) => _window = null; }
             _countDown = 0;
             _applicationId = applicationId;
             _viewModel = _viewModelBuilder.Build(applicationName, new DelegateCommand(PostponeCommand),

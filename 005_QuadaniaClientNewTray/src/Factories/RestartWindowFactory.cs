@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Threading;
+using Ninject;
 using Ninject.Extensions.Logging;
 using Quadania.Client.NewTray.Interfaces.Factories;
 using Quadania.Client.NewTray.Interfaces.ModelBuilder;
@@ -27,18 +28,21 @@ namespace Quadania.Client.NewTray.Factories
         private int _postponeTicks;
         private DispatcherTimer _postponeTimer;
         private IRestartWindow _window;
+        private readonly IKernel _kernel;
         private IRestartViewModel viewModel;
 
-        public RestartWindowFactory(IRestartViewModelBuilder restartViewModelBuilder, ISystemService systemService, ILogger logger, IRestartWindow restartWindow)
+        public RestartWindowFactory(IRestartViewModelBuilder restartViewModelBuilder, ISystemService systemService, ILogger logger, IKernel kernel)
         {
             _restartViewModelBuilder = restartViewModelBuilder;
             _logger = logger;
             _systemService = systemService;
-            _window = restartWindow;
+            _kernel = kernel;
         }
 
         public IRestartWindow CreateRestartWindow(string applicationName)
         {
+            // A closed window cannot be shown again, so after one is closed the next call makes a new one.
+            if (_window == null) { _window = _kernel.Get<IRestartWindow>(); _window.Closed += (s, e) => _window = null; }
             viewModel = _restartViewModelBuilder.Build(applicationName);
             _window.DataContext = viewModel;
 

@@ -21,6 +21,7 @@ using Quadania.Client.Services;
 using Quadania.Common;
 using Quadania.Common.DataContract;
 using Environment = System.Environment;
+using TaskData = Quadania.Client.NewTray.Models.TaskData;
 
 namespace Quadania.Client.NewTray.ModelBuilder
 {

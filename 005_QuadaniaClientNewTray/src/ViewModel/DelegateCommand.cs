@@ -50,3 +50,39 @@ namespace Quadania.Client.NewTray.ViewModel
         }
     }
 }
+
+namespace Quadania.Client.NewTray.ViewModel
+{
+    /// <summary>
+    /// Command without a parameter. WPF re-queries CanExecute whenever input may have changed it,
+    /// so a predicate over view-model flags disables bound buttons without further calls.
+    /// </summary>
+    internal class DelegateCommand : ICommand
+    {
+        readonly Func<bool> _canExecute;
+        readonly Action _execute;
+
+        public DelegateCommand(Action execute)
+            : this(execute, null) { }
+
+        public DelegateCommand(Action execute, Func<bool> canExecute)
+        {
+            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
+            _canExecute = canExecute;
+        }
+
+        public event EventHandler CanExecuteChanged
+        {
+            add => CommandManager.RequerySuggested += value;
+            remove => CommandManager.RequerySuggested -= value;
+        }
+
+        public bool CanExecute(object parameter) => _canExecute?.Invoke() ?? true;
+
+        public void Execute(object parameter)
+        {
+            if (CanExecute(parameter))
+                _execute();
+        }
+    }
+}

@@ -15,7 +15,8 @@ namespace Quadania.Client.NewTray.ViewModel
         public string EmailAddress { get; set; }
 
         /// <summary>
-        /// With nothing selected email stays enabled; only the Logout task turns it off.
+        /// Email stays enabled for every task: OperationSystemTask no longer has the Logout task that
+        /// turned it off.
         /// </summary>
         public bool IsEmailEnabled
         {
@@ -27,7 +28,7 @@ namespace Quadania.Client.NewTray.ViewModel
                     return true;
                 }
 
-                return selectedItem.Value != Enums.OperationSystemTask.Logout;
+                return true;
             }
         }
 

@@ -7,7 +7,6 @@ namespace Quadania.Client.NewTray.Views
     using Quadania.Client.NewTray.Interfaces.Models;
     using Quadania.Client.NewTray.Interfaces.ViewModel;
     using Quadania.Client.NewTray.Interfaces.Views;
-    using Quadania.Client.NewTray.PubSub;
 
     /// <summary>
     ///     Interaktionslogik für Information.xaml

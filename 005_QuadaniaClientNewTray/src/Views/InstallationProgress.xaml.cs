@@ -6,10 +6,8 @@ namespace Quadania.Client.NewTray.Views
     using MahApps.Metro.Controls.Dialogs;
 
     using Quadania.Client.NewTray.Helpers;
-    using Quadania.Client.NewTray.Interfaces.Services;
     using Quadania.Client.NewTray.Interfaces.ViewModel;
     using Quadania.Client.NewTray.Interfaces.Views;
-    using Quadania.Common.Extensions;
 
     /// <summary>
     ///     Interaktionslogik für InstallationProgress.xaml

@@ -7,10 +7,8 @@ namespace Quadania.Client.NewTray.Views
 
     using Quadania.Client.NewTray.Helpers;
     using Quadania.Client.NewTray.Interfaces;
-    using Quadania.Client.NewTray.Interfaces.Managers;
     using Quadania.Client.NewTray.Interfaces.ViewModel;
     using Quadania.Client.NewTray.Interfaces.Views;
-    using Quadania.Common.Extensions;
 
     /// <summary>
     ///     Interaktionslogik für Message.xaml

@@ -5,7 +5,7 @@ namespace Quadania.Client.NewTray.Interfaces.Factories
     public interface IRestartWindowFactory
     {
         /// <summary>
-        /// RestartWindowFactory reuses one injected window and rebinds it on every call.
+        /// RestartWindowFactory reuses one window until it is closed and rebinds it on every call.
         /// </summary>
         IRestartWindow CreateRestartWindow(string applicationName);
     }
