@@ -363,10 +363,10 @@ namespace Quadania.Client.NewTray.Factories
             if (_messages.FindIndex(m => m.Contains(message)) >= 0)
                 e.ShowTooltip = false;
 
-            // This caps the list before adding. With 10 entries, index 9 is removed and the new
-            // message is appended, so the list never grows beyond 10.
+            // This caps the list before adding. With 10 entries, the oldest (index 0) is removed and
+            // the new message is appended, so the list never grows beyond 10.
             if (_messages.Count > 9)
-                _messages.RemoveAt(_messages.Count - 1);
+                _messages.RemoveAt(0);
 
             if (message.Length > 0 && e.ShowTooltip && _settings.ShowPopup())
             {

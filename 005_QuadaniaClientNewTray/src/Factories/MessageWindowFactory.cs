@@ -164,9 +164,9 @@ namespace Quadania.Client.NewTray.Factories
                 return;
             }
 
-            // With A, B, C: OK on B (1) selects C; OK on C (2) selects B, the last; OK on A (0)
-            // also selects the last, C.
-            _messagesViewModel.ActiveMessage = index < _messagesViewModel.Messages.Count && index > 0
+            // With A, B, C: OK on A (0) selects B; OK on B (1) selects C; OK on C (2) selects B, the
+            // last.
+            _messagesViewModel.ActiveMessage = index < _messagesViewModel.Messages.Count && index >= 0
                                                    ? _messagesViewModel.Messages[index]
                                                    : _messagesViewModel.Messages.Last();
         }
