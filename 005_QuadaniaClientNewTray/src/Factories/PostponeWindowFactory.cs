@@ -25,6 +25,7 @@ namespace Quadania.Client.NewTray.Factories
         private readonly IServerRepository _serverRepository;
         private readonly ISettingsHelper _settingsHelper;
         private Guid _applicationId;
+        private int _action;
 
         public PostponeWindowFactory(IPostponeViewModelBuilder viewModelBuilder, IServerRepository serverRepository, ISettingsHelper settingsHelper, IKernel kernel)
         {
@@ -42,6 +43,7 @@ namespace Quadania.Client.NewTray.Factories
             if (_window == null) { _window = _kernel.Get<IPostponeInstallationWindow>(); _window.Closed += (s, e) => _window = null; }
             _countDown = 0;
             _applicationId = applicationId;
+            _action = action;
             _viewModel = _viewModelBuilder.Build(applicationName, new DelegateCommand(PostponeCommand),
                                                                   new DelegateCommand(InstallCommand),
                                                                   action, applicationId);
@@ -63,7 +65,7 @@ namespace Quadania.Client.NewTray.Factories
             _countDown++;
             _viewModel.CountDownText = BuildCountDownText(
                 LocalizedText.CountDownText,
-                LocalizedText.Installing.ToLower(),
+                (_action == 1 ? LocalizedText.Installing : LocalizedText.Uninstalling).ToLower(),
                 _countDown,
                 _viewModel.ProgressMaxValue);
             _viewModel.Progress = _countDown;
