@@ -17,6 +17,10 @@ using Quadania.Client.Repository;
 using Quadania.Client.Services;
 using Quadania.Common;
 using Quadania.Common.DataContract;
+using ActionType = Quadania.Client.Manager.ApplicationAction;
+using ImageType = Quadania.Common.DataContract.PlatformTypeEnumData;
+using LogType = Quadania.Client.LogLevel;
+using RunningProcessesMode = Quadania.Common.RunningProcessesModes;
 
 namespace Quadania.Client.Manager
 {
@@ -92,6 +96,9 @@ namespace Quadania.Client.Manager
 
             // LastEndpoint is emptied on every service start.
             _localRepository.Save("LastEndpoint", "");
+            // The stored id, so the two messages below name this computer; it is reset and loaded
+            // again further down.
+            Guid.TryParse(_localRepository.GetSetting("ComputerId"), out _computerId);
             // The EnergyShutdown setting surviving into a new service start is read as a resume
             // after an energy shutdown. It is deleted so the message is logged once.
             if (!string.IsNullOrEmpty(_localRepository.GetSetting("EnergyShutdown")))
@@ -796,7 +803,7 @@ namespace Quadania.Client.Manager
 
             var vncSettings = _serverRepository.GetUltraVncSettings(computerId);
 
-            if (String.IsNullOrWhiteSpace(vncSettings.UltraVncExecutablePath))
+            if (String.IsNullOrWhiteSpace(vncSettings?.UltraVncExecutablePath))
             {
                 _logger.Info("Ultra VNC settings not found. Skipping check.");
                 return;
@@ -1009,8 +1016,8 @@ namespace Quadania.Client.Manager
                 message = string.Format("HandleApplication() Unable to install application: '{0}' due to policy DoNotInstall.", application.Name);
             }
 
-            // This check compares the Reboot setting against ActionType.Uninstall.
-            if (_doNotRestart && application.Reboot != (int)ActionType.Uninstall)
+            // Under DoNotRestart only applications that need no reboot are installed.
+            if (_doNotRestart && application.Reboot != (byte)RebootMode.None)
             {
                 message = string.Format("HandleApplication() Unable to install application: '{0}' due to policy DoNotRestart.", application.Name);
             }
