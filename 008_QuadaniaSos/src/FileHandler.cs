@@ -568,7 +568,7 @@ namespace Quadania.Sos
                 var webclient = new WebClient();
                 var authInfo = Convert.ToBase64String(Encoding.Default.GetBytes(user + ":" + password));
                 webclient.Headers[HttpRequestHeader.Authorization] = string.Format("Basic {0}", authInfo);
-                webclient.DownloadFile(fileaddress, destFolder);
+                webclient.DownloadFile(fileaddress, Path.Combine(destFolder, Path.GetFileName(fileaddress)));
                 return true;
             }
             catch (Exception)
