@@ -49,6 +49,7 @@ namespace Quadania.Client.Manager
         public void Start(Dictionary<string, object> filenames)
         {
             _filenames = filenames ?? new Dictionary<string, object>();
+            _shouldStop = false;
             if (!_shouldStop)
             {
                 _worker = new Thread(Work);
@@ -89,10 +90,18 @@ namespace Quadania.Client.Manager
                 Thread.Sleep(15000);
             }
 
-            _watcher = new ProcessWatcher();
-            _watcher.ProcessCreated += ProcWatcher_ProcessCreated;
-            _watcher.ProcessDeleted += ProcWatcher_ProcessDeleted;
-            _watcher.Start();
+            try
+            {
+                _watcher = new ProcessWatcher();
+                _watcher.ProcessCreated += ProcWatcher_ProcessCreated;
+                _watcher.ProcessDeleted += ProcWatcher_ProcessDeleted;
+                _watcher.Start();
+            }
+            catch (Exception ex)
+            {
+                // Process watching is WMI; where it cannot start, this thread ends and not the service.
+                _logger.Error("ApplicationUsage process watching failed: {0}", Util.GetExceptionMessage(ex));
+            }
         }
 
         private void ProcWatcher_ProcessCreated(Win32_Process proc)

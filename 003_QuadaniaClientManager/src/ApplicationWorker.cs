@@ -48,7 +48,7 @@ namespace Quadania.Client.Manager
         public string Sid { get; set; }
         public string Username { get; set; }
         public ApplicationResult Result { get; set; }
-        public bool IsRunning { get; private set; }
+        public bool IsRunning => IsBusy;
         public ISystemService SystemService { get; }
 
         public ApplicationWorker(
@@ -74,7 +74,6 @@ namespace Quadania.Client.Manager
 
         protected override void OnDoWork(DoWorkEventArgs e)
         {
-            IsRunning = true;
             _logger.Debug($"Executing method: {MethodBase.GetCurrentMethod().Name}");
             if (Application == null)
             {
@@ -355,7 +354,6 @@ namespace Quadania.Client.Manager
                 }
 
                 e.Result = Result;
-                IsRunning = false;
             }
         }
 

@@ -68,7 +68,7 @@ namespace Quadania.Client.Manager
         public void Start()
         {
             _logger.Debug("Report Service");
-            // Once Stop has run, Start no longer creates a thread.
+            _shouldStop = false;
             if (!_shouldStop)
             {
                 _worker = new Thread(Work);

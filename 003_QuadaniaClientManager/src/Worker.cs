@@ -87,6 +87,7 @@ namespace Quadania.Client.Manager
             _taskWorker = taskWorker;
             _publisherService = publisherService;
             _applicationWorker.RunWorkerCompleted += ApplicationWorkerCompleted;
+            _offsiteWorker.RunWorkerCompleted += OffsiteWorkerCompleted;
         }
 
         public void Start()
@@ -1218,8 +1219,8 @@ namespace Quadania.Client.Manager
                     if (result is object)
                     {
                         _logger.Info("ApplicationWorkerCompleted() ApplicationWorker completed: " + result.ApplicationName);
-                        // The result is reported to the server only when RebootMode is not None.
-                        if (result.RebootMode != RebootMode.None)
+                        // An Enforced result was reported before its program ran (the program reboots), the others here.
+                        if (result.RebootMode != RebootMode.Enforced)
                         {
                             _serverRepository.ApplicationReport(_computerId, result.ApplicationId, result.Action, result.ExitCode);
                             if (result.InstallInUserContext)
@@ -1446,9 +1447,9 @@ namespace Quadania.Client.Manager
         {
             try
             {
-                File.Delete($@"C:\windows\quadania\offsite.upk");
-                File.Delete(@"C:\windows\quadania\unattend.rsp");
-                File.Delete(@"C:\windows\quadania\unattend.xml");
+                File.Delete(Settings.GetQuadaNiaPath() + @"\offsite.upk");
+                File.Delete(Settings.GetQuadaNiaPath() + @"\unattend.rsp");
+                File.Delete(Settings.GetQuadaNiaPath() + @"\unattend.xml");
             }
             catch (Exception e)
             {
@@ -1467,7 +1468,7 @@ namespace Quadania.Client.Manager
             }
             // The unattend file is rewritten from the server settings on every check. UnattendCRC
             // below therefore describes the file just written.
-            File.WriteAllText($@"C:\Windows\quadaNia\" + unattenFileName, settings);
+            File.WriteAllText(Settings.GetQuadaNiaPath() + @"\" + unattenFileName, settings);
 
             string localImagePath = Settings.GetPlatformDownloadPath(Settings.GetPlatformImagePath(platformData.SetupParameters));
             string localImageCRC = string.Empty;
@@ -1476,9 +1477,9 @@ namespace Quadania.Client.Manager
                 localImageCRC = Crc32.GetFileCRC(localImagePath);
             }
             string localUnattendCRC = string.Empty;
-            if (File.Exists(@"C:\Windows\quadaNia\" + unattenFileName))
+            if (File.Exists(Settings.GetQuadaNiaPath() + @"\" + unattenFileName))
             {
-                localUnattendCRC = Crc32.GetFileCRC(@"C:\Windows\quadaNia\" + unattenFileName);
+                localUnattendCRC = Crc32.GetFileCRC(Settings.GetQuadaNiaPath() + @"\" + unattenFileName);
             }
 
             // A missing local image has an empty CRC and so triggers a download. Only one download
@@ -1494,7 +1495,6 @@ namespace Quadania.Client.Manager
                 _localRepository.Save("Action", "Downloading offsite image");
                 _offsiteWorker.ComputerId = _computerId;
                 _offsiteWorker.Platform = platformData;
-                _offsiteWorker.RunWorkerCompleted += OffsiteWorkerCompleted;
                 _offsiteWorker.RunWorkerAsync();
             }
 
@@ -1512,7 +1512,7 @@ namespace Quadania.Client.Manager
             iniHandler.AddValue("Platform", "UnattendDestination", unattenDestination);
             iniHandler.AddValue("Platform", "UnattendCRC", localUnattendCRC);
 
-            IniHandler.WriteIni(iniHandler, @"C:\windows\quadania\offsite.upk");
+            IniHandler.WriteIni(iniHandler, Settings.GetQuadaNiaPath() + @"\offsite.upk");
 
             return true;
         }
@@ -1543,11 +1543,6 @@ namespace Quadania.Client.Manager
             }
             finally
             {
-                if (_offsiteWorker != null)
-                {
-                    _offsiteWorker.Dispose();
-                    _offsiteWorker = null;
-                }
                 _downloadingImage = false;
                 _localRepository.Save("Action", "");
             }

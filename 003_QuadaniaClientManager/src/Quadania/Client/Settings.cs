@@ -53,8 +53,8 @@ namespace Quadania.Client
         public static string GetPlatformDownloadPath(string imagePath)
         {
             // Substring(2) drops two leading characters, so "D:\img\a.wim" maps to
-            // "C:\Windows\quadaNia\img\a.wim"; a path shorter than two characters throws.
-            string platformDownloadPath = Path.Combine("C:\\Windows\\quadaNia", imagePath.Substring(2));
+            // "%SYSTEMROOT%\quadaNia\img\a.wim"; a path shorter than two characters throws.
+            string platformDownloadPath = Path.Combine(GetQuadaNiaPath(), imagePath.Substring(2));
             string directoryPath = Path.GetDirectoryName(platformDownloadPath);
 
             if (!Directory.Exists(directoryPath))

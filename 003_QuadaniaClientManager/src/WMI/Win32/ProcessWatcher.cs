@@ -16,7 +16,17 @@ namespace WMI.Win32
 
         public ProcessWatcher()
         {
-            Query = new WqlEventQuery("__InstanceOperationEvent", TimeSpan.FromSeconds(1), "TargetInstance ISA 'Win32_Process'");
+            try
+            {
+                Query = new WqlEventQuery("__InstanceOperationEvent", TimeSpan.FromSeconds(1), "TargetInstance ISA 'Win32_Process'");
+            }
+            catch
+            {
+                // Without WMI (Mono) the query throws, and so would the finalizer of this half-made watcher, on the
+                // finalizer thread, where nothing catches it.
+                GC.SuppressFinalize(this);
+                throw;
+            }
             EventArrived += OnEventArrived;
         }
 
