@@ -15,8 +15,7 @@ namespace QuadaniaServer
 {
     /// <summary>
     /// HttpListener on http://127.0.0.1:port/. Requests under /dp/ are served from the
-    /// distribution-point folder (GET with Range, PROPFIND) once they carry Basic credentials
-    /// (401 with a Basic challenge before); any other request is a method
+    /// distribution-point folder (GET with Range, PROPFIND); any other request is a method
     /// call named by the last path segment, answered from the answers file (re-read on every
     /// request) or 404 when the file does not name it.
     /// </summary>
@@ -109,13 +108,7 @@ namespace QuadaniaServer
                 var method = isDp ? null : Uri.UnescapeDataString(path.TrimEnd('/').Substring(path.TrimEnd('/').LastIndexOf('/') + 1));
                 Log(request, path, method, body);
 
-                if (isDp && request.Headers["Authorization"] == null)
-                {
-                    // A distribution point asks for the computer's credentials (Basic).
-                    response.AddHeader("WWW-Authenticate", "Basic realm=\"dp\"");
-                    response.StatusCode = 401;
-                }
-                else if (isDp)
+                if (isDp)
                 {
                     ServeDistributionPoint(request, response, Uri.UnescapeDataString(path.Length > 4 ? path.Substring(4) : ""));
                 }
