@@ -86,6 +86,10 @@ namespace Quadania.Client.Manager
                 {
                     break;
                 }
+                if (_shouldStop)
+                {
+                    return;
+                }
                 _logger.Debug("Waiting for inventory to finish");
                 Thread.Sleep(15000);
             }

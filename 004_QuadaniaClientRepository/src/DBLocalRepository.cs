@@ -1112,6 +1112,8 @@ namespace Quadania.Client.Repository
         public void RemoveLocalDatabase()
         {
             string dbFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, DATABASENAME);
+            // Pooled connections keep the file open: Windows would refuse the delete, elsewhere they keep the old tables.
+            SQLiteConnection.ClearAllPools();
             if (File.Exists(dbFile))
             {
                 try

@@ -30,8 +30,8 @@ namespace Quadania.Tests
     /// </summary>
     public class ManagerTests
     {
-        private static readonly Guid ComputerId = new Guid("0f8fad5b-d9cb-469f-a165-70867728950e");
-        private static readonly Guid OrganizationId = new Guid("5e0c8e3a-8a4b-4a53-9d9f-6a0f2b7d1c11");
+        internal static readonly Guid ComputerId = new Guid("0f8fad5b-d9cb-469f-a165-70867728950e");
+        internal static readonly Guid OrganizationId = new Guid("5e0c8e3a-8a4b-4a53-9d9f-6a0f2b7d1c11");
 
         public ManagerTests()
         {
@@ -43,7 +43,7 @@ namespace Quadania.Tests
             Environment.SetEnvironmentVariable("SYSTEMROOT", Path.Combine(Path.GetTempPath(), "quadania-systemroot"));
         }
 
-        private static IWorker NewWorker(TestServer server, bool registered = true)
+        internal static IWorker NewWorker(TestServer server, bool registered = true)
         {
             TestRegistry.Reset(server.Endpoint);
             if (registered)
@@ -57,7 +57,7 @@ namespace Quadania.Tests
             return worker;
         }
 
-        private static object Call(object target, string method, params object[] args)
+        internal static object Call(object target, string method, params object[] args)
         {
             try
             {
@@ -69,19 +69,19 @@ namespace Quadania.Tests
             }
         }
 
-        private static string Setting(string name)
+        internal static string Setting(string name)
         {
             return new RegistryLocalRepository(new Log4NetLoggerFactory().GetLogger(typeof(ManagerTests))).GetSetting(name);
         }
 
-        private static void WaitFor(Func<bool> condition)
+        internal static void WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 200 && !condition(); i++)
                 Thread.Sleep(50);
             Assert.True(condition());
         }
 
-        private static TaskData Task(string name, FunctionType function, SchemaType schema, bool instant = false, string command = "", string parameter = "")
+        internal static TaskData Task(string name, FunctionType function, SchemaType schema, bool instant = false, string command = "", string parameter = "")
         {
             return new TaskData
             {
@@ -91,17 +91,17 @@ namespace Quadania.Tests
             };
         }
 
-        private static object Work(params TaskData[] tasks)
+        internal static object Work(params TaskData[] tasks)
         {
             return new { UpdateFrequency = 3, OnPremises = true, Tasks = tasks };
         }
 
-        private static JObject Body(JObject request)
+        internal static JObject Body(JObject request)
         {
             return JObject.Parse((string)request["body"]);
         }
 
-        private static List<string> LoggedMessages(TestServer server)
+        internal static List<string> LoggedMessages(TestServer server)
         {
             return server.Requests("Log").Select(r => (string)Body(r)["message"]).ToList();
         }
