@@ -122,9 +122,13 @@ namespace Quadania.Tests
                 Assert.Empty(server.Requests("ApplicationReport"));
                 Assert.Equal("", Property("Action"));
 
-                // A failing download is reported to the server and the next work still runs.
+                // A failing download is reported to the server, a work item the worker refuses (no package) ends in its
+                // error, and the next work still runs.
                 HandleWork(worker, server, App("Broken", ApplicationAction.Install, 10), http);
                 Assert.Contains("Exception caught when downloading Broken from " + http.URL, LoggedMessages(server));
+                var noPackage = App("NoPackage", ApplicationAction.Install);
+                noPackage.PackageId = Guid.Empty;
+                HandleWork(worker, server, noPackage, http);
                 var marker = Path.Combine(NewFolder(), "setup.log");
                 var uninstall = App("Editor", ApplicationAction.Uninstall, command: "echo");
                 uninstall.Parameters = "removed >> " + marker + "; exit 3";
@@ -367,6 +371,7 @@ namespace Quadania.Tests
                     worker.UsageMetering();
                     WaitFor(() => db.HasApplicationInventoryEnded());
                     // The final report when metering stops.
+                    var reporter = Field(Field(worker, "_reportService"), "_worker");
                     Call(worker, "StopMetering");
                     Assert.Equal(DateTime.MaxValue, (DateTime)Body(server.Requests("ReportComputerUsage")[0])["shutdownTime"]);
                     Assert.Equal(new[] { "editor.exe", "tools.exe" }, Reported(server, "ReportNewApplications").OrderBy(f => f));
@@ -386,6 +391,9 @@ namespace Quadania.Tests
                     Field(worker, "_nextRun", DateTime.Now.AddMinutes(-1));
                     worker.UsageMetering();
                     WaitFor(() => db.HasApplicationInventoryEnded());
+                    // The reporting thread runs again.
+                    Assert.NotSame(reporter, Field(Field(worker, "_reportService"), "_worker"));
+                    Assert.True(((System.Threading.Thread)Field(Field(worker, "_reportService"), "_worker")).IsAlive);
                     Call(worker, "StopMetering");
                     Assert.Equal(4, Reported(server, "ReportNewApplications").Count);
                     Assert.Equal(new[] { "Usage metering activated", "Usage metering deactivated", "Usage metering activated" }, LoggedMessages(server));
