@@ -458,7 +458,7 @@ namespace Quadania.Tests
             var inventory = Task("Inventory", FunctionType.Inventory, SchemaType.Now, true);
             var answers = new Dictionary<string, object>
             {
-                ["GetWork"] = Work(inventory), ["InstantTaskReport"] = null, ["Log"] = null, ["ReportSoftwareInventory"] = null, ["ReportHardwareInventory"] = null,
+                ["GetWork"] = Work(inventory), ["InstantTaskReport"] = null, ["Log"] = null, ["ReportSoftwareInventory"] = true, ["ReportHardwareInventory"] = true,
                 ["GetInventoryQueriesWithNamespace"] = new[] { new { Class = "Win32_Battery", InventoryProperties = new object[0] } }
             };
             using (var server = new TestServer(answers))
@@ -499,6 +499,7 @@ namespace Quadania.Tests
                 Assert.Contains("Inventory client hardware namespace 'Win32_Battery' does not have properties specified", messages);
                 Assert.Contains(messages, m => m.StartsWith("Inventory client reliability metrics failed with the following error"));
                 Assert.Contains(messages, m => m.StartsWith("Inventory client updates (fixes) failed with the following error"));
+                Assert.DoesNotContain(messages, m => m.StartsWith("Inventory client software failed") || m.StartsWith("Inventory client hardware failed"));
                 Assert.Equal("Client inventory ended", messages.Last());
 
                 // A query that needs WMI fails inside the hardware section.
