@@ -12,7 +12,6 @@ using log4net.Repository.Hierarchy;
 using Ninject.Extensions.Logging;
 using Quadania.Client.Services;
 using Quadania.Common;
-using Quadania.Sos.Repository.Service;
 using System.Runtime.InteropServices; 
 
 namespace Quadania.Sos
@@ -146,7 +145,7 @@ namespace Quadania.Sos
         {
             var directoryPath = Path.GetDirectoryName(path);
 
-            if (!Directory.Exists(directoryPath))
+            if (!string.IsNullOrEmpty(directoryPath) && !Directory.Exists(directoryPath))
             {
                 _logger.Info("Create directory structure. Path: {0}", Path.GetDirectoryName(directoryPath));
                 Directory.CreateDirectory(directoryPath);
@@ -591,7 +590,8 @@ namespace Quadania.Sos
 
                 _logger.Info("Files " + string.Join("\r\n", files) + " ");
 
-                //create local folders
+                //create local folders; the listed folder itself is left out of folders
+                Directory.CreateDirectory(destFolder);
                 foreach (var folder in folders)
                 {
                     // Turns an href into a relative local path: URL-decode it, remove the address

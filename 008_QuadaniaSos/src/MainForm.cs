@@ -15,6 +15,7 @@ using Quadania.Common.DataContract;
 using Quadania.Sos.Exceptions;
 using Quadania.Sos.Repository;
 using Quadania.Sos.Properties;
+using Quadania.Client.Manager;
 
 namespace Quadania.Sos
 {
@@ -1091,7 +1092,7 @@ namespace Quadania.Sos
                     }
                     else
                     {
-                        var source = Path.GetDirectoryName(imageWimPath);
+                        var source = imageWimPath.Substring(0, imageWimPath.LastIndexOf('/'));
                         source = source.Replace('\\', '/');
 
                         var destination = Path.GetDirectoryName(localImageWimPath);
@@ -1196,7 +1197,7 @@ namespace Quadania.Sos
                 }
                 else
                 {
-                    var source = Path.GetDirectoryName(imageWimPath);
+                    var source = imageWimPath.Substring(0, imageWimPath.LastIndexOf('/'));
                     source = source.Replace('\\', '/');
                     source += "/Commands";
                     SetStatus($"Copy commands catalog from server (from {source})", null, 3, false);
@@ -1333,7 +1334,7 @@ namespace Quadania.Sos
                 }
                 else
                 {
-                    this._fileHandler.HttpCopyFolders($"{pathToSos}/", $"{LOCALSOSPATH}\\*.*", this._computerInformation.Id.ToString(), this._computerInformation.OrganizationId.ToString());
+                    this._fileHandler.HttpCopyFolders($"{pathToSos}/", LOCALSOSPATH, this._computerInformation.Id.ToString(), this._computerInformation.OrganizationId.ToString());
                     this._fileHandler.XCopy($"{LOCALSOSPATH}\\Boot\\*.*", $"{SERIVCEOSDRIVELETTER}\\Boot\\*.*");
                     this._fileHandler.XCopy($"{LOCALSOSPATH}\\bootmgr", $"{SERIVCEOSDRIVELETTER}\\");
 
