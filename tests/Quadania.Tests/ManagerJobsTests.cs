@@ -346,8 +346,8 @@ namespace Quadania.Tests
 
         private static string ProgramsFolder(params string[] programs)
         {
-            // MeteringDirectories are lower-cased by the code.
-            var folder = Path.Combine("/tmp", "quadania-apps-" + Guid.NewGuid().ToString("N"));
+            // MeteringDirectories are lower-cased by the code, so the temporary folder's path is lower case (.ci/run).
+            var folder = Path.Combine(Path.GetTempPath(), "quadania-apps-" + Guid.NewGuid().ToString("N"));
             foreach (var program in programs)
                 Image(Path.Combine(folder, "sub", program), program.Length);
             return folder;
