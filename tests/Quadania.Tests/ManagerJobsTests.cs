@@ -346,7 +346,7 @@ namespace Quadania.Tests
 
         private static string ProgramsFolder(params string[] programs)
         {
-            // MeteringDirectories are lower-cased by the code, so the temporary folder's path is lower case (.ci/run).
+            // MeteringDirectories are lower-cased by the code, so the temporary folder's path must be lower case.
             var folder = Path.Combine(Path.GetTempPath(), "quadania-apps-" + Guid.NewGuid().ToString("N"));
             foreach (var program in programs)
                 Image(Path.Combine(folder, "sub", program), program.Length);
