@@ -6,7 +6,6 @@ using Quadania.Client.Repository;
 using Ninject.Extensions.Logging;
 using Quadania.Client.Infrastructure.Commands;
 using Quadania.Client.Infrastructure.CommandHandlers;
-using Quadania.Client.Infrastructure.Events;
 using Quadania.Client.Infrastructure.Services;
 using Quadania.Common;
 

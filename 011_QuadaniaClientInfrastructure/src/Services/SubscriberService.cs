@@ -5,7 +5,6 @@ using System.Threading;
 using Ninject.Extensions.Logging;
 using Quadania.Client.Infrastructure.CommandHandlers;
 using Quadania.Client.Infrastructure.Commands;
-using Quadania.Client.Infrastructure.Events;
 
 namespace Quadania.Client.Infrastructure.Services
 {
@@ -17,8 +16,6 @@ namespace Quadania.Client.Infrastructure.Services
     {
         private readonly ICommandHandler<StartUltraVncCommand> _startUltraVncHandler;
         private readonly ILogger _logger;
-
-        public event EventHandler<MessageReceivedEventArgs> MessageReceived;
 
         public SubscriberService(ICommandHandler<StartUltraVncCommand> startUltraVncHandler, ILogger logger)
         {
@@ -78,7 +75,6 @@ namespace Quadania.Client.Infrastructure.Services
                         _logger.Warn("Unknown message: {0}", message);
                         break;
                 }
-                MessageReceived?.Invoke(this, new MessageReceivedEventArgs(computerId, username, message));
             }
             catch (Exception ex)
             {
