@@ -31,6 +31,8 @@ namespace Quadania.Tests
     {
         internal static readonly Guid ComputerId = new Guid("0f8fad5b-d9cb-469f-a165-70867728950e");
         internal static readonly Guid OrganizationId = new Guid("5e0c8e3a-8a4b-4a53-9d9f-6a0f2b7d1c11");
+        // One folder a test run, so nothing an earlier run left there is seen.
+        private static readonly string SystemRoot = Path.Combine(Path.GetTempPath(), "quadania-systemroot-" + Guid.NewGuid().ToString("N"));
 
         public ManagerTests()
         {
@@ -39,7 +41,7 @@ namespace Quadania.Tests
             while (!File.Exists(Path.Combine(stubs, "stubs", "cmd")))
                 stubs = Path.GetDirectoryName(stubs);
             Environment.SetEnvironmentVariable("comspec", Path.Combine(stubs, "stubs", "cmd"));
-            Environment.SetEnvironmentVariable("SYSTEMROOT", Path.Combine(Path.GetTempPath(), "quadania-systemroot"));
+            Environment.SetEnvironmentVariable("SYSTEMROOT", SystemRoot);
         }
 
         internal static IWorker NewWorker(TestServer server, bool registered = true)

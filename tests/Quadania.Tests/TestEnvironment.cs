@@ -49,6 +49,8 @@ namespace Quadania.Tests
         public void Dispose()
         {
             _server.Dispose();
+            // The client keeps idle connections per host and port: a later server on the same port must not get them.
+            System.Net.ServicePointManager.FindServicePoint(new Uri(_server.BaseAddress)).CloseConnectionGroup(null);
         }
     }
 
