@@ -401,7 +401,7 @@ namespace Quadania.Client.Repository
                         // of these three finds no row and updates nothing.
                         cmd.CommandText = @"UPDATE app_inventory SET
                             Size = @Size,
-                            CompanyName = @CompanyName,
+                            CompanyName = @Companyname,
                             ProductName = @ProductName,
                             FileDescription = @FileDescription,
                             FileVersion = @FileVersion,
@@ -416,7 +416,7 @@ namespace Quadania.Client.Repository
                         cmd.Parameters.Add("@FullPath", DbType.String);
                         cmd.Parameters.Add("@Filename", DbType.String);
                         cmd.Parameters.Add("@Size", DbType.Int32);
-                        cmd.Parameters.Add("@CompanyName", DbType.String);
+                        cmd.Parameters.Add("@Companyname", DbType.String);
                         cmd.Parameters.Add("@ProductName", DbType.String);
                         cmd.Parameters.Add("@FileDescription", DbType.String);
                         cmd.Parameters.Add("@FileVersion", DbType.String);
@@ -435,7 +435,7 @@ namespace Quadania.Client.Repository
                             cmd.Parameters["@FullPath"].Value = app.FullPath;
                             cmd.Parameters["@Filename"].Value = app.Filename;
                             cmd.Parameters["@Size"].Value = app.Size;
-                            cmd.Parameters["@CompanyName"].Value = app.CompanyName;
+                            cmd.Parameters["@Companyname"].Value = app.CompanyName;
                             cmd.Parameters["@ProductName"].Value = app.ProductName;
                             cmd.Parameters["@FileDescription"].Value = app.FileDescription;
                             cmd.Parameters["@FileVersion"].Value = app.FileVersion;
@@ -672,15 +672,15 @@ namespace Quadania.Client.Repository
                         // Matches on Id only, so every file row sharing that Id is marked
                         // reported, not just the one passed in.
                         cmd.CommandText = @"UPDATE app_inventory SET Reported = @Now
-                            WHERE Id = @id ";
+                            WHERE Id = @Id ";
                         // One parameter is reused for all rows. An empty list commits without
                         // changes.
-                        cmd.Parameters.Add("@id", DbType.Int32);
+                        cmd.Parameters.Add("@Id", DbType.Int32);
                         cmd.Parameters.Add("@Now", DbType.DateTime).Value = GetDateTimeWithoutMillisecond(DateTime.Now);
 
                         foreach (ApplicationInformation app in applications)
                         {
-                            cmd.Parameters["@id"].Value = app.Id;
+                            cmd.Parameters["@Id"].Value = app.Id;
                             cmd.ExecuteNonQuery();
                         }
                     }
@@ -793,8 +793,8 @@ namespace Quadania.Client.Repository
                     using (SQLiteCommand cmd = cnn.CreateCommand())
                     {
                         cmd.CommandText = @"SELECT Id, FullPath, Filename, Size, CompanyName, ProductName, FileDescription, FileVersion, Language, Added, Deleted, Reported from app_inventory
-                            where Id = @Id";
-                        cmd.Parameters.Add("@Id", DbType.Int32).Value = id;
+                            where Id = @id";
+                        cmd.Parameters.Add("@id", DbType.Int32).Value = id;
                         SQLiteDataReader dr = cmd.ExecuteReader();
 
                         while (dr.Read())

@@ -5,8 +5,7 @@ using System.ComponentModel;
 namespace Quadania.Client.Manager.Interfaces
 {
     /// <summary>
-    /// Subscribe to RunWorkerCompleted before calling RunWorkerAsync, and dispose of the worker
-    /// afterwards.
+    /// Subscribe to RunWorkerCompleted before calling RunWorkerAsync.
     /// </summary>
     public interface IOffsiteWorker : IDisposable
     {
