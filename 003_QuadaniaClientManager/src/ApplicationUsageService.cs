@@ -94,18 +94,10 @@ namespace Quadania.Client.Manager
                 Thread.Sleep(15000);
             }
 
-            try
-            {
-                _watcher = new ProcessWatcher();
-                _watcher.ProcessCreated += ProcWatcher_ProcessCreated;
-                _watcher.ProcessDeleted += ProcWatcher_ProcessDeleted;
-                _watcher.Start();
-            }
-            catch (Exception ex)
-            {
-                // Process watching is WMI; where it cannot start, this thread ends and not the service.
-                _logger.Error("ApplicationUsage process watching failed: {0}", Util.GetExceptionMessage(ex));
-            }
+            _watcher = new ProcessWatcher();
+            _watcher.ProcessCreated += ProcWatcher_ProcessCreated;
+            _watcher.ProcessDeleted += ProcWatcher_ProcessDeleted;
+            _watcher.Start();
         }
 
         private void ProcWatcher_ProcessCreated(Win32_Process proc)

@@ -131,10 +131,12 @@ namespace Quadania.Client.Manager
                     case SchemaType.OneTimeOnly:
                         task.NextRun = task.SchemaStartDate;
                         break;
-                    // Policies and update windows (EnforcePolicies) and any schema this client
-                    // does not schedule are never due.
-                    default:
+                    // Policies and update windows are applied by EnforcePolicies, never run as tasks.
+                    case SchemaType.Policy:
+                    case SchemaType.UpdateWindow:
                         break;
+                    default:
+                        throw new Exception("Unknown schema type detected");
                 }
             }
 

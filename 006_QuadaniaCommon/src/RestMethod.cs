@@ -9,7 +9,6 @@ namespace Quadania.Common
         POST,   // The HttpMethod that represents a standard HTTP 'POST' request for creating a document.
         PUT,    // The HttpMethod that represents a standard HTTP 'PUT' request for updating a document.
         Get = GET,
-        Post = POST,
-        Put = PUT
+        Post = POST
     }
 }

@@ -18,14 +18,14 @@ namespace Quadania.Common.WakeOnLan
     }
 
     /// <summary>
-    /// Sends Wake-on-LAN magic packets: 6 bytes 0xFF, the MAC address 16 times and an optional
-    /// 6-byte SecureOn password, over UDP.
+    /// Sends Wake-on-LAN magic packets: 6 bytes 0xFF and the MAC address 16 times, over UDP.
     /// </summary>
     public static class SendWakeOnLan
     {
         /// <summary>
         /// Sends the packet as a directed broadcast to the target's subnet: the broadcast address
-        /// is the IP address with all host bits (those not in the subnet mask) set.
+        /// is the IP address with all host bits (those not in the subnet mask) set. No SecureOn
+        /// password is sent.
         /// </summary>
         public static ReturnObject Directed(string macAddress, int port, string password, string name, string ipAddress, string subnet, string id)
         {
@@ -33,7 +33,7 @@ namespace Quadania.Common.WakeOnLan
             try
             {
                 var broadcast = GetBroadcastAddress(IPAddress.Parse(ipAddress), IPAddress.Parse(subnet));
-                var packet = CreateMagicPacket(macAddress, password);
+                var packet = CreateMagicPacket(macAddress);
                 using (var client = new UdpClient())
                 {
                     client.EnableBroadcast = true;
@@ -50,19 +50,17 @@ namespace Quadania.Common.WakeOnLan
             return result;
         }
 
-        public static IPAddress GetBroadcastAddress(IPAddress address, IPAddress subnetMask)
+        private static IPAddress GetBroadcastAddress(IPAddress address, IPAddress subnetMask)
         {
             var ip = address.GetAddressBytes();
             var mask = subnetMask.GetAddressBytes();
             return new IPAddress(ip.Select((b, i) => (byte)(b | ~mask[i])).ToArray());
         }
 
-        public static byte[] CreateMagicPacket(string macAddress, string password)
+        private static byte[] CreateMagicPacket(string macAddress)
         {
             var mac = ParseHex(macAddress);
-            var secureOn = string.IsNullOrEmpty(password) ? new byte[0] : ParseHex(password);
-            var packet = Enumerable.Repeat((byte)0xFF, 6).Concat(Enumerable.Repeat(mac, 16).SelectMany(b => b)).Concat(secureOn).ToArray();
-            return packet;
+            return Enumerable.Repeat((byte)0xFF, 6).Concat(Enumerable.Repeat(mac, 16).SelectMany(b => b)).ToArray();
         }
 
         /// <summary>Six bytes from "00-11-22-33-44-55", "00:11:22:33:44:55" or "001122334455".</summary>

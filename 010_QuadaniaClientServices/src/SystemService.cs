@@ -423,14 +423,14 @@ namespace Quadania.Client.Services
         }
 
         /// <summary>
-        /// The latest system stability index (1 to 10) of the reliability monitor.
+        /// The latest system stability index (1 to 10) of the reliability monitor, 0 when it has none.
         /// </summary>
         public decimal GetReliabilityInformation()
         {
             using (var searcher = new ManagementObjectSearcher("SELECT SystemStabilityIndex, TimeGenerated FROM Win32_ReliabilityStabilityMetrics"))
             {
-                var latest = searcher.Get().Cast<ManagementObject>().OrderByDescending(m => (string)m["TimeGenerated"]).First();
-                return Convert.ToDecimal(latest["SystemStabilityIndex"]);
+                var latest = searcher.Get().Cast<ManagementObject>().OrderByDescending(m => (string)m["TimeGenerated"]).FirstOrDefault();
+                return latest == null ? 0 : Convert.ToDecimal(latest["SystemStabilityIndex"]);
             }
         }
 

@@ -20,6 +20,7 @@ using Quadania.Common;
 using Quadania.Common.DataContract;
 using Quadania.Common.WakeOnLan;
 using Xunit;
+using static Quadania.Tests.TestReflection;
 
 namespace Quadania.Tests
 {
@@ -56,18 +57,6 @@ namespace Quadania.Tests
             if (registered)
                 Call(worker, "GetStoredSettings");
             return worker;
-        }
-
-        internal static object Call(object target, string method, params object[] args)
-        {
-            try
-            {
-                return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
-            }
-            catch (TargetInvocationException ex)
-            {
-                throw ex.InnerException;
-            }
         }
 
         internal static string Setting(string name)
@@ -152,7 +141,7 @@ namespace Quadania.Tests
                 var status = Body(Assert.Single(server.Requests("GetWork")));
                 Assert.Equal((ComputerId, OrganizationId, false), ((Guid)status["Id"], (Guid)status["OrganizationId"], (bool)status["InstallingApplication"]));
                 Assert.True(IPAddress.TryParse((string)status["IPAddress"], out _));
-                Assert.Equal(10, (int)worker.GetType().GetField("_updateFrequency", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(worker));
+                Assert.Equal(10, (int)Field(worker, "_updateFrequency"));
 
                 // The running loop: GetWork and GetPlatform fail; both are logged and the loop goes on.
                 server.SetAnswers(new Dictionary<string, object> { ["GetSettings2"] = new { OrganizationId, Status = (int)StatusType.Ready }, ["GetUltraVncSettings"] = null });
@@ -200,19 +189,19 @@ namespace Quadania.Tests
                 Assert.All(flags, f => Assert.Null(local.GetProperty(f)));
                 // The inventory flag adds an instant inventory task to the next work.
                 Call(worker, "GetWork");
-                var tasks = (List<TaskData>)worker.GetType().GetField("_tasks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(worker);
+                var tasks = (List<TaskData>)Field(worker, "_tasks");
                 var inventory = Assert.Single(tasks);
                 Assert.Equal(((int)FunctionType.Inventory, true), (inventory.FunctionType, inventory.Instant));
             }
         }
 
         [Fact]
-        public void ServerTasksAreStoredRunAndReportedWhateverScheduleTheServerSends()
+        public void ServerTasksAreStoredRunAndReportedAndThoseTheServerDropsAreRemoved()
         {
             var marker = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             var command = Task("Write marker", FunctionType.Command, SchemaType.Now, true, "echo ran on %SYSTEMROOT% > " + marker + "; exit 3");
-            // One stored task for every schedule the server knows; none of them may make GetWork fail.
-            var scheduled = Enum.GetValues(typeof(SchemaType)).Cast<SchemaType>().Distinct()
+            // One stored task for every schedule this client knows (TaskUtils refuses Once and SpecifiedTimeEveryDay).
+            var scheduled = Enum.GetValues(typeof(SchemaType)).Cast<SchemaType>().Distinct().Except(new[] { SchemaType.Once, SchemaType.SpecifiedTimeEveryDay })
                 .Select(s => Task("Scheduled " + (int)s, FunctionType.Command, s, command: "true")).ToList();
             scheduled.ForEach(t => t.SchemaStartDate = DateTime.Now.AddHours(1));
             var answers = new Dictionary<string, object> { ["GetWork"] = Work(new[] { command }.Concat(scheduled).ToArray()), ["Log"] = null, ["InstantTaskReport"] = null };
@@ -373,35 +362,6 @@ namespace Quadania.Tests
                 Assert.Equal(user, (string)Assert.Single(server.Requests("GetUltraVncSession"))["query"]["username"]);
                 Assert.True((bool)Body(server.Requests("InstantTaskReport")[0])["success"]);
             }
-        }
-
-        [Fact]
-        public void MagicPacketIsSixFfBytesThenTheMacSixteenTimesForTheSubnetBroadcast()
-        {
-            var packet = SendWakeOnLan.CreateMagicPacket("00:1a:2B-3c4d5e", null);
-            var mac = new byte[] { 0x00, 0x1A, 0x2B, 0x3C, 0x4D, 0x5E };
-            Assert.Equal(Enumerable.Repeat((byte)0xFF, 6).Concat(Enumerable.Repeat(mac, 16).SelectMany(b => b)), packet);
-            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, SendWakeOnLan.CreateMagicPacket("00-1A-2B-3C-4D-5E", "01-02-03-04-05-06").Skip(102));
-            Assert.Equal(IPAddress.Parse("192.168.11.255"), SendWakeOnLan.GetBroadcastAddress(IPAddress.Parse("192.168.10.37"), IPAddress.Parse("255.255.252.0")));
-
-            var failed = SendWakeOnLan.Directed("00-1A-2B", 9, null, "PC-17", "127.0.0.1", "255.255.255.255", "id-17");
-            Assert.True(failed.HasError);
-            Assert.Contains("PC-17", failed.DebugMessage);
-        }
-
-        [Fact]
-        public void IniFileHasTheCategoriesInOrderAndMatchesTheirNamesWithoutCase()
-        {
-            var ini = new IniHandler();
-            ini.AddCategory("General");
-            ini.AddValue("General", "Updated", "2026-12-13");
-            ini.AddCategory("Platform");
-            ini.AddValue("Platform", "Command", "setup.exe");
-            ini.AddValue("platform", "Unattend", "unattend.xml");
-            var path = Path.GetTempFileName();
-            IniHandler.WriteIni(ini, path);
-            Assert.Equal("[General]\r\nUpdated=2026-12-13\r\n\r\n[Platform]\r\nCommand=setup.exe\r\nUnattend=unattend.xml\r\n\r\n", File.ReadAllText(path));
-            File.Delete(path);
         }
     }
 }

@@ -19,6 +19,7 @@ using Quadania.Sos;
 using Quadania.Sos.Exceptions;
 using Quadania.Sos.Repository;
 using Xunit;
+using static Quadania.Tests.TestReflection;
 
 namespace Quadania.Tests
 {
@@ -54,15 +55,6 @@ namespace Quadania.Tests
             File.Delete(Path.Combine(Application.StartupPath, "diskpart.ini")); // written beside the test runner
         }
 
-        /// <summary>Sets an appSetting in Mono's loaded configuration of the test run.</summary>
-        private static void SetAppSetting(string key, string value)
-        {
-            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var settings = ((Configuration)system.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system)).AppSettings.Settings;
-            settings.Remove(key);
-            settings.Add(key, value);
-        }
-
         /// <summary>The kernel as Program.Main builds it, its repository pointed at the given endpoints.</summary>
         private static IKernel Kernel(string endpoints)
         {
@@ -70,20 +62,6 @@ namespace Quadania.Tests
             return (IKernel)typeof(MainForm).Assembly.GetType("Quadania.Sos.Program")
                 .GetMethod("CreateKernel", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
         }
-
-        private static object Call(object target, string method, params object[] args)
-        {
-            try
-            {
-                return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
-            }
-            catch (TargetInvocationException ex)
-            {
-                throw ex.InnerException;
-            }
-        }
-
-        private static FieldInfo Field(object target, string name) => target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
 
         private static object Answers(int assignment, string preCommand = "cmd.exe /C echo pre") => new
         {
@@ -106,8 +84,8 @@ namespace Quadania.Tests
         private static MainForm KnownComputerForm(TestServer server)
         {
             var form = Kernel(server.Endpoint).Get<MainForm>();
-            Field(form, "_computerInformation").SetValue(form, new ComputerData { Id = ComputerId, Name = "PC-042", OrganizationId = OrganizationId });
-            Field(form, "_ipConfiguration").SetValue(form, new IpConfiguration { IpAddress = "192.0.2.2", SubnetMask = "255.255.255.0", MacAddress = "02-FC-00-00-00-01" });
+            Field(form, "_computerInformation", new ComputerData { Id = ComputerId, Name = "PC-042", OrganizationId = OrganizationId });
+            Field(form, "_ipConfiguration", new IpConfiguration { IpAddress = "192.0.2.2", SubnetMask = "255.255.255.0", MacAddress = "02-FC-00-00-00-01" });
             return form;
         }
 
@@ -126,7 +104,7 @@ namespace Quadania.Tests
                 var query = Assert.Single(server.Requests("sos_ComputerName_Select_300"))["query"];
                 Assert.Equal(system.GetUUID().ToString(), (string)query["uuid"]);
                 Assert.Equal(system.GetIPConfiguration().MacAddress, (string)query["macAddress"]);
-                var computer = (ComputerData)Field(form, "_computerInformation").GetValue(form);
+                var computer = (ComputerData)Field(form, "_computerInformation");
                 Assert.Equal((ComputerId, "PC-042", OrganizationId), (computer.Id, computer.Name, computer.OrganizationId));
                 Assert.Contains("Name:PC-042", File.ReadAllText("computerinfo.txt"));
             }
@@ -147,8 +125,8 @@ namespace Quadania.Tests
                 form.Computer = new ComputerData { Uuid = uuid, MACAddress = "02-FC-00-00-00-01" };
                 form.IpConfiguration = new IpConfiguration { IpAddress = "192.0.2.2" };
                 form.Show();
-                var passphrase = (TextBox)Field(form, "textBoxPassphrase").GetValue(form);
-                var computers = (ComboBox)Field(form, "comboBoxComputers").GetValue(form);
+                var passphrase = (TextBox)Field(form, "textBoxPassphrase");
+                var computers = (ComboBox)Field(form, "comboBoxComputers");
 
                 // A group without computers leaves the list empty.
                 passphrase.Text = "s";
@@ -186,9 +164,9 @@ namespace Quadania.Tests
                 Assert.Contains(messages, m => (string)m["message"] == "Computer not marked for reinstall. Reboot to main operatingsystem");
 
                 // A pre-command that fails stops the run.
-                server.SetAnswers(Answers((int)Assignment.NoAction, "false"));
+                server.SetAnswers(Answers((int)Assignment.NoAction, "cmd.exe /C exit 7"));
                 var error = Assert.Throws<SosException>(() => Call(KnownComputerForm(server), "Work"));
-                Assert.Equal("Failed to execute pre command. Errorcode: 1", error.Message);
+                Assert.Equal("Failed to execute pre command. Errorcode: 7", error.Message);
             }
         }
 
@@ -239,7 +217,7 @@ namespace Quadania.Tests
                 using (var server = new TestServer(Answers(0)))
                 {
                     var form = KnownComputerForm(server);
-                    Field(form, "_postCommand").SetValue(form, "cmd.exe /C echo post");
+                    Field(form, "_postCommand", "cmd.exe /C echo post");
                     Directory.CreateDirectory("s:"); // the SOS partition, as MONO_IOMAP maps s:\soslog.txt
 
                     Call(form, "Finish", new object[] { null });
@@ -251,7 +229,7 @@ namespace Quadania.Tests
                     // A failure is shown in red and reported.
                     form = KnownComputerForm(server);
                     Call(form, "HandleFinishWithFailure", "Partitions are missing.");
-                    Assert.Equal("Partitions are missing.", ((Label)Field(form, "labelError").GetValue(form)).Text);
+                    Assert.Equal("Partitions are missing.", ((Label)Field(form, "labelError")).Text);
                     Assert.Contains(server.Requests("sos_LogToDB_200"), r => JObject.Parse((string)r["body"])["message"].ToString() == "Operation failed: Partitions are missing.");
                 }
             }
@@ -267,12 +245,12 @@ namespace Quadania.Tests
         {
             var form = new FormSignIn();
             form.Show();
-            ((MaskedTextBox)Field(form, "maskedTextBoxPassword").GetValue(form)).Text = "wrong";
+            ((MaskedTextBox)Field(form, "maskedTextBoxPassword")).Text = "wrong";
 
             Call(form, "ValidatePassword");
 
             Assert.False(form.DebugMode);
-            Assert.True(((Label)Field(form, "labelWrongPassword").GetValue(form)).Visible);
+            Assert.True(((Label)Field(form, "labelWrongPassword")).Visible);
             Assert.False(form.IsDisposed);
             form.Dispose();
         }

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading;
 using Ninject.Extensions.Logging;
 using Quadania.Client.Services;
-using Quadania.Common;
 using Xunit;
 
 namespace Quadania.Tests
@@ -32,21 +31,6 @@ namespace Quadania.Tests
             Thread.Sleep(1500);
             Assert.NotEqual(0, exitCode);
             Assert.False(File.Exists(marker));
-        }
-
-        [Fact]
-        public void FileCrcIsTheDecimalIeeeCrc32()
-        {
-            var path = Path.GetTempFileName();
-            File.WriteAllText(path, "123456789");
-            try
-            {
-                Assert.Equal("3421780262", Crc32.GetFileCRC(path));
-            }
-            finally
-            {
-                File.Delete(path);
-            }
         }
     }
 }

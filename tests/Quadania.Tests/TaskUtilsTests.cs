@@ -39,7 +39,7 @@ namespace Quadania.Tests
         }
 
         [Fact]
-        public void OneOffSchedulesRunOnceAndPoliciesAndUnscheduledKindsAreNeverDue()
+        public void OneOffSchedulesRunOncePoliciesAreNeverDueAndUnknownSchemasAreRefused()
         {
             var asap = Scheduled(SchemaType.Now);
             Assert.Equal((Now, false), (asap.NextRun, asap.HasRun));
@@ -54,9 +54,10 @@ namespace Quadania.Tests
             offset.SetNextRun(Now);
             Assert.InRange(offset.NextRun, at, at.AddMinutes(9));
 
-            foreach (var schema in new[] { SchemaType.ApplyBetweenSpecifiedInterval, SchemaType.ApplyBetweenSpecifiedIntervalEveryDay, SchemaType.Once,
-                SchemaType.SpecifiedTimeEveryDay, SchemaType.RandomizeWithinSpecifiedInterval, SchemaType.RandomizeWithinSpecifiedTimeIntervalEveryDay })
+            foreach (var schema in new[] { SchemaType.ApplyBetweenSpecifiedInterval, SchemaType.ApplyBetweenSpecifiedIntervalEveryDay,
+                SchemaType.RandomizeWithinSpecifiedInterval, SchemaType.RandomizeWithinSpecifiedTimeIntervalEveryDay })
                 Assert.Equal(Globals.MaxDate, Scheduled(schema).NextRun);
+            Assert.Equal("Unknown schema type detected", Assert.Throws<Exception>(() => Scheduled(SchemaType.Once)).Message);
 
             var ended = new TaskData { SchemaTypeValue = SchemaType.EveryDay, SchemaEndDate = Now.AddDays(-1) };
             ended.SetNextRun(Now);

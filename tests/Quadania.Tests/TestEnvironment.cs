@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -102,6 +104,41 @@ namespace Quadania.Tests
                 process.WaitForExit();
                 return (process.ExitCode, output);
             }
+        }
+    }
+
+    /// <summary>The programs' private steps and state, reached as their own code reaches them.</summary>
+    public static class TestReflection
+    {
+        public static object Call(object target, string method, params object[] args)
+        {
+            try
+            {
+                return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+            }
+            catch (TargetInvocationException ex)
+            {
+                throw ex.InnerException;
+            }
+        }
+
+        /// <summary>Returns a private field's value, after setting it when a value is given.</summary>
+        public static object Field(object target, string name, object value = null)
+        {
+            var field = target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+            if (value != null)
+                field.SetValue(target, value);
+            return field.GetValue(target);
+        }
+
+        /// <summary>Sets an appSetting in Mono's loaded configuration of the test run; null removes it.</summary>
+        public static void SetAppSetting(string key, string value)
+        {
+            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var settings = ((Configuration)system.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system)).AppSettings.Settings;
+            settings.Remove(key);
+            if (value != null)
+                settings.Add(key, value);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Management;
+using log4net;
 
 namespace WMI.Win32
 {
@@ -19,10 +20,11 @@ namespace WMI.Win32
         public void Start()
         {
             // WMI events exist on Windows only; elsewhere System.Management's event watcher throws
-            // even from its finalizer, so none is created there.
+            // even from its finalizer, so none is created there and no process is watched.
             if (Environment.OSVersion.Platform != PlatformID.Win32NT)
             {
-                throw new PlatformNotSupportedException("WMI process events are only available on Windows.");
+                LogManager.GetLogger(typeof(ProcessWatcher)).Warn("WMI process events are only available on Windows; processes are not watched.");
+                return;
             }
             _watcher = new ManagementEventWatcher(new WqlEventQuery("__InstanceOperationEvent", TimeSpan.FromSeconds(1), "TargetInstance ISA 'Win32_Process'"));
             _watcher.EventArrived += OnEventArrived;
