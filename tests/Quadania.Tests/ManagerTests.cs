@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -18,7 +17,6 @@ using Quadania.Client.Manager.Interfaces;
 using Quadania.Client.Repository;
 using Quadania.Common;
 using Quadania.Common.DataContract;
-using Quadania.Common.WakeOnLan;
 using Xunit;
 using static Quadania.Tests.TestReflection;
 
