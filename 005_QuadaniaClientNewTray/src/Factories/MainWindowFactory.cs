@@ -181,8 +181,9 @@ namespace Quadania.Client.NewTray.Factories
                 return;
             }
 
-            // launching the server 
-            ServerThread = new Thread(new ParameterizedThreadStart(PipeServer));
+            // launching the server on a background thread, so that its wait for a connection does
+            // not keep the process alive after shutdown
+            ServerThread = new Thread(new ParameterizedThreadStart(PipeServer)) { IsBackground = true };
             ServerThread.Start();
 
             // Setting isClosing ends the pipe server loop after its next connection. It also makes
@@ -211,11 +212,13 @@ namespace Quadania.Client.NewTray.Factories
             catch (System.TimeoutException)
             {
                 // No response so assume no instance runnning
+                pClient.Dispose();
                 return false;
             }
 
             // Tell other instance to display UI
             pClient.WriteByte((byte)EPipeCommands.Show);
+            pClient.Dispose();
 
             return true;
         }
