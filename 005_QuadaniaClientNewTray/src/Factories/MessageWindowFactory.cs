@@ -59,7 +59,8 @@ namespace Quadania.Client.NewTray.Factories
                 return null;
 
             // A closed window cannot be shown again, so after one is closed the next call makes a new one.
-            if (_window == null) { _window = _kernel.Get<IMessageWindow>(); _window.Closed += (s, e) => _window = null; }
+            // A blinking title stops once its window is hidden or closed; the next urgent notice starts it again.
+            if (_window == null) { _window = _kernel.Get<IMessageWindow>(); _window.Closed += (s, e) => _window = null; _window.IsVisibleChanged += (s, e) => { if (!(bool)e.NewValue) colorSchemeTimer?.Stop(); }; }
 
             // Replaces any earlier view model. The hide and OK buttons are wired to this factory's
             // handlers.
@@ -68,13 +69,19 @@ namespace Quadania.Client.NewTray.Factories
             _window.DataContext = _messagesViewModel;
             _window.Width = _messagesViewModel.Width;
             _window.Height = _messagesViewModel.Height;
-            // Urgent notices are centred, kept on top and coloured by the scheme. Left and Top
-            // below are applied in both cases.
+            // Urgent notices are centred, kept on top and coloured by the scheme; other notices
+            // undo that in a reused window. Left and Top below are applied in both cases.
             if (p.Urgent)
             {
                 _window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                 _window.Topmost = true;
                 SetColorScheme();
+            }
+            else
+            {
+                _window.WindowStartupLocation = WindowStartupLocation.Manual;
+                _window.Topmost = false;
+                colorSchemeTimer?.Stop();
             }
 
             _window.Left = _messagesViewModel.Left;
