@@ -38,7 +38,7 @@ namespace Quadania.Client.NewTray.Factories
         public IPostponeInstallationWindow CreatePostponeWindow(string applicationName, Guid applicationId, int action)
         {
             // The factory reuses its window until it is closed and resets its state on every call. A
-            // timer from an earlier call is not stopped here, so both can tick at once.
+            // timer from an earlier call is stopped below, so only the new one ticks.
             // A closed window cannot be shown again, so after one is closed the next call makes a new one.
             if (_window == null) { _window = _kernel.Get<IPostponeInstallationWindow>(); _window.Closed += (s, e) => _window = null; }
             _countDown = 0;
@@ -49,6 +49,7 @@ namespace Quadania.Client.NewTray.Factories
                                                                   action, applicationId);
             _viewModel.IsCountingDown = true;
 
+            _timerCountDown?.Stop();
             _timerCountDown = new DispatcherTimer();
             _timerCountDown.Interval = TimeSpan.FromSeconds(1);
             _timerCountDown.Tick += TimerCountDownTick;
