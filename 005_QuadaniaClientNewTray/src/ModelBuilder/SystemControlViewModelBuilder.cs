@@ -178,11 +178,11 @@ namespace Quadania.Client.NewTray.ModelBuilder
                     }
                 }
 
-                // Both ReInstall and RestartAndReIntall are stored as 1; every other choice is
-                // stored as 0.
+                // Both ReInstall and RestartAndReIntall are stored as 1; every other choice, and
+                // no choice, is stored as 0.
                 byte value = 0;
-                if (model.SelectedItem.Value == OperationSystemTask.ReInstall ||
-                    model.SelectedItem.Value == OperationSystemTask.RestartAndReIntall)
+                if (model.SelectedItem?.Value == OperationSystemTask.ReInstall ||
+                    model.SelectedItem?.Value == OperationSystemTask.RestartAndReIntall)
                     value = 1;
 
                 Guid computerId;
@@ -215,7 +215,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
                 if (task != 2) _serverRepository.SetComputerAssignment(computerId, value);
 
                 // Runs even when the assignment was left at 2.
-                if (model.SelectedItem.Value == OperationSystemTask.RestartAndReIntall)
+                if (model.SelectedItem?.Value == OperationSystemTask.RestartAndReIntall)
                     _serverRepository.CreateRestartTask(computerId, true);
 
                 _dialogHelper.ShowDialog(LocalizedText.SavedChanges, LocalizedText.SavedChangesMessage);
