@@ -95,7 +95,8 @@ namespace Quadania.Client.NewTray.Factories
 
             _window.DataContext = _viewModel;
             _window.Show();
-            // Handler is attached after Show, and Closed stops and drops all three timers.
+            // Handler is attached after Show, and Closed stops and drops all three timers and the
+            // resume handler.
             _window.Closed += RemoveAllTimers;
 
             return _window;
@@ -175,6 +176,8 @@ namespace Quadania.Client.NewTray.Factories
 
             _timerSecond.Stop();
             _timerSecond = null;
+
+            SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
         }
 
         [System.Diagnostics.Conditional("DEBUG")]
@@ -226,7 +229,7 @@ namespace Quadania.Client.NewTray.Factories
             {
                 _timerPostpone.Stop();
                 _postpone = 0;
-                _viewModel.IsCountingDown = true;
+                _viewModel.IsCountingDown = false;
                 _timerSecond.Start();
                 _window.Show();
             }
