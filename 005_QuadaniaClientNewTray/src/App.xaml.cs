@@ -27,13 +27,13 @@ namespace Quadania.Client.NewTray
             var e = (Exception) args.ExceptionObject;
 
             // An AppDomain unhandled exception cannot be marked handled, so this only logs it
-            // before the process ends.
-            kernel.Get<ILoggerFactory>().GetCurrentClassLogger().Fatal(e, ""); 
+            // before the process ends; before the kernel exists there is no logger.
+            kernel?.Get<ILoggerFactory>().GetCurrentClassLogger().Fatal(e, ""); 
         }
 
         private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
-            kernel.Get<ILoggerFactory>().GetCurrentClassLogger().Error(e.Exception, "");
+            kernel?.Get<ILoggerFactory>().GetCurrentClassLogger().Error(e.Exception, "");
             
             // ComputerIdException is always swallowed. Other exceptions are swallowed only after
             // bootstrapping, so a failure inside Bootstrapper.Run stays unhandled.
