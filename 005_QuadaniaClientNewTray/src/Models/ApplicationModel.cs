@@ -202,12 +202,13 @@ namespace Quadania.Client.NewTray.Models
             {
                 _updateTaskCounter++;
                 var updateTaskLimitReached = _updateTaskCounter > UPDATE_TASK_LIMIT;
-                // ConfigureAwait(false) means the counter reset below can run off the UI thread.
-                await _informationViewModelBuilder.UpdateValues(_informationViewModel, updateTaskLimitReached).ConfigureAwait(false);
+                // The counter is reset on the UI thread before the update runs, so ticks during a
+                // long update neither pass true again nor lose their increments.
                 if (updateTaskLimitReached)
                 {
                     _updateTaskCounter = 0;
                 }
+                await _informationViewModelBuilder.UpdateValues(_informationViewModel, updateTaskLimitReached).ConfigureAwait(false);
             }
         }
 
