@@ -244,12 +244,18 @@ namespace Quadania.Client.NewTray.ModelBuilder
         {
             return () =>
             {
-                // This runs without a try/catch, unlike install and uninstall. An exception from
-                // ProcessRequest ends in the unobserved task, and no Offline status is published.
+                // Like install and uninstall, a failed ProcessRequest publishes the Offline status.
                 Task.Run(() =>
                 {
-                    _serverRepository.ProcessRequest(model.RequestId, model.ApplicationId, true, _userName);
-                    this.Publish(new UpdateRequestApplicationLists());
+                    try
+                    {
+                        _serverRepository.ProcessRequest(model.RequestId, model.ApplicationId, true, _userName);
+                        this.Publish(new UpdateRequestApplicationLists());
+                    }
+                    catch (Exception)
+                    {
+                        this.Publish(ConnectionStatus.Offline);
+                    }
                 });
             };
         }
@@ -335,8 +341,15 @@ namespace Quadania.Client.NewTray.ModelBuilder
             {
                 Task.Run(() =>
                 {
-                    _serverRepository.ProcessRequest(model.RequestId, model.ApplicationId, false, _userName);
-                    this.Publish(new UpdateRequestApplicationLists());
+                    try
+                    {
+                        _serverRepository.ProcessRequest(model.RequestId, model.ApplicationId, false, _userName);
+                        this.Publish(new UpdateRequestApplicationLists());
+                    }
+                    catch (Exception)
+                    {
+                        this.Publish(ConnectionStatus.Offline);
+                    }
                 });
             };
         }
