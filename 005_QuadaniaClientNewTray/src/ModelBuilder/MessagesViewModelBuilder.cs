@@ -39,8 +39,8 @@ namespace Quadania.Client.NewTray.ModelBuilder
             // ones keep the view model's default position.
             if (!urgent)
             {
-                messagesViewModel.Left = (int)SystemParameters.WorkArea.Width - messagesViewModel.Width;
-                messagesViewModel.Top = (int)SystemParameters.WorkArea.Height - messagesViewModel.Height;
+                messagesViewModel.Left = (int)SystemParameters.WorkArea.Right - messagesViewModel.Width;
+                messagesViewModel.Top = (int)SystemParameters.WorkArea.Bottom - messagesViewModel.Height;
             }
 
             return messagesViewModel;
