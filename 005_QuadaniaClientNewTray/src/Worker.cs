@@ -248,6 +248,7 @@ namespace Quadania.Client.NewTray
                 logger.Error("Service back up");
             }
 
+            sc.Dispose();
             return scStatus;
         }
 
