@@ -6,13 +6,13 @@ namespace Quadania.Client.NewTray.Helpers
     public class EmailHelper : IEmailHelper
     {
         /// <summary>
-        /// The pattern is unanchored and lowercase only, so it succeeds when any part of the input
-        /// looks like an address; a null input throws.
+        /// The pattern is anchored and ignores case, so it succeeds only when the whole input is
+        /// an address; a null input throws.
         /// </summary>
         public bool IsValidEmail(string emailAddress)
         {
             var actualMatch = Regex.Match(emailAddress,
-                @"[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?");
+                @"^[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?$", RegexOptions.IgnoreCase);
             return actualMatch.Success;
         }
     }
