@@ -241,7 +241,7 @@ namespace Quadania.Client.Manager
                 throw new Exception("Downloader _baseUrl is not set");
             }
             string downloadFile;
-            if (_baseUrl.IndexOf(".wim") > 0)
+            if (_baseUrl.IndexOf(".wim", StringComparison.OrdinalIgnoreCase) > 0)
             {
                 _logger.Debug("Using predefined downloadfile: {0}", _baseUrl);
                 downloadFile = _baseUrl.Replace(@"\", @"/");

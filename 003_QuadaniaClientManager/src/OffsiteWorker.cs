@@ -126,6 +126,11 @@ namespace Quadania.Client.Manager
                         Path = localPlatformDestinationPath
                     };
                     _downloader.Start(Platform, ComputerId, imageInfo, this);
+                    // A complete download ends the loop as a copy does; a partial one is resumed from the next point.
+                    if (File.Exists(localPlatformDestinationPath) && new FileInfo(localPlatformDestinationPath).Length == Platform.ImageSize)
+                    {
+                        return;
+                    }
                 }
             }
         }

@@ -313,6 +313,25 @@ namespace Quadania.Tests
                 Assert.Equal(image, File.ReadAllBytes(local));
                 Assert.Contains("UnattendDestination=C:\\sysprep", File.ReadAllText(Path.Combine(quadania, "offsite.upk")));
 
+                // An image named in capitals is downloaded as named, and the first point that yields it ends the search.
+                File.Copy(Path.Combine(dp, "img", "platform.wim"), Path.Combine(dp, "img", "offsite.WIM"));
+                platform.SetupParameters = @"/apply D:\img\offsite.WIM /index:1";
+                answers["ListAvailableDistibutionPoints"] = new object[] { new { Name = "dp1", URL = DistributionPoint(server) }, new { Name = "smb", Share = @"\\srv\images" } };
+                server.SetAnswers(answers);
+                var log = new log4net.Appender.MemoryAppender();
+                log4net.Config.BasicConfigurator.Configure(log);
+                try
+                {
+                    Call(worker, "UpdateOffsiteStatus");
+                    WaitFor(() => !(bool)Field(worker, "_downloadingImage"));
+                }
+                finally
+                {
+                    log4net.LogManager.ResetConfiguration();
+                }
+                Assert.Equal(image, File.ReadAllBytes(Path.Combine(quadania, "img", "offsite.WIM")));
+                Assert.Contains(log.GetEvents(), e => e.RenderedMessage.Contains("completed updating offsite platform image"));
+
                 // Offline install switched off: the files are removed.
                 platform.InstallOffline = false;
                 server.SetAnswers(answers);
