@@ -296,7 +296,7 @@ namespace Quadania.Client.Manager
                 {
                 }
 
-                if (startPoint == 0)
+                if (startPoint == 0 || httpWebResponse.StatusCode != HttpStatusCode.PartialContent)
                 {
                     localFileStream = new FileStream(_localPath, FileMode.Create, FileAccess.Write, FileShare.None);
                 }

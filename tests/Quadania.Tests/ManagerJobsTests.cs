@@ -263,6 +263,23 @@ namespace Quadania.Tests
                 Assert.Null(info.Path);
                 Assert.Equal("/dp/" + OrganizationId + "/" + app.PackageId + ".wim", (string)Downloads(server).Last()["path"]);
                 Assert.Contains("Exception caught when downloading Shared from " + info.URL, LoggedMessages(server));
+
+                // A server that ignores the range answers with the whole image: it replaces the partial file.
+                var whole = new System.Net.HttpListener();
+                whole.Prefixes.Add("http://127.0.0.1:" + QuadaniaServer.Server.FreePort() + "/");
+                whole.Start();
+                var answer = System.Threading.Tasks.Task.Run(() =>
+                {
+                    var context = whole.GetContext();
+                    context.Response.OutputStream.Write(image, 0, image.Length);
+                    context.Response.Close();
+                });
+                local = Path.Combine(Quadania.Client.Settings.GetDownloadPath(), app.PackageId + ".wim");
+                File.WriteAllBytes(local, image.Take(2000).ToArray());
+                downloader.Start(app, ComputerId, new ImageInfo { URL = whole.Prefixes.Single() + "image.wim" }, null);
+                answer.Wait();
+                whole.Close();
+                Assert.Equal(image, File.ReadAllBytes(local));
             }
         }
 
