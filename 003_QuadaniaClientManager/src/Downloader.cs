@@ -157,7 +157,7 @@ namespace Quadania.Client.Manager
                     return;
                 }
 
-                startPoint = localFileSize;
+                startPoint = localFileSize < application.PackageSize ? localFileSize : 0;
             }
 
             try
@@ -211,7 +211,7 @@ namespace Quadania.Client.Manager
                     return;
                 }
 
-                startPoint = localFileSize;
+                startPoint = localFileSize < platformData.ImageSize ? localFileSize : 0;
             }
 
             try
