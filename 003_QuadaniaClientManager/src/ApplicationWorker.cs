@@ -30,6 +30,8 @@ namespace Quadania.Client.Manager
         private int _InstallProgressBarMax;
         private int _InstallProgressBarValue;
         private int _ActionDataTickMove;
+        // Held while msi.dll may call it: a delegate passed to native code alone can be collected.
+        private MsiInstallUIHandler _externalUiHandler;
         private readonly ILogger _logger;
 
         [DllImport("wimgapi.dll", SetLastError = true)]
@@ -687,7 +689,7 @@ namespace Quadania.Client.Manager
                 _localRepository.Save("InstallProgressBarValue", "");
                 _localRepository.Save("InstallAppName", "");
                 _localRepository.Save("InstallAction", "");
-                externalUi = MsiInterop.MsiSetExternalUI(new MsiInstallUIHandler(OnExternalUI), MsiInstallLogMode.ExternalUI, IntPtr.Zero);
+                externalUi = MsiInterop.MsiSetExternalUI(_externalUiHandler = new MsiInstallUIHandler(OnExternalUI), MsiInstallLogMode.ExternalUI, IntPtr.Zero);
                 result = MsiInterop.MsiInstallProduct(Path.Combine(workingDir, msiFile), $"REBOOT=ReallySuppress ALLUSERS={(allUsers ? "1" : "0")} ARPSYSTEMCOMPONENT=0 {commandLine}");
 
                 //FEJL CODE eksempel 1603 = Fatal error during installation
@@ -703,10 +705,8 @@ namespace Quadania.Client.Manager
             }
             finally
             {
-                if (externalUi != null)
-                {
-                    MsiInterop.MsiSetExternalUI(externalUi, MsiInstallLogMode.None, IntPtr.Zero);
-                }
+                // The handler before ours is set again, or none when there was none.
+                MsiInterop.MsiSetExternalUI(externalUi, MsiInstallLogMode.None, IntPtr.Zero);
                 MsiInterop.MsiSetInternalUI(uiLevelReceived, ref zero);
                 _InstallProgressBarMax = 0;
                 _InstallProgressBarValue = 0;
