@@ -55,9 +55,9 @@ namespace Quadania.Client.Manager
     }
 
     /// <summary>
-    /// Bits from 0x1000 upward are reused by control kind. 0x10000 is RemovableVolume, Sorted and
-    /// ImageHandle at once, and MultiLine shares 0x1000 with Progress95. Read these bits only for
-    /// the matching control.
+    /// Bits from 0x10000 upward are reused by control kind. 0x10000 is Transparent, MultiLine,
+    /// Progress95, RemovableVolume, Sorted and ImageHandle at once. Read these bits only for the
+    /// matching control.
     /// </summary>
     [Flags]
     internal enum MsiControlAttribute : int
@@ -83,11 +83,11 @@ namespace Quadania.Client.Manager
         /// UsersLanguage and PasswordInput share their values with the volume and icon bits below.
         /// </summary>
         UsersLanguage = 0x00100000,
-        MultiLine = 0x00001000,
+        MultiLine = 0x00010000,
         PasswordInput = 0x00200000,
         // Specialized flags
         // specialized progress indicator bits
-        Progress95 = 0x00001000,
+        Progress95 = 0x00010000,
         // specialized volume cost list bits
         RemovableVolume = 0x00010000,
         FixedVolume = 0x00020000,
