@@ -50,7 +50,7 @@ namespace Quadania.Client.Manager
                         _serverRepository.Log(2, message, computerId, application.Id);
                         try
                         {
-                            File.Copy(remotePath, localPath);
+                            File.Copy(remotePath, localPath, true);
                         }
                         catch
                         {
