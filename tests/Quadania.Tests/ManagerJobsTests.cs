@@ -277,7 +277,7 @@ namespace Quadania.Tests
                 local = Path.Combine(Quadania.Client.Settings.GetDownloadPath(), app.PackageId + ".wim");
                 File.WriteAllBytes(local, image.Take(2000).ToArray());
                 downloader.Start(app, ComputerId, new ImageInfo { URL = whole.Prefixes.Single() + "image.wim" }, null);
-                answer.Wait();
+                Assert.True(answer.Wait(10000));
                 whole.Close();
                 Assert.Equal(image, File.ReadAllBytes(local));
             }
