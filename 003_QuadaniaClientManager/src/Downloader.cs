@@ -157,7 +157,7 @@ namespace Quadania.Client.Manager
                     return;
                 }
 
-                startPoint = localFileSize;
+                startPoint = localFileSize < application.PackageSize ? localFileSize : 0;
             }
 
             try
@@ -211,7 +211,7 @@ namespace Quadania.Client.Manager
                     return;
                 }
 
-                startPoint = localFileSize;
+                startPoint = localFileSize < platformData.ImageSize ? localFileSize : 0;
             }
 
             try
@@ -241,7 +241,7 @@ namespace Quadania.Client.Manager
                 throw new Exception("Downloader _baseUrl is not set");
             }
             string downloadFile;
-            if (_baseUrl.IndexOf(".wim") > 0)
+            if (_baseUrl.IndexOf(".wim", StringComparison.OrdinalIgnoreCase) > 0)
             {
                 _logger.Debug("Using predefined downloadfile: {0}", _baseUrl);
                 downloadFile = _baseUrl.Replace(@"\", @"/");
@@ -296,7 +296,7 @@ namespace Quadania.Client.Manager
                 {
                 }
 
-                if (startPoint == 0)
+                if (startPoint == 0 || httpWebResponse.StatusCode != HttpStatusCode.PartialContent)
                 {
                     localFileStream = new FileStream(_localPath, FileMode.Create, FileAccess.Write, FileShare.None);
                 }

@@ -263,6 +263,23 @@ namespace Quadania.Tests
                 Assert.Null(info.Path);
                 Assert.Equal("/dp/" + OrganizationId + "/" + app.PackageId + ".wim", (string)Downloads(server).Last()["path"]);
                 Assert.Contains("Exception caught when downloading Shared from " + info.URL, LoggedMessages(server));
+
+                // A server that ignores the range answers with the whole image: it replaces the partial file.
+                var whole = new System.Net.HttpListener();
+                whole.Prefixes.Add("http://127.0.0.1:" + QuadaniaServer.Server.FreePort() + "/");
+                whole.Start();
+                var answer = System.Threading.Tasks.Task.Run(() =>
+                {
+                    var context = whole.GetContext();
+                    context.Response.OutputStream.Write(image, 0, image.Length);
+                    context.Response.Close();
+                });
+                local = Path.Combine(Quadania.Client.Settings.GetDownloadPath(), app.PackageId + ".wim");
+                File.WriteAllBytes(local, image.Take(2000).ToArray());
+                downloader.Start(app, ComputerId, new ImageInfo { URL = whole.Prefixes.Single() + "image.wim" }, null);
+                Assert.True(answer.Wait(10000));
+                whole.Close();
+                Assert.Equal(image, File.ReadAllBytes(local));
             }
         }
 
@@ -312,6 +329,25 @@ namespace Quadania.Tests
                 Assert.Equal("bytes=10000-", (string)Downloads(server)[1]["headers"]["Range"]);
                 Assert.Equal(image, File.ReadAllBytes(local));
                 Assert.Contains("UnattendDestination=C:\\sysprep", File.ReadAllText(Path.Combine(quadania, "offsite.upk")));
+
+                // An image named in capitals is downloaded as named, and the first point that yields it ends the search.
+                File.Copy(Path.Combine(dp, "img", "platform.wim"), Path.Combine(dp, "img", "offsite.WIM"));
+                platform.SetupParameters = @"/apply D:\img\offsite.WIM /index:1";
+                answers["ListAvailableDistibutionPoints"] = new object[] { new { Name = "dp1", URL = DistributionPoint(server) }, new { Name = "smb", Share = @"\\srv\images" } };
+                server.SetAnswers(answers);
+                var log = new log4net.Appender.MemoryAppender();
+                log4net.Config.BasicConfigurator.Configure(log);
+                try
+                {
+                    Call(worker, "UpdateOffsiteStatus");
+                    WaitFor(() => !(bool)Field(worker, "_downloadingImage"));
+                }
+                finally
+                {
+                    log4net.LogManager.ResetConfiguration();
+                }
+                Assert.Equal(image, File.ReadAllBytes(Path.Combine(quadania, "img", "offsite.WIM")));
+                Assert.Contains(log.GetEvents(), e => e.RenderedMessage.Contains("completed updating offsite platform image"));
 
                 // Offline install switched off: the files are removed.
                 platform.InstallOffline = false;
