@@ -70,7 +70,7 @@ namespace Quadania.Client.Manager
             _logger.Info("ApplicationUsage thread starting");
             bool inventoryFinished = false;
             // Usage logging waits, polling every 15 seconds, until an inventory has ended; read
-            // failures keep it waiting.
+            // failures keep it waiting. A Stop ends the wait and no process watching starts.
             while (!inventoryFinished)
             {
                 try
@@ -82,13 +82,13 @@ namespace Quadania.Client.Manager
                     _logger.Error("Failed to read inventory status from database");
                     inventoryFinished = false;
                 }
-                if (inventoryFinished)
-                {
-                    break;
-                }
                 if (_shouldStop)
                 {
                     return;
+                }
+                if (inventoryFinished)
+                {
+                    break;
                 }
                 _logger.Debug("Waiting for inventory to finish");
                 Thread.Sleep(15000);
@@ -184,23 +184,25 @@ namespace Quadania.Client.Manager
 
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(
-                    "Select * from Win32_Process Where ProcessID = '" + PID.ToString() + "'");
-                ManagementObjectCollection retObjectCollection = searcher.Get();
-                if (retObjectCollection.Count == 0)
-                    return sidString;
-
-                foreach (ManagementObject Process in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                    "Select * from Win32_Process Where ProcessID = '" + PID.ToString() + "'"))
+                using (ManagementObjectCollection retObjectCollection = searcher.Get())
                 {
-                    string[] sid = new string[1];
-                    string[] argList = new string[] { string.Empty, string.Empty };
-                    Process.InvokeMethod("GetOwner", (object[])argList);
-                    string processName = (string)Process["Name"];
-                    user = argList[0] ?? string.Empty;
-                    domain = argList[1] ?? string.Empty;
+                    if (retObjectCollection.Count == 0)
+                        return sidString;
 
-                    Process.InvokeMethod("GetOwnerSid", (object[])sid);
-                    return sid[0];
+                    foreach (ManagementObject Process in retObjectCollection)
+                    {
+                        string[] sid = new string[1];
+                        string[] argList = new string[] { string.Empty, string.Empty };
+                        Process.InvokeMethod("GetOwner", (object[])argList);
+                        string processName = (string)Process["Name"];
+                        user = argList[0] ?? string.Empty;
+                        domain = argList[1] ?? string.Empty;
+
+                        Process.InvokeMethod("GetOwnerSid", (object[])sid);
+                        return sid[0];
+                    }
                 }
             }
             catch

@@ -355,8 +355,14 @@ namespace Quadania.Tests
                 log4net.Config.BasicConfigurator.Configure(log);
                 try
                 {
+                    // Stopped while it waits for an inventory, the usage service watches no processes once one has ended.
+                    usage.Start(null);
+                    WaitFor(() => log.GetEvents().Any(e => e.RenderedMessage == "Waiting for inventory to finish"));
+                    usage.Stop();
                     worker.UsageMetering();
                     WaitFor(() => db.HasApplicationInventoryEnded());
+                    Assert.True(((System.Threading.Thread)Field(usage, "_worker")).Join(20000));
+                    Assert.DoesNotContain(log.GetEvents(), e => e.RenderedMessage.StartsWith("WMI process events"));
                     // The final report when metering stops.
                     var reporter = Field(Field(worker, "_reportService"), "_worker");
                     Call(worker, "StopMetering");
