@@ -383,9 +383,12 @@ namespace Quadania.Client.Manager
             var currentAppDictionary = new Dictionary<Int32, ApplicationInformation>(_applications.Count);
             foreach (ApplicationInformation app in currentApplications)
             {
-                // Add throws on a duplicate hash, which ends UpdateInventory before anything is
-                // saved; the saved list below logs and skips duplicates instead.
-                currentAppDictionary.Add(app.GetHashCode(), app);
+                // A duplicate hash (the same file found through overlapping search directories, or
+                // a hash collision) keeps the first entry, as the saved list below does.
+                if (!currentAppDictionary.ContainsKey(app.GetHashCode()))
+                {
+                    currentAppDictionary.Add(app.GetHashCode(), app);
+                }
             }
 
             var newApps = new List<ApplicationInformation>(_applications.Count);
@@ -416,7 +419,7 @@ namespace Quadania.Client.Manager
             }
 
             //Now saving applications already on the server, as that information will suffice for recognizing upgrades
-            foreach (ApplicationInformation ap in currentApplications)
+            foreach (ApplicationInformation ap in currentAppDictionary.Values)
             {
                 if (ap.IsInventoried && savedAppDictionary.ContainsKey(ap.GetHashCode()))
                 {

@@ -405,7 +405,8 @@ namespace Quadania.Tests
             {
                 TestRegistry.Reset(server.Endpoint);
                 var folder = ProgramsFolder("editor.exe", "tools.exe");
-                TestRegistry.SetSetting("MeteringDirectories", folder.ToUpper() + "," + folder + "/missing");
+                // The folder's sub folder is searched twice; what is found there counts once.
+                TestRegistry.SetSetting("MeteringDirectories", folder.ToUpper() + "," + folder + "/missing," + folder + "/sub");
                 var kernel = new StandardKernel(new ManagerModule());
                 var log = new log4net.Appender.MemoryAppender();
                 log4net.Config.BasicConfigurator.Configure(log);
