@@ -223,8 +223,8 @@ namespace Quadania.Client.Manager
                     if (task.FunctionType == (int)FunctionType.Command)
                     {
                         // A command task last run over five minutes ago is made due now instead of
-                        // waiting for the next slot.
-                        if (task.LastRun < DateTime.Now.AddMinutes(-5))
+                        // waiting for the next slot, unless its schedule has ended.
+                        if (task.LastRun < DateTime.Now.AddMinutes(-5) && task.SchemaEndDate > DateTime.Now)
                         {
                             task.NextRun = DateTime.Now;
                         }

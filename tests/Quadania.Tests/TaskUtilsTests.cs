@@ -89,11 +89,14 @@ namespace Quadania.Tests
             Assert.Equal((DateTime.Today.AddDays(1) + daily.SchemaStartDate.TimeOfDay, false), (daily.NextRun, daily.HasRun));
             Assert.False(daily.Reschedule());
 
-            // A command task that last ran over five minutes ago is due at once.
+            // A command task that last ran over five minutes ago is due at once, unless its schedule has ended.
             daily.FunctionType = (int)FunctionType.Command;
             daily.NextRun = Globals.MaxDate;
             Assert.True(daily.Reschedule());
             Assert.InRange(daily.NextRun, DateTime.Now.AddMinutes(-1), DateTime.Now);
+            daily.SchemaEndDate = DateTime.Now.AddMinutes(-1);
+            daily.NextRun = Globals.MaxDate;
+            Assert.False(daily.Reschedule());
             Assert.False(Scheduled(SchemaType.SpecifiedDateAndTime).Reschedule());
         }
     }
