@@ -176,6 +176,8 @@ namespace Quadania.Client.Manager
                 if (results.HasError)
                 {
                     _logger.Error("Directed WOL failed for: {0} Error: {1}", wolsettings.Name, results.DebugMessage);
+                    Result.Success = false;
+                    Result.Message = results.DebugMessage;
                 }
                 else
                 {
@@ -186,6 +188,8 @@ namespace Quadania.Client.Manager
             catch (Exception ex)
             {
                 _logger.Error("ExecuteWOLTask() failed for task: {0} Error: {1}", task.Name, Util.GetExceptionMessage(ex));
+                Result.Success = false;
+                Result.Message = Util.GetExceptionMessage(ex);
             }
         }
 
@@ -213,6 +217,9 @@ namespace Quadania.Client.Manager
                 _logger.Error(msg);
                 _serverRepository.Log((byte)LogLevel.Error, msg, ComputerId);
                 CreateRestartTask("Try " + task.Name.ToLower());
+                // The restart's result does not make the failed rename a success.
+                Result.Success = false;
+                Result.Message = msg;
             }
         }
 

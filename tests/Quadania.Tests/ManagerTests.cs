@@ -253,6 +253,19 @@ namespace Quadania.Tests
                     var report = Body(server.Requests("InstantTaskReport")[0]);
                     Assert.True((bool)report["success"]);
                     Assert.Contains("PC-17", (string)report["message"]);
+
+                    // A send that fails (no MAC address) or settings the server does not have are reported as failures.
+                    foreach (var settings in new object[] { new { Id = target, MACAddress = "", Name = "PC-17", IPAddress = "127.0.0.1", Subnet = "255.255.255.255", Port = port }, null })
+                    {
+                        answers["GetWork"] = Work(Task("Wake PC-17", FunctionType.WOL, SchemaType.Now, true, parameter: target.ToString()));
+                        answers["GetClientWolSettings"] = settings;
+                        server.SetAnswers(answers);
+                        var reports = server.Requests("InstantTaskReport").Count;
+                        Call(worker, "GetWork");
+                        Call(worker, "ExecuteTasks");
+                        WaitFor(() => server.Requests("InstantTaskReport").Count == reports + 1);
+                        Assert.False((bool)Body(server.Requests("InstantTaskReport").Last())["success"]);
+                    }
                 }
             }
         }
