@@ -156,11 +156,11 @@ namespace Quadania.Client.Manager
         {
             _logger.Debug("Executing method: {0}", MethodInfo.GetCurrentMethod().Name);
 
-            // WQL compares TimeGenerated against a date string like 20240315, so the time of day
-            // in fromTime is dropped.
+            // WQL compares TimeGenerated against a quoted date string like '20240315', so the time
+            // of day in fromTime is dropped.
             var strDate = fromTime.ToString("yyyyMMdd");
             var objSearcher = new ManagementObjectSearcher(
-            "SELECT SystemStabilityIndex, TimeGenerated FROM win32_reliabilitystabilitymetrics WHERE TimeGenerated >= " + strDate);
+            "SELECT SystemStabilityIndex, TimeGenerated FROM win32_reliabilitystabilitymetrics WHERE TimeGenerated >= '" + strDate + "'");
 
             var allData = new List<InventoryReliabilityMetricData>();
             foreach (ManagementObject obj in objSearcher.Get())
@@ -190,7 +190,7 @@ namespace Quadania.Client.Manager
 
             var strDate = fromTime.ToString("yyyyMMdd");
             var objSearcherEvents = new ManagementObjectSearcher(
-                "SELECT TimeGenerated, LogFile, SourceName, EventIdentifier, Message, User FROM win32_ReliabilityRecords WHERE TimeGenerated >= " + strDate);
+                "SELECT TimeGenerated, LogFile, SourceName, EventIdentifier, Message, User FROM win32_ReliabilityRecords WHERE TimeGenerated >= '" + strDate + "'");
 
             var allData = new List<InventoryReliabilityDetailData>();
             foreach (ManagementObject obj in objSearcherEvents.Get())
@@ -304,6 +304,11 @@ namespace Quadania.Client.Manager
             _logger.Info("Found {0} update{1} missing", updateList.Count, updateList.Count > 1 ? "s" : "");
             for (int i = 0; i < updateList.Count; i++)
             {
+                // Like hotfixes without a HotFixId, an update without a KB article id is skipped.
+                if (updateList[i].KBArticleIDs.Count == 0)
+                {
+                    continue;
+                }
                 string activityId = string.Empty;
                 // All classification category names are joined with no separator.
                 for (int j = 0; j < updateList[i].Categories.Count; j++)
@@ -320,16 +325,16 @@ namespace Quadania.Client.Manager
                                       || updateList[i].Title.IndexOf(" KB") > 1
                                       ? "KB"
                                       : "";
-                // Assumes at least one KB article id; an update without one throws here.
                 var id = string.Format("{0}{1}", kbString, updateList[i].KBArticleIDs[0]);
                 // Adds kbid to the support URL, using "&" when it already has a query string and
-                // "/?" otherwise.
-                var direct = string.Format("{0}{1}kbid={2}", updateList[i].SupportUrl,
-                    updateList[i].SupportUrl.IndexOf("?") > 1 ? "&" : "/?",
+                // "/?" otherwise; a missing support URL counts as empty.
+                var supportUrl = updateList[i].SupportUrl ?? string.Empty;
+                var direct = string.Format("{0}{1}kbid={2}", supportUrl,
+                    supportUrl.IndexOf("?") > 1 ? "&" : "/?",
                     updateList[i].KBArticleIDs[0]);
                 // Keeps the support URL as it is when it already points at a KB or linkid page.
-                var info = updateList[i].SupportUrl.IndexOf("linkid", StringComparison.OrdinalIgnoreCase) > 1 || updateList[i].SupportUrl.IndexOf("/kb", StringComparison.OrdinalIgnoreCase) > 1
-                    ? updateList[i].SupportUrl
+                var info = supportUrl.IndexOf("linkid", StringComparison.OrdinalIgnoreCase) > 1 || supportUrl.IndexOf("/kb", StringComparison.OrdinalIgnoreCase) > 1
+                    ? supportUrl
                     : direct;
 
                 _logger.Debug("Update missing: {0}", id);
@@ -419,8 +424,13 @@ namespace Quadania.Client.Manager
                                     else if (type.Name.StartsWith("UInt") || type.Name.StartsWith("Int"))
                                     {
                                         // Integer-typed values are also stored numerically;
-                                        // ToString of an integer array type would not parse here.
-                                        data.Value = long.Parse(data.StringValue);
+                                        // integer arrays and UInt64 values above long range do
+                                        // not parse and keep Value 0.
+                                        long number;
+                                        if (long.TryParse(data.StringValue, out number))
+                                        {
+                                            data.Value = number;
+                                        }
                                     }
                                 }
                             }

@@ -108,7 +108,7 @@ namespace WUApiLib
             get;
         }
 
-        [DispId(1610743848)]
+        [DispId(1610743847)]
         StringCollection KBArticleIDs
         {
             [return: MarshalAs(UnmanagedType.Interface)]
