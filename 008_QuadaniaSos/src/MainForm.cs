@@ -1116,6 +1116,7 @@ namespace Quadania.Sos
                     // Apply image
                     string imageCommand = _platformTypeData.Command;
                     string imageParameters = _platformTypeData.Parameters
+                    .Replace(imageWimPath, localImageWimPath)
                     .Replace(NETWORKDRIVELETTER.ToUpper(), SERIVCEOSDRIVELETTER.ToUpper());
 
                     SetStatus(
@@ -1132,6 +1133,11 @@ namespace Quadania.Sos
                         DEFAULTAPPLICATIONTIMEOUT);
 
                     SetStatus($"Image applied with resultcode {retval}", null, 3, false);
+
+                    if (retval != 0)
+                    {
+                        throw new SosException($"Failed to apply image. Errorcode: {retval}");
+                    }
 
                     #region Unattended settings
 
@@ -1518,7 +1524,7 @@ namespace Quadania.Sos
                 // Check if we have the package locally before copying from share
                 if (!useLocalData)
                 {
-                    var source = this.DistributionPointIsSMB ? Path.Combine(new string[] { @"z:\" + hardwareDrivers }) : $"{_distributionPointData.URL}{hardwareDrivers.Replace("\\", "/")}";
+                    var source = this.DistributionPointIsSMB ? Path.Combine(new string[] { @"z:\" + hardwareDrivers }) : $"{_distributionPointData.URL.TrimEnd('/')}/{hardwareDrivers.Replace("\\", "/")}";
                     this._logger.Info($"Copy driverPackage from [{source}] to [{toPath}].");
                     bool driverPackagesCopingSucceeded = this.DistributionPointIsSMB ?
                         this._fileHandler.CopyFolders(source, toPath, false) :

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -200,6 +201,55 @@ namespace Quadania.Tests
                 Assert.Equal("Partitions are missing.", work(Assignment.CatchImage).Message);
                 Assert.Single(ToolCalls);
                 Assert.Empty(server.Requests("GetHardwareDrivers"));
+            }
+        }
+
+        [Fact]
+        public void TheImageIsAppliedFromItsLocalCopy()
+        {
+            var dp = Path.Combine(_folder, "dp");
+            Directory.CreateDirectory(Path.Combine(dp, "img"));
+            Directory.CreateDirectory(Path.Combine(dp, "drivers", "pkg"));
+            File.WriteAllText(Path.Combine(dp, "img", "w.wim"), "image");
+            File.WriteAllText(Path.Combine(dp, "drivers", "pkg", "a.inf"), "inf");
+            using (var server = new TestServer(Answers((int)Assignment.OS), dp))
+            {
+                Func<string, string, Exception> apply = (url, parameters) =>
+                {
+                    File.Delete(ToolsLog);
+                    var form = KnownComputerForm(server);
+                    Field(form, "_distributionPointData", new DistributionPointData { URL = url });
+                    Field(form, "_dpType", url == null ? "SMB" : "HTTP");
+                    Field(form, "_platformTypeData", new PlatformTypeData { Command = "dism.exe", Parameters = parameters, PlatformType = (int)PlatformTypes.Image });
+                    Field(form, "_hardwareDrivers", new HardwareDriverData { Path = @"drivers\pkg\", PackageId = Guid.NewGuid() });
+                    return Record.Exception(() => Call(form, "ApplyMainOS"));
+                };
+
+                // An HTTP distribution point: the image is copied to the SOS partition and applied from there.
+                var url = server.Endpoint.Replace("/api", "/dp");
+                // Mono looks an image up under its whole path as one name in the working folder, and reads it from folders.
+                Action<string> sh = command => Process.Start("sh", "-c \"" + command + "\"").WaitForExit();
+                Action<string> image = path =>
+                {
+                    sh("echo image > '" + path + "'");
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    File.WriteAllText(path, "image");
+                };
+                image(@"s:\dp\img\w.wim");
+                Assert.Null(apply(url, "/apply-image /imagefile:" + url + "/img/w.wim /index:1"));
+                Assert.Contains(@"dism.exe /apply-image /imagefile:s:\dp\img\w.wim /index:1", ToolCalls);
+                Assert.Contains(server.Requests(), r => (string)r["path"] == "/dp/drivers/pkg/");
+
+                // An SMB share named in lower case.
+                image(@"z:\images\w.wim");
+                image(@"s:\images\w.wim");
+                Assert.Null(apply(null, @"/apply-image /imagefile:z:\images\w.wim /index:1"));
+                Assert.Contains(@"dism.exe /apply-image /imagefile:s:\images\w.wim /index:1", ToolCalls);
+
+                // A failed apply stops the run.
+                sh(@"printf '#!/bin/sh\nexit 5\n' > dism.exe; chmod +x dism.exe");
+                Environment.SetEnvironmentVariable("PATH", _folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+                Assert.Equal("Failed to apply image. Errorcode: 5", apply(null, @"/apply-image /imagefile:z:\images\w.wim /index:1")?.Message);
             }
         }
 
