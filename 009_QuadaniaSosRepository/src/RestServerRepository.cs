@@ -238,8 +238,12 @@ namespace Quadania.Sos.Repository
                 return false;
             }
 
-            // res is dereferenced without a null check, so a null response throws here instead of
-            // returning false.
+            // A null response gives no orders, the same as a failed call.
+            if (res == null)
+            {
+                return false;
+            }
+
             assignment = res.Assignment;
             status = res.Status;
             return true;

@@ -167,6 +167,13 @@ namespace Quadania.Tests
                 server.SetAnswers(Answers((int)Assignment.NoAction, "cmd.exe /C exit 7"));
                 var error = Assert.Throws<SosException>(() => Call(KnownComputerForm(server), "Work"));
                 Assert.Equal("Failed to execute pre command. Errorcode: 7", error.Message);
+
+                // Without orders from the server the computer starts its main system.
+                var answers = JObject.FromObject(Answers((int)Assignment.NoAction));
+                answers["sos_ComputerAssignment_Select_200"] = null;
+                server.SetAnswers(answers);
+                Call(KnownComputerForm(server), "Work");
+                Assert.Equal(@"BCDEDIT /import c:\boot\main", ToolCalls.Last());
             }
         }
 
