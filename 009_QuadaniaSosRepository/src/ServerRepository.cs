@@ -26,8 +26,9 @@ namespace Quadania.Sos.Repository
         public ILogger Logger { get; set; }
 
 
-        public ServerRepository()
+        public ServerRepository(ILogger logger)
         {
+            Logger = logger;
             ReadOnly = false;
 
 
@@ -84,7 +85,7 @@ namespace Quadania.Sos.Repository
                 return null;
             }
 
-            if (xml.IndexOf("<NewDataSet />") > 0)
+            if (xml.IndexOf("<NewDataSet />") >= 0)
             {
                 return null;
             }
@@ -135,7 +136,7 @@ namespace Quadania.Sos.Repository
 
             string organizationId = (string)InvokeMethod("GetOrganizationId", passphrase);
 
-            if (string.IsNullOrEmpty(organizationId))
+            if (string.IsNullOrEmpty(organizationId) || organizationId.StartsWith("ERROR: ", StringComparison.Ordinal))
             {
                 return null;
             }
@@ -148,7 +149,7 @@ namespace Quadania.Sos.Repository
                 return null;
             }
 
-            if (xml.IndexOf("<NewDataSet />") > 0)
+            if (xml.IndexOf("<NewDataSet />") >= 0)
             {
                 return null;
             }
@@ -209,7 +210,7 @@ namespace Quadania.Sos.Repository
                 return null;
             }
 
-            if (xml.IndexOf("<NewDataSet />") > 0)
+            if (xml.IndexOf("<NewDataSet />") >= 0)
             {
                 return null;
             }
@@ -283,7 +284,7 @@ namespace Quadania.Sos.Repository
                 return null;
             }
 
-            if (xml.IndexOf("<NewDataSet />") > 0)
+            if (xml.IndexOf("<NewDataSet />") >= 0)
             {
                 return null;
             }
@@ -329,7 +330,7 @@ namespace Quadania.Sos.Repository
                 return null;
             }
 
-            if (xml.IndexOf("<NewDataSet />") > 0)
+            if (xml.IndexOf("<NewDataSet />") >= 0)
             {
                 return null;
             }
@@ -366,7 +367,7 @@ namespace Quadania.Sos.Repository
                 return result;
             }
 
-            if (xml.IndexOf("<NewDataSet />") > 0)
+            if (xml.IndexOf("<NewDataSet />") >= 0)
             {
                 Logger.Warn("Platform type returned empty dataset. String {0}", xml);
                 return result;
@@ -434,7 +435,7 @@ namespace Quadania.Sos.Repository
                 return null;
             }
 
-            if (xml.IndexOf("<NewDataSet />") > 0)
+            if (xml.IndexOf("<NewDataSet />") >= 0)
             {
                 return null;
             }
@@ -475,7 +476,7 @@ namespace Quadania.Sos.Repository
                 return false;
             }
 
-            if (xml.IndexOf("<NewDataSet />") > 0)
+            if (xml.IndexOf("<NewDataSet />") >= 0)
             {
                 return false;
             }
@@ -526,7 +527,7 @@ namespace Quadania.Sos.Repository
                 return null;
             }
 
-            if (xml.IndexOf("<NewDataSet />") > 0)
+            if (xml.IndexOf("<NewDataSet />") >= 0)
             {
                 return null;
             }
@@ -781,10 +782,12 @@ namespace Quadania.Sos.Repository
             {
                 binding = new WSHttpBinding(SecurityMode.Transport);
                 ((WSHttpBinding)binding).Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
+                ((WSHttpBinding)binding).MaxReceivedMessageSize = 500000;
             }
             else
             {
                 binding = new NetTcpBinding(SecurityMode.None);
+                ((NetTcpBinding)binding).MaxReceivedMessageSize = 500000;
             }
             return ChannelFactory<ISosService>.CreateChannel(binding, address);
 
