@@ -21,11 +21,12 @@ namespace Quadania.Sos.Repository
         public bool ReadOnly { get; set; }
         
         /// <summary>
-        /// Reads a comma-separated "Endpoints" app setting, with each entry trimmed. Logger is set
-        /// by property injection after construction, so it is null while this constructor runs.
+        /// Reads a comma-separated "Endpoints" app setting, with each entry trimmed. Property
+        /// injection sets Logger only after construction, so this constructor takes the logger.
         /// </summary>
-        public RestServerRepository()
+        public RestServerRepository(ILogger logger)
         {
+            Logger = logger;
             ReadOnly = false;
 
             string endpointConfig = ConfigurationManager.AppSettings["Endpoints"];
@@ -338,7 +339,7 @@ namespace Quadania.Sos.Repository
 
         /// <summary>
         /// A missing platform gives null. A missing platform type still returns the basic setup
-        /// command, path and parameters.
+        /// command, path, parameters and CRC.
         /// </summary>
         public PlatformTypeData GetPlatform(ComputerData computer)
         {
@@ -352,7 +353,8 @@ namespace Quadania.Sos.Repository
 
                 Command = platformTiny.SetupCommand,
                 Parameters = platformTiny.SetupParameters,
-                Path = platformTiny.Path
+                Path = platformTiny.Path,
+                CRC = platformTiny.CRC
             };
 
             var platformType = GetPlatformTypeTiny(computer.Id.ToString());
@@ -369,9 +371,6 @@ namespace Quadania.Sos.Repository
             platform.UnattendedDestination = platformType.UnattendedDestination;
             platform.TextmodeDestination = platformType.TextmodeDestination;
             platform.TextmodeSource = platformType.TextmodeSource;
-            // CRC comes from the platform data, but it is only copied when the platform type
-            // lookup succeeded.
-            platform.CRC = platformTiny.CRC;
 
             return platform;
         }
