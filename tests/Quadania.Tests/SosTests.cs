@@ -350,6 +350,10 @@ namespace Quadania.Tests
 
                 Assert.Equal("inf", File.ReadAllText(Path.Combine(_folder, "local", "a b.inf")));
                 Assert.Equal(new[] { "a b.inf" }, Directory.GetFiles(Path.Combine(_folder, "local")).Select(Path.GetFileName));
+
+                // A single file is saved inside its destination folder.
+                Assert.True(fileHandler.HttpCopyFile(address.Replace("net/", "other.txt"), Path.Combine(_folder, "sources"), ComputerId.ToString(), OrganizationId.ToString()));
+                Assert.Equal("not asked for", File.ReadAllText(Path.Combine(_folder, "sources", "other.txt")));
                 var authorization = "Basic " + Convert.ToBase64String(Encoding.Default.GetBytes(ComputerId + ":" + OrganizationId));
                 Assert.All(server.Requests(), r => Assert.Equal(authorization, (string)r["headers"]["Authorization"]));
             }
