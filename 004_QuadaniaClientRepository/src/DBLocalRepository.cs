@@ -248,7 +248,7 @@ namespace Quadania.Client.Repository
                 {
                     using (SQLiteCommand cmd = cnn.CreateCommand())
                     {
-                        cmd.CommandText = @"SELECT FullPath, Filename, Size, CompanyName, ProductName, FileDescription, FileVersion, Language, Added, Deleted, Reported
+                        cmd.CommandText = @"SELECT Id, FullPath, Filename, Size, CompanyName, ProductName, FileDescription, FileVersion, Language, Added, Deleted, Reported, IsInventoried
                             FROM app_inventory WHERE Filename = @Filename";
                         // Filename alone is not unique. When several rows match, only the first
                         // row read is returned. If none match, the result is null.
@@ -282,7 +282,7 @@ namespace Quadania.Client.Repository
                 {
                     using (SQLiteCommand cmd = cnn.CreateCommand())
                     {
-                        cmd.CommandText = @"SELECT FullPath, Filename, Size, CompanyName, ProductName, FileDescription, FileVersion, Language, Added, Deleted, Reported, IsInventoried
+                        cmd.CommandText = @"SELECT Id, FullPath, Filename, Size, CompanyName, ProductName, FileDescription, FileVersion, Language, Added, Deleted, Reported, IsInventoried
                             FROM app_inventory";
                         SQLiteDataReader dr = cmd.ExecuteReader();
 
@@ -624,8 +624,9 @@ namespace Quadania.Client.Repository
                         if (onlyUsed)
                         {
                             // With onlyUsed, the JOIN keeps only apps that have at least one
-                            // app_usage row with the same Id.
-                            cmd.CommandText = @"SELECT a1.Id, a1.FullPath, a1.Filename, a1.Size, a1.CompanyName, a1.ProductName, a1.FileDescription, a1.FileVersion, a1.Language, a1.Added, a1.Deleted, a1.Reported, a1.IsInventoried from app_inventory a1
+                            // app_usage row with the same Id; DISTINCT returns each once however
+                            // many usage rows it has.
+                            cmd.CommandText = @"SELECT DISTINCT a1.Id, a1.FullPath, a1.Filename, a1.Size, a1.CompanyName, a1.ProductName, a1.FileDescription, a1.FileVersion, a1.Language, a1.Added, a1.Deleted, a1.Reported, a1.IsInventoried from app_inventory a1
                                 JOIN app_usage au ON a1.Id = au.Id
                                 where a1.Deleted = @MinDate AND a1.Reported = @MinDate
                                 AND a1.FullPath = (select min(a2.fullpath) from app_inventory a2 where a1.Id = a2.Id )";
@@ -704,7 +705,7 @@ namespace Quadania.Client.Repository
                     {
                         // Deleted > EmptyDate selects rows with a real deletion time. Reported =
                         // EmptyDate means the removal has not been sent yet.
-                        cmd.CommandText = @"SELECT Id, FullPath, Filename, Size, CompanyName, ProductName, FileDescription, FileVersion, Language, Added, Deleted, Reported
+                        cmd.CommandText = @"SELECT Id, FullPath, Filename, Size, CompanyName, ProductName, FileDescription, FileVersion, Language, Added, Deleted, Reported, IsInventoried
                             FROM app_inventory WHERE Deleted > @MinDate AND Reported = @MinDate";
                         cmd.Parameters.Add("@MinDate", DbType.DateTime).Value = Globals.EmptyDate;
                         SQLiteDataReader dr = cmd.ExecuteReader();
@@ -792,7 +793,7 @@ namespace Quadania.Client.Repository
                 {
                     using (SQLiteCommand cmd = cnn.CreateCommand())
                     {
-                        cmd.CommandText = @"SELECT Id, FullPath, Filename, Size, CompanyName, ProductName, FileDescription, FileVersion, Language, Added, Deleted, Reported from app_inventory
+                        cmd.CommandText = @"SELECT Id, FullPath, Filename, Size, CompanyName, ProductName, FileDescription, FileVersion, Language, Added, Deleted, Reported, IsInventoried from app_inventory
                             where Id = @id";
                         cmd.Parameters.Add("@id", DbType.Int32).Value = id;
                         SQLiteDataReader dr = cmd.ExecuteReader();
@@ -878,11 +879,12 @@ namespace Quadania.Client.Repository
                 {
                     using (SQLiteCommand cmd = cnn.CreateCommand())
                     {
-                        // Matches on pid alone. Every usage row with that pid gets the current
-                        // time as its end, including rows that had already ended earlier.
-                        cmd.CommandText = @"UPDATE app_usage SET ended = @currtime WHERE pid = @pid";
+                        // Matches the open usage row of that pid. Rows that already ended, of an
+                        // earlier process with the same pid, keep their end time.
+                        cmd.CommandText = @"UPDATE app_usage SET ended = @currtime WHERE pid = @pid AND ended = @MinDate";
                         cmd.Parameters.Add("@pid", DbType.Int32).Value = pid;
                         cmd.Parameters.Add("@currtime", DbType.DateTime).Value = GetDateTimeWithoutMillisecond(DateTime.Now);
+                        cmd.Parameters.Add("@MinDate", DbType.DateTime).Value = Globals.EmptyDate;
                         cmd.ExecuteNonQuery();
                     }
                     tran.Commit();
@@ -972,8 +974,9 @@ namespace Quadania.Client.Repository
 
                         // Returns only finished usage for apps whose inventory row has been
                         // reported. Usage of unreported apps stays in the table until the app
-                        // itself is reported.
-                        cmd.CommandText = @"SELECT au.id, au.filename, au.fullpath, au.user, au.pid, au.started, au.ended
+                        // itself is reported. DISTINCT returns each usage once when several
+                        // inventory rows (the same file at other paths) share its Id.
+                        cmd.CommandText = @"SELECT DISTINCT au.id, au.filename, au.fullpath, au.user, au.pid, au.started, au.ended
                             FROM app_usage au
                             JOIN app_inventory ai ON au.Id = ai.Id
                             WHERE au.ended > @MinDate AND ai.Reported > @MinDate
@@ -1054,7 +1057,7 @@ namespace Quadania.Client.Repository
                     {
                         // Ended <> EmptyDate keeps only finished usage. GROUP BY collapses many
                         // usage rows of the same app into one result.
-                        cmd.CommandText = @"SELECT ai.Id, ai.Filename, ai.Size, ai.CompanyName, ai.ProductName, ai.FileDescription, ai.FileVersion, ai.Language, ai.Added, ai.Deleted, ai.Reported FROM app_usage au
+                        cmd.CommandText = @"SELECT ai.Id, ai.FullPath, ai.Filename, ai.Size, ai.CompanyName, ai.ProductName, ai.FileDescription, ai.FileVersion, ai.Language, ai.Added, ai.Deleted, ai.Reported, ai.IsInventoried FROM app_usage au
                                         JOIN app_inventory ai
                                         ON au.id = ai.Id
                                         WHERE au.Ended <> @MinDate AND ai.Reported = @MinDate
@@ -1089,7 +1092,7 @@ namespace Quadania.Client.Repository
                     {
                         // Same grouping as above but with no filter, so open usage and reported
                         // apps are included.
-                        cmd.CommandText = @"SELECT ai.Id, ai.Filename, ai.Size, ai.CompanyName, ai.ProductName, ai.FileDescription, ai.FileVersion, ai.Language, ai.Added, ai.Deleted, ai.Reported FROM app_usage au
+                        cmd.CommandText = @"SELECT ai.Id, ai.FullPath, ai.Filename, ai.Size, ai.CompanyName, ai.ProductName, ai.FileDescription, ai.FileVersion, ai.Language, ai.Added, ai.Deleted, ai.Reported, ai.IsInventoried FROM app_usage au
                                         JOIN app_inventory ai
                                         ON au.id = ai.Id
                                         GROUP BY ai.id, ai.filename, ai.Size, ai.CompanyName, ai.ProductName, ai.FileDescription, ai.FileVersion, ai.Language";

@@ -74,6 +74,32 @@ namespace Quadania.Tests
         }
 
         [Fact]
+        public void SqliteReadsEveryColumnBackAndReturnsEachApplicationAndUsageOnce()
+        {
+            var db = new DbLocalRepository();
+            db.RemoveLocalDatabase();
+            // The same program at two paths shares its Id; a process id used again by a later process.
+            var app = new ApplicationInformation { Id = 21, FullPath = "/opt/a/tool.exe", Filename = "tool.exe", FileVersion = "2.0", IsInventoried = false };
+            var copy = new ApplicationInformation { Id = 21, FullPath = "/opt/b/tool.exe", Filename = "tool.exe", FileVersion = "2.0", IsInventoried = false };
+            db.SaveApplications(new List<ApplicationInformation> { app, copy });
+            var started = new DateTime(2026, 12, 1, 9, 0, 0);
+            db.SetApplicationUsageStart(new ApplicationUsage { Id = 21, Filename = "tool.exe", Pid = 7, Started = started, Ended = started.AddMinutes(30) });
+            db.SetApplicationUsageStart(new ApplicationUsage { Id = 21, Filename = "tool.exe", Pid = 7, Started = started.AddHours(1), Ended = Globals.EmptyDate });
+            db.SetApplicationUsageEnd(7);
+
+            Assert.Single(db.GetNewApplications(true));
+            foreach (var read in new[] { db.GetApplicationByName("tool.exe"), db.GetApplication(21), db.GetAllApplications()[0], Assert.Single(db.GetUsedApplicationsNotReported()), Assert.Single(db.GetUsedApplicationInformation()) })
+                Assert.Equal((21, true, false), (read.Id, read.FullPath.EndsWith("/tool.exe"), read.IsInventoried));
+            db.MarkApplicationsAsReported(new List<ApplicationInformation> { app });
+            var usage = db.GetApplicationUsage();
+            Assert.Equal(2, usage.Count);
+            Assert.Equal(started.AddMinutes(30), usage[0].Ended);
+            db.MarkApplicationAsDeleted(app);
+            Assert.False(Assert.Single(db.GetRemovedApplications()).IsInventoried);
+            db.RemoveLocalDatabase();
+        }
+
+        [Fact]
         public void GetWorkPostsTheStatusWithTheHeadersAndReturnsTheWork()
         {
             var computerId = Guid.NewGuid();
