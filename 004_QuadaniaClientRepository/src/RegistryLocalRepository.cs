@@ -80,10 +80,10 @@ namespace Quadania.Client.Repository
         /// <returns>Setting property value or null</returns>
         public string GetSetting(string key, bool isPolicyEnabled)
         {
-            // The policy path is read first, and any value found there is returned without looking
-            // at the plain settings path. The plain value is only used when the policy path has no
-            // string under this name.
-            string result = GetSetting(SETTINGSPOLICY, key);
+            // With isPolicyEnabled the policy path is read first, and any value found there is
+            // returned without looking at the plain settings path. The plain value is used when
+            // the flag is off or the policy path has no string under this name.
+            string result = isPolicyEnabled ? GetSetting(SETTINGSPOLICY, key) : null;
             if (result != null)
             {
                 return result;
@@ -398,6 +398,8 @@ namespace Quadania.Client.Repository
                 {
                     foreach (string subTreeName in tasks.GetSubKeyNames())
                     {
+                        // The subkey of the previous pass is closed before the next is opened.
+                        oneTask?.Close();
                         oneTask = tasks.OpenSubKey(subTreeName);
                         if (oneTask != null)
                         {
@@ -438,8 +440,7 @@ namespace Quadania.Client.Repository
             }
             finally
             {
-                // Only the subkey opened last is closed here. Task subkeys opened in earlier loop
-                // passes are each replaced by the next one without being closed.
+                // The subkey opened last is closed here; earlier ones were closed in the loop.
                 if (oneTask != null)
                 {
                     oneTask.Close();
@@ -723,17 +724,18 @@ namespace Quadania.Client.Repository
 
         /// <summary>
         /// Creates the subkey path if it is missing, then reopens it writable, because the returned
-        /// key from CreateSubKey is not kept. Exceptions propagate to the caller, which logs them.
+        /// key from CreateSubKey is closed at once. Exceptions propagate to the caller, which logs them.
         /// </summary>
         private void WriteValue(RegistryKey regKey, string subKey, RegistryValueKind valType, string name, object value)
         {
-            regKey.CreateSubKey(subKey);
+            regKey.CreateSubKey(subKey).Close();
             regKey.Flush();
             regKey = regKey.OpenSubKey(subKey, true);
 
             regKey.SetValue(name, value, valType);
 
             regKey.Flush();
+            regKey.Close();
         }
 
         private void SetStringValue(RegistryKey regKey, string name, string value)

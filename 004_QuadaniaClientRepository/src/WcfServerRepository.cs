@@ -115,7 +115,7 @@ namespace Quadania.Client.Repository
             }
             catch (Exception ex)
             {
-                this._logger.Error("Unable to send log to server: ", new object[] { ex.Message });
+                this._logger.Error("Unable to send log to server: {0}", new object[] { ex.Message });
             }
         }
 
