@@ -40,14 +40,15 @@ namespace Quadania.Client.Data
         }
 
         /// <summary>
-        /// Equality uses only FullPath and FileVersion, while GetHashCode also mixes in other
-        /// fields, so two equal objects can hash differently if those fields differ.
+        /// Equality compares the fields GetHashCode mixes in, so equal objects hash alike.
         /// </summary>
         public override bool Equals(object obj)
         {
             ApplicationInformation app = obj as ApplicationInformation;
 
-            return app != null && this.FullPath == app.FullPath && this.FileVersion == app.FileVersion;
+            return app != null && this.FullPath == app.FullPath && this.FileVersion == app.FileVersion
+                && this.CompanyName == app.CompanyName && this.FileDescription == app.FileDescription && this.Filename == app.Filename
+                && this.Language == app.Language && this.ProductName == app.ProductName && this.Size == app.Size;
         }
 
         /// <summary>

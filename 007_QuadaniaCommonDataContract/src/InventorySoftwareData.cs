@@ -43,12 +43,12 @@ namespace Quadania.Common.DataContract
 		}
 
 		/// <summary>
-		/// Equals compares references only. Distinct objects are never equal, whatever their fields
-		/// hold.
+		/// Equals compares ProductId, Name and Version, the fields the hash is built from.
 		/// </summary>
 		public override bool Equals(object obj)
 		{
-			return (obj is InventorySoftwareData) && (object)this == (object)(InventorySoftwareData)obj;
+			InventorySoftwareData data = obj as InventorySoftwareData;
+			return data != null && this.ProductId == data.ProductId && this.Name == data.Name && this.Version == data.Version;
 		}
 	}
 }

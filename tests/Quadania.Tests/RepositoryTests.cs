@@ -100,6 +100,17 @@ namespace Quadania.Tests
         }
 
         [Fact]
+        public void EqualRecordsAreOneInAHashSet()
+        {
+            // A rebuilt program: same path and version, another size (the inventory keys its records by hash).
+            var app = new ApplicationInformation { FullPath = "/opt/app.exe", FileVersion = "1.0", Size = 1000 };
+            var rebuilt = new ApplicationInformation { FullPath = "/opt/app.exe", FileVersion = "1.0", Size = 2000 };
+            Assert.Equal(new HashSet<ApplicationInformation> { app }.Contains(rebuilt), app.Equals(rebuilt));
+            var software = new InventorySoftwareData { ProductId = "P-1", Name = "Editor", Version = "2.1" };
+            Assert.Single(new HashSet<InventorySoftwareData> { software, new InventorySoftwareData { ProductId = "P-1", Name = "Editor", Version = "2.1" } });
+        }
+
+        [Fact]
         public void GetWorkPostsTheStatusWithTheHeadersAndReturnsTheWork()
         {
             var computerId = Guid.NewGuid();
