@@ -91,5 +91,10 @@ namespace Quadania.Common.DataContract
 
 			return eq;
 		}
+
+		public override int GetHashCode()
+		{
+			return string.Format("{0}-{1}-{2}-{3}", Name, Status, Version, Assignment).GetHashCode();
+		}
 	}
 }

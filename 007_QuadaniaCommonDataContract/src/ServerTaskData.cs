@@ -79,10 +79,10 @@ namespace Quadania.Common.DataContract
 
 		public ServerTaskData()
 		{            
-			// DateTime.Parse uses the current culture; the ISO format keeps these values the same
-			// in any culture.
-			LastRun = DateTime.Parse("1970-01-01 00:00");
-			NextRun = DateTime.Parse("2051-01-01 00:00");
+			// Parsed with the invariant culture, so the years are Gregorian whatever the calendar
+			// of the current culture.
+			LastRun = DateTime.Parse("1970-01-01 00:00", System.Globalization.CultureInfo.InvariantCulture);
+			NextRun = DateTime.Parse("2051-01-01 00:00", System.Globalization.CultureInfo.InvariantCulture);
 			HasRun = false;
 		}
 		public Guid Id { get; set; }
