@@ -39,18 +39,23 @@ namespace Quadania.Client.Logger
                 {
                     throw new OptionException("Missing required option -m=Message", "message");
                 }
+
+                // An application id, when given, must be GUID text
+                if (!string.IsNullOrEmpty(applicationId) && !Guid.TryParse(applicationId, out _))
+                {
+                    throw new OptionException("Invalid option -a=" + applicationId, "applicationId");
+                }
             }
             catch (OptionException oe)
             {
                 Console.WriteLine(oe.Message);
                 p.WriteOptionDescriptions(Console.Out);
-                // Bad input also exits with code 0, so callers cannot tell it apart from success
-                // by exit code.
-                Environment.Exit(0);
+                // Bad input exits with code 1, so callers can tell it apart from success by exit
+                // code.
+                Environment.Exit(1);
             }
 
-            // An empty or missing id maps to Guid.Empty; any other text must be a valid GUID or
-            // new Guid throws here, outside the try block.
+            // An empty or missing id maps to Guid.Empty; any other text was checked above.
             return (logLevel, message, string.IsNullOrEmpty(applicationId) ? Guid.Empty : new Guid(applicationId));
         }
     }

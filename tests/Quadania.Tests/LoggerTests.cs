@@ -58,7 +58,7 @@ namespace Quadania.Tests
             Assert.Equal((2, "text", Guid.Empty), (level, message, applicationId));
 
             var (exitCode, output) = TestProcess.Run("Quadania.Client.Logger.exe", "-l 4");
-            Assert.Equal(0, exitCode);
+            Assert.Equal(1, exitCode);
             Assert.Contains("Missing required option -m=Message", output);
             Assert.Contains("--applicationId", output);
         }
