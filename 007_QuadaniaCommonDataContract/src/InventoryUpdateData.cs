@@ -35,12 +35,12 @@ namespace Quadania.Common.DataContract
 		}
 
 		/// <summary>
-		/// Equals compares references only, so two separate objects with the same fields are not
-		/// equal even when their hashes match.
+		/// Equals compares HotFixId, Information and Type, the fields the hash is built from.
 		/// </summary>
 		public override bool Equals(object obj)
 		{
-			return (obj is InventoryUpdateData) && (object)this == (object)(InventoryUpdateData)obj;
+			InventoryUpdateData data = obj as InventoryUpdateData;
+			return data != null && this.HotFixId == data.HotFixId && this.Information == data.Information && this.Type == data.Type;
 		}
 	}
 }

@@ -108,6 +108,7 @@ namespace Quadania.Tests
             Assert.Equal(new HashSet<ApplicationInformation> { app }.Contains(rebuilt), app.Equals(rebuilt));
             var software = new InventorySoftwareData { ProductId = "P-1", Name = "Editor", Version = "2.1" };
             Assert.Single(new HashSet<InventorySoftwareData> { software, new InventorySoftwareData { ProductId = "P-1", Name = "Editor", Version = "2.1" } });
+            Assert.Single(new HashSet<InventoryUpdateData> { new InventoryUpdateData { HotFixId = "KB1", Type = "Update" }, new InventoryUpdateData { HotFixId = "KB1", Type = "Update" } });
         }
 
         [Fact]
