@@ -398,7 +398,7 @@ namespace Quadania.Tests
                     worker.UsageMetering();
                     WaitFor(() => db.HasApplicationInventoryEnded());
                     Assert.True(((System.Threading.Thread)Field(usage, "_worker")).Join(20000));
-                    Assert.DoesNotContain(log.GetEvents(), e => e.RenderedMessage.StartsWith("WMI process events"));
+                    Assert.Null(Field(usage, "_watcher"));
                     // The final report when metering stops.
                     var reporter = Field(Field(worker, "_reportService"), "_worker");
                     Call(worker, "StopMetering");

@@ -44,8 +44,10 @@ namespace Quadania.Tests
         {
             if (!File.Exists(LogFile))
                 return new List<JObject>();
-            return File.ReadAllLines(LogFile).Select(JObject.Parse)
-                .Where(r => method == null || (string)r["method"] == method).ToList();
+            // Read while the server may append (a shared read does not make its append fail); a line not yet ended is left out.
+            using (var reader = new StreamReader(new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd().Split('\n').Reverse().Skip(1).Reverse().Select(JObject.Parse)
+                    .Where(r => method == null || (string)r["method"] == method).ToList();
         }
 
         public void Dispose()
