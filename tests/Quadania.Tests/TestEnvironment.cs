@@ -45,9 +45,11 @@ namespace Quadania.Tests
             if (!File.Exists(LogFile))
                 return new List<JObject>();
             // Read while the server may append (a shared read does not make its append fail); a line not yet ended is left out.
+            string[] lines;
             using (var reader = new StreamReader(new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                return reader.ReadToEnd().Split('\n').Reverse().Skip(1).Reverse().Select(JObject.Parse)
-                    .Where(r => method == null || (string)r["method"] == method).ToList();
+                lines = reader.ReadToEnd().Split('\n');
+            return lines.Take(lines.Length - 1).Select(JObject.Parse)
+                .Where(r => method == null || (string)r["method"] == method).ToList();
         }
 
         public void Dispose()
