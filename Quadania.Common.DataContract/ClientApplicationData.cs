@@ -44,8 +44,7 @@ namespace Quadania.Common.DataContract
 		public bool PostponeTimePassed { get; set; }
 
 		/// <summary>
-		/// Values of Status. The server's codes are in no folder here: not installed 0, installed 1,
-		/// repairing 2.
+		/// Values of Status: not installed 0, installed 1, repairing 2.
 		/// </summary>
 		public static class ApplicationStatus
 		{
