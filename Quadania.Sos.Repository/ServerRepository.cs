@@ -825,7 +825,7 @@ namespace Quadania.Sos.Repository
             _uri = uri;
 
             string bindingType = "http";
-            int sortFiell = 10;
+            int sortField = 10;
 
             
 
@@ -834,17 +834,17 @@ namespace Quadania.Sos.Repository
                 if (uri.ToLower().StartsWith("net"))
                 {
                     bindingType = "tcp";
-                    sortFiell = 5;
+                    sortField = 5;
                 }
             else if (uri.ToLower().StartsWith("https"))
                 {
                     bindingType = "https";
-                    sortFiell = 9;
+                    sortField = 9;
                 }
             }
 
             _bindingType = bindingType;
-            _sortField = sortFiell;
+            _sortField = sortField;
         }
 
         public string Name
