@@ -671,17 +671,17 @@ namespace Quadania.Sos.Repository
 
         private List<EndpointInformation> GetEndpoints()
         {
-            var list = _endpoints.Select(e => e);
+            var ordered = _endpoints.Select(e => e);
             if (_lastBindingType == "tcp")
             {
-                list = list.OrderBy(x => x.SortField).ThenBy(x => Guid.NewGuid());
+                ordered = ordered.OrderBy(x => x.SortField).ThenBy(x => Guid.NewGuid());
             }
             else
             {
-                list = list.OrderByDescending(x => x.SortField).ThenBy(x => Guid.NewGuid());
+                ordered = ordered.OrderByDescending(x => x.SortField).ThenBy(x => Guid.NewGuid());
             }
 
-            var li = list.ToList();
+            var result = ordered.ToList();
 
             string lastEndpoint = _lastEndpoint;
             EndpointInformation lastEp = null;
@@ -690,12 +690,12 @@ namespace Quadania.Sos.Repository
             {
                 try
                 {
-                    lastEp = li.Where(e => e.URI == lastEndpoint).FirstOrDefault();
-                    var index = li.IndexOf(lastEp);
+                    lastEp = result.Where(e => e.URI == lastEndpoint).FirstOrDefault();
+                    var index = result.IndexOf(lastEp);
                     if (index > 0)
                     {
-                        li.Insert(0, lastEp);
-                        li.RemoveAt(index + 1);
+                        result.Insert(0, lastEp);
+                        result.RemoveAt(index + 1);
                     }
                 }
                 catch
@@ -704,7 +704,7 @@ namespace Quadania.Sos.Repository
                 }
             }
 
-            return li;
+            return result;
         }
 
 
