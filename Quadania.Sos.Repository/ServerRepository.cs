@@ -711,7 +711,7 @@ namespace Quadania.Sos.Repository
         private object InvokeMethod(string methodName, params object[] args)
         {
             object result = null;
-            List<string> exeptions = new List<string>();
+            List<string> errors = new List<string>();
 
             foreach (EndpointInformation ei in GetEndpoints())
             {
@@ -756,14 +756,14 @@ namespace Quadania.Sos.Repository
                 return result;
             }
 
-            if (exeptions.Count > 0)
+            if (errors.Count > 0)
             {
-                string exception = "InvokeMethod: ";
-                foreach (string s in exeptions)
+                string message = "InvokeMethod: ";
+                foreach (string error in errors)
                 {
-                    exception = exception + " " + s + " \n";
+                    message = message + " " + error + " \n";
                 }
-                throw new Exception(exception);
+                throw new Exception(message);
             }
             throw new Exception("Unable to handle the request.");
         }
