@@ -39,9 +39,9 @@ namespace Quadania.Sos.Repository
                 return;
             }
             _endpoints = new List<EndpointInformation>();
-            foreach (var x in endpointConfig.Split(','))
+            foreach (var endpoint in endpointConfig.Split(','))
             {
-                _endpoints.Add(new EndpointInformation("Sos", x.Trim()));
+                _endpoints.Add(new EndpointInformation("Sos", endpoint.Trim()));
             }
 
             // This catches a list that has no entries after the split.
@@ -198,14 +198,14 @@ namespace Quadania.Sos.Repository
             }
 
 
-            var list = new List<ComputerData>();
+            var result = new List<ComputerData>();
             foreach (var computerDataTiny in computers)
             {
                 // Entries with an empty Id or empty name are dropped. The returned list can
                 // therefore be empty even though the server returned items.
                 if (!computerDataTiny.Id.Equals(Guid.Empty) && !string.IsNullOrEmpty(computerDataTiny.Name))
                 {
-                    list.Add(new ComputerData
+                    result.Add(new ComputerData
                     {
                         Id = computerDataTiny.Id,
                         Name = computerDataTiny.Name
@@ -213,7 +213,7 @@ namespace Quadania.Sos.Repository
                 }
             }
 
-            return list;
+            return result;
         }
         #endregion
 
