@@ -592,8 +592,7 @@ namespace Quadania.Sos.Repository
             EndpointInformation lastEndpointItem = null;
 
             // The last endpoint is promoted only in read-write mode. _lastEndpoint is never set to
-            // a non-empty value in the code shown, so this branch only runs if another member sets
-            // it.
+            // a non-empty value in this class, so this branch does not run.
             if (!ReadOnly && String.IsNullOrWhiteSpace(lastEndpoint) == false)
             {
                 //
