@@ -671,17 +671,17 @@ namespace Quadania.Sos.Repository
 
         private List<EndpointInformation> GetEndpoints()
         {
-            var list = _endpoints.Select(e => e);
+            var ordered = _endpoints.Select(e => e);
             if (_lastBindingType == "tcp")
             {
-                list = list.OrderBy(x => x.SortField).ThenBy(x => Guid.NewGuid());
+                ordered = ordered.OrderBy(x => x.SortField).ThenBy(x => Guid.NewGuid());
             }
             else
             {
-                list = list.OrderByDescending(x => x.SortField).ThenBy(x => Guid.NewGuid());
+                ordered = ordered.OrderByDescending(x => x.SortField).ThenBy(x => Guid.NewGuid());
             }
 
-            var li = list.ToList();
+            var result = ordered.ToList();
 
             string lastEndpoint = _lastEndpoint;
             EndpointInformation lastEp = null;
@@ -690,12 +690,12 @@ namespace Quadania.Sos.Repository
             {
                 try
                 {
-                    lastEp = li.Where(e => e.URI == lastEndpoint).FirstOrDefault();
-                    var index = li.IndexOf(lastEp);
+                    lastEp = result.Where(e => e.URI == lastEndpoint).FirstOrDefault();
+                    var index = result.IndexOf(lastEp);
                     if (index > 0)
                     {
-                        li.Insert(0, lastEp);
-                        li.RemoveAt(index + 1);
+                        result.Insert(0, lastEp);
+                        result.RemoveAt(index + 1);
                     }
                 }
                 catch
@@ -704,14 +704,14 @@ namespace Quadania.Sos.Repository
                 }
             }
 
-            return li;
+            return result;
         }
 
 
         private object InvokeMethod(string methodName, params object[] args)
         {
             object result = null;
-            List<string> exeptions = new List<string>();
+            List<string> errors = new List<string>();
 
             foreach (EndpointInformation ei in GetEndpoints())
             {
@@ -756,14 +756,14 @@ namespace Quadania.Sos.Repository
                 return result;
             }
 
-            if (exeptions.Count > 0)
+            if (errors.Count > 0)
             {
-                string exception = "InvokeMethod: ";
-                foreach (string s in exeptions)
+                string message = "InvokeMethod: ";
+                foreach (string error in errors)
                 {
-                    exception = exception + " " + s + " \n";
+                    message = message + " " + error + " \n";
                 }
-                throw new Exception(exception);
+                throw new Exception(message);
             }
             throw new Exception("Unable to handle the request.");
         }
@@ -825,7 +825,7 @@ namespace Quadania.Sos.Repository
             _uri = uri;
 
             string bindingType = "http";
-            int sortFiell = 10;
+            int sortField = 10;
 
             
 
@@ -834,17 +834,17 @@ namespace Quadania.Sos.Repository
                 if (uri.ToLower().StartsWith("net"))
                 {
                     bindingType = "tcp";
-                    sortFiell = 5;
+                    sortField = 5;
                 }
             else if (uri.ToLower().StartsWith("https"))
                 {
                     bindingType = "https";
-                    sortFiell = 9;
+                    sortField = 9;
                 }
             }
 
             _bindingType = bindingType;
-            _sortField = sortFiell;
+            _sortField = sortField;
         }
 
         public string Name
