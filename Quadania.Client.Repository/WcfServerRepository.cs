@@ -66,11 +66,11 @@ namespace Quadania.Client.Repository
                 try
                 {
                     lastWorkingEndpoint = endpoints.Where(e => e.URI == lastEndpoint).FirstOrDefault();
-                    int i1ndex = endpoints.IndexOf(lastWorkingEndpoint);
-                    if (i1ndex > 0)
+                    int index = endpoints.IndexOf(lastWorkingEndpoint);
+                    if (index > 0)
                     {
                         endpoints.Insert(0, lastWorkingEndpoint);
-                        endpoints.RemoveAt(i1ndex + 1);
+                        endpoints.RemoveAt(index + 1);
                     }
                 }
                 catch
@@ -422,7 +422,7 @@ namespace Quadania.Client.Repository
             throw new NotImplementedException();
         }
 
-        public UserApplicationStatus GetApplicationStatusForUser(Guid computerId, Guid applicationId, string username)
+        public UserApplicationStatus GetApplicationStatusForUser(Guid computerId, Guid applicationId, string sid)
         {
             throw new NotImplementedException();
         }
