@@ -699,7 +699,7 @@ namespace Quadania.Client.Repository
             // Endpoints with a higher SortField are tried first; ties are shuffled with a fresh
             // Guid per call, so equal-priority servers share load in random order rather than
             // always hitting the first listed one.
-            var unsortedEndpoints = _endpoints.OrderByDescending(x => x.SortField).ThenBy(_ => Guid.NewGuid()).ToList();
+            var endpoints = _endpoints.OrderByDescending(x => x.SortField).ThenBy(_ => Guid.NewGuid()).ToList();
 
             var lastEndpoint = _localRepository.GetProperty("LastEndpoint");
             EndpointInformation match = null;
@@ -711,17 +711,17 @@ namespace Quadania.Client.Repository
                 {
                     // If LastEndpoint no longer matches any configured URI, match is null and
                     // IndexOf returns -1, so the list keeps its sorted order.
-                    match = unsortedEndpoints.Where(e => e.URI == lastEndpoint).FirstOrDefault();
-                    int index = unsortedEndpoints.IndexOf(match);
+                    match = endpoints.Where(e => e.URI == lastEndpoint).FirstOrDefault();
+                    int index = endpoints.IndexOf(match);
                     // Index 0 means the remembered endpoint is already first, so nothing moves.
                     // Example: with [A, B, C] and LastEndpoint = C, index is 2; inserting C at 0
                     // gives [C, A, B, C], and removing index 3 gives [C, A, B].
                     if (index > 0)
                     {
-                        unsortedEndpoints.Insert(0, match);
+                        endpoints.Insert(0, match);
                         // The insert shifted every later item by one, so the old copy now sits at
                         // index + 1, not index.
-                        unsortedEndpoints.RemoveAt(index + 1);
+                        endpoints.RemoveAt(index + 1);
                     }
                 }
                 catch
@@ -732,7 +732,7 @@ namespace Quadania.Client.Repository
                 }
             }
 
-            return unsortedEndpoints;
+            return endpoints;
         }
 
         private string GetMethodEndpoint(string uri, string methodName)
