@@ -89,9 +89,7 @@ namespace Quadania.Client.Repository
                 return result;
             }
 
-            result = GetSetting(SETTINGS, key);
-
-            return result;
+            return GetSetting(SETTINGS, key);
         }
 
         /// <summary>
@@ -101,8 +99,7 @@ namespace Quadania.Client.Repository
         /// <returns>Setting property value or null</returns>
         public string GetSetting(string key)
         {
-            string result = GetSetting(SETTINGS, key);
-            return result;
+            return GetSetting(SETTINGS, key);
         }
 
         /// <summary>
