@@ -274,7 +274,7 @@ namespace Quadania.Client.Repository
         /// <returns>All application information entries</returns>
         public List<ApplicationInformation> GetAllApplications()
         {
-            List<ApplicationInformation> list = new List<ApplicationInformation>();
+            List<ApplicationInformation> applications = new List<ApplicationInformation>();
             using (var cnn = new SQLiteConnection(GetConnectionString()))
             {
                 cnn.Open();
@@ -289,14 +289,14 @@ namespace Quadania.Client.Repository
                         while (dr.Read())
                         {
                             ApplicationInformation app = CreateApplicationFromDataReader(dr);
-                            list.Add(app);
+                            applications.Add(app);
                         }
                     }
                     tran.Commit();
                 }
 
             }
-            return list;
+            return applications;
         }
 
         /// <summary>
@@ -613,7 +613,7 @@ namespace Quadania.Client.Repository
         /// <param name="onlyUsed">If set to true only used applications are returned</param>
         public List<ApplicationInformation> GetNewApplications(bool onlyUsed)
         {
-            List<ApplicationInformation> list = new List<ApplicationInformation>();
+            List<ApplicationInformation> applications = new List<ApplicationInformation>();
             using (var cnn = new SQLiteConnection(GetConnectionString()))
             {
                 cnn.Open();
@@ -648,13 +648,13 @@ namespace Quadania.Client.Repository
                         while (dr.Read())
                         {
                             ApplicationInformation app = CreateApplicationFromDataReader(dr);
-                            list.Add(app);
+                            applications.Add(app);
                         }
                     }
                     tran.Commit();
                 }
             }
-            return list;
+            return applications;
         }
 
         /// <summary>
@@ -695,7 +695,7 @@ namespace Quadania.Client.Repository
         /// </summary>
         public List<ApplicationInformation> GetRemovedApplications()
         {
-            List<ApplicationInformation> list = new List<ApplicationInformation>();
+            List<ApplicationInformation> applications = new List<ApplicationInformation>();
             using (var cnn = new SQLiteConnection(GetConnectionString()))
             {
                 cnn.Open();
@@ -713,13 +713,13 @@ namespace Quadania.Client.Repository
                         while (dr.Read())
                         {
                             ApplicationInformation app = CreateApplicationFromDataReader(dr);
-                            list.Add(app);
+                            applications.Add(app);
                         }
                     }
                     tran.Commit();
                 }
             }
-            return list;
+            return applications;
         }
 
         /// <summary>
@@ -1047,7 +1047,7 @@ namespace Quadania.Client.Repository
         /// <returns>List of application information entries</returns>
         public List<ApplicationInformation> GetUsedApplicationsNotReported()
         {
-            List<ApplicationInformation> list = new List<ApplicationInformation>();
+            List<ApplicationInformation> applications = new List<ApplicationInformation>();
             using (var cnn = new SQLiteConnection(GetConnectionString()))
             {
                 cnn.Open();
@@ -1067,13 +1067,13 @@ namespace Quadania.Client.Repository
                         while (dr.Read())
                         {
                             ApplicationInformation app = CreateApplicationFromDataReader(dr);
-                            list.Add(app);
+                            applications.Add(app);
                         }
                     }
                     tran.Commit();
                 }
             }
-            return list;
+            return applications;
         }
 
         /// <summary>
@@ -1082,7 +1082,7 @@ namespace Quadania.Client.Repository
         /// <returns>List of application information entries</returns>
         public List<ApplicationInformation> GetUsedApplicationInformation()
         {
-            List<ApplicationInformation> list = new List<ApplicationInformation>();
+            List<ApplicationInformation> applications = new List<ApplicationInformation>();
             using (var cnn = new SQLiteConnection(GetConnectionString()))
             {
                 cnn.Open();
@@ -1100,13 +1100,13 @@ namespace Quadania.Client.Repository
                         while (dr.Read())
                         {
                             ApplicationInformation app = CreateApplicationFromDataReader(dr);
-                            list.Add(app);
+                            applications.Add(app);
                         }
                     }
                     tran.Commit();
                 }
             }
-            return list;
+            return applications;
         }
 
         /// <summary>
