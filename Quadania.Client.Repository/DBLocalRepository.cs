@@ -21,7 +21,7 @@ namespace Quadania.Client.Repository
         private readonly IsolationLevel _insertIsolationLevel = IsolationLevel.Serializable;
         private readonly IsolationLevel _deleteIsolationLevel = IsolationLevel.Serializable;
 
-        public void DBLocalRepository()
+        public DbLocalRepository()
         {
 
         }
