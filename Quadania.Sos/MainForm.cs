@@ -1265,7 +1265,7 @@ namespace Quadania.Sos
             this._logger.Debug("ApplySOS() applying sos files and building bootstore");
 
             // Generate path to part.cmd
-            string sosCameraWimCmdFilePath = Path.Combine(Application.StartupPath, COMMANDFILE);
+            string sosCommandFilePath = Path.Combine(Application.StartupPath, COMMANDFILE);
 
             // Get boot store command from server
             string bootStoreCommand = this._serverRepository.GetBootStoreCommand(this._computerInformation, this._isUEFI);
@@ -1350,15 +1350,15 @@ namespace Quadania.Sos
             }
 
             this.SetStatus(
-                $"Write SOS command file to path: {sosCameraWimCmdFilePath}",
+                $"Write SOS command file to path: {sosCommandFilePath}",
                 "Apply support system",
                 3,
                 false);
 
-            if (this._fileHandler.WriteFile(sosCameraWimCmdFilePath, bootStoreCommand))
+            if (this._fileHandler.WriteFile(sosCommandFilePath, bootStoreCommand))
             {
                 int retval = this._systemService.RunApplication(
-                    sosCameraWimCmdFilePath,
+                    sosCommandFilePath,
                     "",
                     Application.StartupPath,
                     false,
@@ -1368,7 +1368,7 @@ namespace Quadania.Sos
                 if (retval != 0)
                 {
                     throw new SosException(
-                        $"Failed to execute commandfile {sosCameraWimCmdFilePath} with error {retval}.");
+                        $"Failed to execute commandfile {sosCommandFilePath} with error {retval}.");
                 }
             }
             else
