@@ -1459,7 +1459,7 @@ namespace Quadania.Sos
         {
             var source = BCDPATH;
             var destination = Path.Combine(Path.GetDirectoryName(BCDPATH), "SOS");
-            var copyLocation1 = Path.Combine(Path.GetDirectoryName(BCDPATH), "MAIN");
+            var mainDestination = Path.Combine(Path.GetDirectoryName(BCDPATH), "MAIN");
 
             if (isUEFI)
             {
@@ -1467,7 +1467,7 @@ namespace Quadania.Sos
             }
 
             this._fileHandler.CopyFile(source, destination);
-            this._fileHandler.CopyFile(source, copyLocation1);
+            this._fileHandler.CopyFile(source, mainDestination);
 
             string cmdLine =
                 $"BCDEDIT /store {destination} /default " + "{5b595eec-a5c8-11db-92a8-0030058ccaf1}";
