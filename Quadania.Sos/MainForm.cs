@@ -1664,13 +1664,13 @@ namespace Quadania.Sos
 
         private void Sleep(int milliSeconds)
         {
-            int miliseconds = 1000;
-            float seconds = milliSeconds / (float)miliseconds;
+            int oneSecond = 1000;
+            float seconds = milliSeconds / (float)oneSecond;
             
             for (int i = 0; i < seconds; i++)
             {
                 Application.DoEvents();
-                Thread.Sleep(miliseconds);
+                Thread.Sleep(oneSecond);
             }
         }
         #endregion
