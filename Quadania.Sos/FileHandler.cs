@@ -475,11 +475,11 @@ namespace Quadania.Sos
                 xmlNodeList = xml.SelectNodes("/multistatus/response/href");
             }
 
-            foreach (XmlNode a in xmlNodeList)
+            foreach (XmlNode href in xmlNodeList)
             {
-                if (!a.InnerText.Trim().EndsWith("/"))
+                if (!href.InnerText.Trim().EndsWith("/"))
                 {
-                    responseList.Add(a.InnerText);
+                    responseList.Add(href.InnerText);
                 }
             }
 
@@ -521,11 +521,11 @@ namespace Quadania.Sos
                 xmlNodeList = xml.SelectNodes("/multistatus/response/href");
             }
 
-            foreach (XmlNode a in xmlNodeList)
+            foreach (XmlNode href in xmlNodeList)
             {
-                if (a.InnerText.Trim().EndsWith("/") && a.InnerText != address)
+                if (href.InnerText.Trim().EndsWith("/") && href.InnerText != address)
                 {
-                    responseList.Add(a.InnerText);
+                    responseList.Add(href.InnerText);
                 }
             }
 
