@@ -107,9 +107,9 @@ namespace Quadania.Sos
 
         /// <summary>
         /// Checks only that the drive roots exist. S: and C: are always required, and Y: only when
-        /// uEFI is true. Every check runs, so all missing drives are logged.
+        /// isUEFI is true. Every check runs, so all missing drives are logged.
         /// </summary>
-        public bool HasPartions(bool uEFI)
+        public bool HasPartions(bool isUEFI)
         {
             var result = true;
             _logger.Debug("HasPartions() Verify that partitions is accessible.");
@@ -126,7 +126,7 @@ namespace Quadania.Sos
                 result = false;
             }
 
-            if (uEFI && !Directory.Exists("Y:\\"))
+            if (isUEFI && !Directory.Exists("Y:\\"))
             {
                 _logger.Error("Partition Y: is not accessible");
                 result = false;

@@ -7,7 +7,7 @@ namespace Quadania.Sos
     {
         string GetTextFileData(string path);
         bool WriteFile(string path, string contents);
-        bool HasPartions(bool uEFI);
+        bool HasPartions(bool isUEFI);
         bool CopyFile(string source, string destination);
         bool CopyFolders(string source, string destination, bool overWriteExistingFiles);
         bool DeleteFileIfExists(string path);
