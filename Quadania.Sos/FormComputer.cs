@@ -167,10 +167,9 @@ namespace Quadania.Sos
             // This blocks repeat clicks while the request runs. It is turned back on only on
             // failure.
             buttonSetName.Enabled = false; 
-            var computer = new ComputerData();
             // The chosen server record receives this machine's MAC address and UUID before it is
             // sent.
-            computer = (ComputerData)comboBoxComputers.SelectedItem;
+            var computer = (ComputerData)comboBoxComputers.SelectedItem;
             computer.MACAddress = _computer.MACAddress;
             computer.Uuid = _computer.Uuid; 
 
