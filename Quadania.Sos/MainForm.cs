@@ -742,7 +742,7 @@ namespace Quadania.Sos
                 // Check ignore SMB fails
                 if (ConfigurationManager.AppSettings["IgnoreSMBFailes"] != null)
                 {
-                    bool.TryParse(ConfigurationManager.AppSettings["IgnoreSMBFailes"].ToString(), out this._ignoreSMBFails);
+                    bool.TryParse(ConfigurationManager.AppSettings["IgnoreSMBFailes"], out this._ignoreSMBFails);
                 }
 
                 // Get platform
