@@ -440,7 +440,7 @@ namespace Quadania.Sos
             try
             {
                 if (status != null && this._serverRepository != null && this._computerInformation != null &&
-                    this._computerInformation != null && this._computerInformation.Id != Guid.Empty)
+                    this._computerInformation.Id != Guid.Empty)
                 {
                     _serverRepository.LogToDB(this._computerInformation, (int)status, message);
                 }
