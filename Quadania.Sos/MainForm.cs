@@ -440,7 +440,7 @@ namespace Quadania.Sos
             try
             {
                 if (status != null && this._serverRepository != null && this._computerInformation != null &&
-                    this._computerInformation != null && this._computerInformation.Id != Guid.Empty)
+                    this._computerInformation.Id != Guid.Empty)
                 {
                     _serverRepository.LogToDB(this._computerInformation, (int)status, message);
                 }
@@ -742,7 +742,7 @@ namespace Quadania.Sos
                 // Check ignore SMB fails
                 if (ConfigurationManager.AppSettings["IgnoreSMBFailes"] != null)
                 {
-                    bool.TryParse(ConfigurationManager.AppSettings["IgnoreSMBFailes"].ToString(), out this._ignoreSMBFails);
+                    bool.TryParse(ConfigurationManager.AppSettings["IgnoreSMBFailes"], out this._ignoreSMBFails);
                 }
 
                 // Get platform
@@ -1265,7 +1265,7 @@ namespace Quadania.Sos
             this._logger.Debug("ApplySOS() applying sos files and building bootstore");
 
             // Generate path to part.cmd
-            string sosCameraWimCmdFilePath = Path.Combine(Application.StartupPath, COMMANDFILE);
+            string sosCommandFilePath = Path.Combine(Application.StartupPath, COMMANDFILE);
 
             // Get boot store command from server
             string bootStoreCommand = this._serverRepository.GetBootStoreCommand(this._computerInformation, this._isUEFI);
@@ -1350,15 +1350,15 @@ namespace Quadania.Sos
             }
 
             this.SetStatus(
-                $"Write SOS command file to path: {sosCameraWimCmdFilePath}",
+                $"Write SOS command file to path: {sosCommandFilePath}",
                 "Apply support system",
                 3,
                 false);
 
-            if (this._fileHandler.WriteFile(sosCameraWimCmdFilePath, bootStoreCommand))
+            if (this._fileHandler.WriteFile(sosCommandFilePath, bootStoreCommand))
             {
                 int retval = this._systemService.RunApplication(
-                    sosCameraWimCmdFilePath,
+                    sosCommandFilePath,
                     "",
                     Application.StartupPath,
                     false,
@@ -1368,7 +1368,7 @@ namespace Quadania.Sos
                 if (retval != 0)
                 {
                     throw new SosException(
-                        $"Failed to execute commandfile {sosCameraWimCmdFilePath} with error {retval}.");
+                        $"Failed to execute commandfile {sosCommandFilePath} with error {retval}.");
                 }
             }
             else
@@ -1459,7 +1459,7 @@ namespace Quadania.Sos
         {
             var source = BCDPATH;
             var destination = Path.Combine(Path.GetDirectoryName(BCDPATH), "SOS");
-            var copyLocation1 = Path.Combine(Path.GetDirectoryName(BCDPATH), "MAIN");
+            var mainDestination = Path.Combine(Path.GetDirectoryName(BCDPATH), "MAIN");
 
             if (isUEFI)
             {
@@ -1467,7 +1467,7 @@ namespace Quadania.Sos
             }
 
             this._fileHandler.CopyFile(source, destination);
-            this._fileHandler.CopyFile(source, copyLocation1);
+            this._fileHandler.CopyFile(source, mainDestination);
 
             string cmdLine =
                 $"BCDEDIT /store {destination} /default " + "{5b595eec-a5c8-11db-92a8-0030058ccaf1}";
@@ -1664,13 +1664,13 @@ namespace Quadania.Sos
 
         private void Sleep(int milliSeconds)
         {
-            int miliseconds = 1000;
-            float seconds = milliSeconds / (float)miliseconds;
+            int oneSecond = 1000;
+            float seconds = milliSeconds / (float)oneSecond;
             
             for (int i = 0; i < seconds; i++)
             {
                 Application.DoEvents();
-                Thread.Sleep(miliseconds);
+                Thread.Sleep(oneSecond);
             }
         }
         #endregion
