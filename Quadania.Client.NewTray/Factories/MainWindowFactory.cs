@@ -127,14 +127,14 @@ namespace Quadania.Client.NewTray.Factories
         /// <summary>
         /// Act on a received pipe command
         /// </summary>
-        /// <param name="c">The command</param>
-        private void ActOnPipeCommand(EPipeCommands c)
+        /// <param name="command">The command</param>
+        private void ActOnPipeCommand(EPipeCommands command)
         {
             // Commands arrive on the pipe server thread, so all window access is marshalled to the
             // UI dispatcher.
             Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new ThreadStart(() =>
             {
-                switch (c)
+                switch (command)
                 {
                     case EPipeCommands.None:
                         break;
@@ -389,12 +389,12 @@ namespace Quadania.Client.NewTray.Factories
         /// these menu items exist only in debug builds.
         /// </summary>
         [Conditional("DEBUG")]
-        private void AddDebugMenuItems(ContextMenu _iconmenu)
+        private void AddDebugMenuItems(ContextMenu iconMenu)
         {
-            _iconmenu.MenuItems.Add("-");
-            _iconmenu.MenuItems.Add(new MenuItem("Restart", ShowRestartWindow));
-            _iconmenu.MenuItems.Add(new MenuItem("Energy Shutdown", ShowEnergyShutdown));
-            _iconmenu.MenuItems.Add(new MenuItem(Resources.LocalizedText.Exit, Exit));
+            iconMenu.MenuItems.Add("-");
+            iconMenu.MenuItems.Add(new MenuItem("Restart", ShowRestartWindow));
+            iconMenu.MenuItems.Add(new MenuItem("Energy Shutdown", ShowEnergyShutdown));
+            iconMenu.MenuItems.Add(new MenuItem(Resources.LocalizedText.Exit, Exit));
         }
 
         private void Closing(object sender, CancelEventArgs e)
@@ -407,16 +407,16 @@ namespace Quadania.Client.NewTray.Factories
 
         private ContextMenu CreateMenu()
         {
-            var _iconmenu = new ContextMenu();
+            var iconMenu = new ContextMenu();
 
             if (_settings.ShowMyquadaNia())
-                _iconmenu.MenuItems.Add(new MenuItem(_settings.GetApplicationTitle(), ShowMainWindow));
+                iconMenu.MenuItems.Add(new MenuItem(_settings.GetApplicationTitle(), ShowMainWindow));
 
-            _iconmenu.MenuItems.Add(new MenuItem(Resources.LocalizedText.ShowStatus, ShowStatus));
+            iconMenu.MenuItems.Add(new MenuItem(Resources.LocalizedText.ShowStatus, ShowStatus));
             messageMenuItem = new MenuItem(Resources.LocalizedText.ShowMessages, ShowMessages);
-            _iconmenu.MenuItems.Add(messageMenuItem);
+            iconMenu.MenuItems.Add(messageMenuItem);
 
-            return _iconmenu;
+            return iconMenu;
         }
 
         private void Exit(object sender, System.EventArgs e)
@@ -572,7 +572,7 @@ namespace Quadania.Client.NewTray.Factories
         private void SetupTimers()
         {
             _serviceWorkingTimer = new DispatcherTimer { Interval = new TimeSpan(0, 0, 0, 0, ICON_SHIFT_TIMEOUT) };
-            _serviceWorkingTimer.Tick += Timer_Tick;
+            _serviceWorkingTimer.Tick += ServiceWorkingTimer_Tick;
 
             // The short initial interval makes the first message check happen soon after start.
             _messageTimer = new Timer { Interval = MESSAGE_POPUP_TIMEOUT };
@@ -802,7 +802,7 @@ namespace Quadania.Client.NewTray.Factories
             _notifyIcon.ShowBalloonTip(10000);
         }
 
-        private void Timer_Tick(object sender, EventArgs e)
+        private void ServiceWorkingTimer_Tick(object sender, EventArgs e)
         {
             // The index wraps to 0 after the last frame, so the animation loops as long as the
             // timer runs.
@@ -821,18 +821,18 @@ namespace Quadania.Client.NewTray.Factories
         /// <summary>
         /// Interpret a byte received from the pipe server as a command
         /// </summary>
-        /// <param name="v">Int to be converted</param>
+        /// <param name="value">Int to be converted</param>
         /// <returns>Interpreted command (It will be None if no match has been found)</returns>
-        EPipeCommands InterpretePipeCommand(int v)
+        EPipeCommands InterpretePipeCommand(int value)
         {
-            EPipeCommands res;
+            EPipeCommands command;
 
             // The numeric value is parsed as text. Any value that fails to parse becomes None,
             // which ActOnPipeCommand ignores.
-            if (!Enum.TryParse($"{v}", out res))
+            if (!Enum.TryParse($"{value}", out command))
                 return EPipeCommands.None;
 
-            return res;
+            return command;
         }
 
         /// <summary>
