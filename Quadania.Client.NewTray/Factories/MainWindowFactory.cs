@@ -487,8 +487,7 @@ namespace Quadania.Client.NewTray.Factories
 
             // If any message is urgent, only the urgent ones are returned and the flag is true.
             // Otherwise all remaining messages are returned with false.
-            var urgentCount = messages.Count(m => m.Urgent);
-            if (urgentCount > 0)
+            if (messages.Count(m => m.Urgent) > 0)
             {
                 urgent = true;
                 messages = messages.Where(m => m.Urgent).ToList();
@@ -799,7 +798,7 @@ namespace Quadania.Client.NewTray.Factories
         }
         private void ShowStatus(object sender, EventArgs e)
         {
-            _notifyIcon.ShowBalloonTip(10000);
+            _notifyIcon.ShowBalloonTip(BALLON_TIMEOUT);
         }
 
         private void ServiceWorkingTimer_Tick(object sender, EventArgs e)
