@@ -168,8 +168,8 @@ namespace Quadania.Client.NewTray.ModelBuilder
         {
             return () =>
             {
-                var p = $"{Environment.SystemDirectory}\\perfmon.exe";
-                _systemService.RunApplication(p, $"/rel", "", false, false, 1000);
+                var perfmonPath = $"{Environment.SystemDirectory}\\perfmon.exe";
+                _systemService.RunApplication(perfmonPath, "/rel", "", false, false, 1000);
             };
         }
 
@@ -177,10 +177,10 @@ namespace Quadania.Client.NewTray.ModelBuilder
         {
             return () =>
             {
-                var p = new Process();
-                p.StartInfo.FileName = "cmd.exe";
-                p.StartInfo.Arguments = "/K cd\\";
-                p.Start();
+                var process = new Process();
+                process.StartInfo.FileName = "cmd.exe";
+                process.StartInfo.Arguments = "/K cd\\";
+                process.Start();
             };
         }
 
@@ -189,7 +189,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
             return () =>
             {
                 // The IP is read once and written into both mail variants.
-                var sel = GetIpAddress();
+                var ipAddress = GetIpAddress();
 
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
@@ -206,7 +206,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
 
                     sb.AppendLine(LocalizedText.Username + ": " + _systemService.GetCurrentProcessUser());
                     sb.AppendLine(LocalizedText.ComputerName + ": " + _systemService.GetComputerName());
-                    sb.AppendLine(LocalizedText.IPAddress + ": " + sel);
+                    sb.AppendLine(LocalizedText.IPAddress + ": " + ipAddress);
                     sb.AppendLine(LocalizedText.OperatingSystem + ": " + _systemService.GetOperatingsystemEdition());
                     sb.AppendLine(LocalizedText.ClientVersion + ": " + System.Windows.Forms.Application.ProductVersion);
 
@@ -251,14 +251,14 @@ namespace Quadania.Client.NewTray.ModelBuilder
 
                 sb.Append(LocalizedText.Username + ": " + _systemService.GetCurrentProcessUser() + Globals.Newline);
                 sb.Append(LocalizedText.ComputerName + ": " + _systemService.GetComputerName() + Globals.Newline);
-                sb.Append(LocalizedText.IPAddress + ": " + sel + Globals.Newline);
+                sb.Append(LocalizedText.IPAddress + ": " + ipAddress + Globals.Newline);
                 sb.Append(LocalizedText.OperatingSystem + ": " + _systemService.GetOperatingsystemEdition() + Globals.Newline);
                 sb.Append(LocalizedText.ClientVersion + ": " + System.Windows.Forms.Application.ProductVersion + Globals.Newline);
 
-                var p = new Process();
+                var process = new Process();
                 // Subject and body are put into the link without URL encoding.
-                p.StartInfo.FileName = string.Format("mailto:{0}?subject={1}&body={2}", _settingsHelper.GetSupportEmailAdress(), LocalizedText.buttonContactSupport, sb);
-                p.Start();
+                process.StartInfo.FileName = string.Format("mailto:{0}?subject={1}&body={2}", _settingsHelper.GetSupportEmailAdress(), LocalizedText.buttonContactSupport, sb);
+                process.Start();
             };
         }
 
@@ -300,13 +300,13 @@ namespace Quadania.Client.NewTray.ModelBuilder
         {
             return () =>
             {
-                var p = new Process();
+                var process = new Process();
                 try
                 {
                     // The configured command is started as given, through the shell, so it may be
                     // a program, a file or a URL.
-                    p.StartInfo.FileName = command;
-                    p.Start();
+                    process.StartInfo.FileName = command;
+                    process.Start();
                 }
                 catch (Exception ex)
                 {
@@ -335,14 +335,14 @@ namespace Quadania.Client.NewTray.ModelBuilder
         /// </summary>
         private string GetStatusColor(long available, long total)
         {
-            float f = ((float)(total - available) / (float)total);
+            float usedShare = ((float)(total - available) / total);
             string color = "Green";
-            if (f > 0.8)
+            if (usedShare > 0.8)
             {
                 color = "Orange";
             }
 
-            if (f > 0.9)
+            if (usedShare > 0.9)
             {
                 color = "Red";
             }
