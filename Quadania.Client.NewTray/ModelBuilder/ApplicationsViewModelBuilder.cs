@@ -64,8 +64,8 @@ namespace Quadania.Client.NewTray.ModelBuilder
         /// Reading this goes through ComputerId, so it can call the settings helper and publish
         /// ComputerIdStatus.Missing.
         /// </summary>
-        private bool _hasValidComputerId => ComputerId != Guid.Empty;
-        private string _userName => Environment.UserName;
+        private bool HasValidComputerId => ComputerId != Guid.Empty;
+        private string UserName => Environment.UserName;
 
         public IApplicationsViewModel Build()
         {
@@ -80,11 +80,11 @@ namespace Quadania.Client.NewTray.ModelBuilder
             return viewModel;
         }
 
-        private void UnsubcribeModel(ObservableCollection<IApplicationViewModel> model)
+        private void UnsubcribeModel(ObservableCollection<IApplicationViewModel> viewModels)
         {
-            if (model == null) return;
+            if (viewModels == null) return;
 
-            foreach (var a in model)
+            foreach (var a in viewModels)
             {
                 a.Unsubscribe();
             }
@@ -102,7 +102,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
             {
                 var clientApplicationDatas = new List<ClientApplicationData>();
 
-                if (!_hasValidComputerId)
+                if (!HasValidComputerId)
                 {
                     _currentAppViewModels = UnsubscribeAndRefresh(_currentAppViewModels, clientApplicationDatas);
                     return _currentAppViewModels;
@@ -139,7 +139,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
             {
                 var clientApplicationDatas = new List<ClientApplicationData>();
 
-                if (!_hasValidComputerId)
+                if (!HasValidComputerId)
                 {
                     _currentOptionalAppViewModels = UnsubscribeAndRefresh(_currentOptionalAppViewModels, clientApplicationDatas);
                     return _currentOptionalAppViewModels;
@@ -169,7 +169,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
                 var clientApplicationDatas = new List<ClientApplicationData>();
                 // With request applications turned off in settings, the server is not called and
                 // the list is cleared.
-                if (!_hasValidComputerId || !ShowRequestApplications)
+                if (!HasValidComputerId || !ShowRequestApplications)
                 {
                     _currentRequestableAppViewModels = UnsubscribeAndRefresh(_currentRequestableAppViewModels, clientApplicationDatas);
                     return _currentRequestableAppViewModels;
@@ -194,13 +194,13 @@ namespace Quadania.Client.NewTray.ModelBuilder
             return Task.Run(() =>
             {
                 var requests = new List<RequestData>();
-                if (!_hasValidComputerId || !ShowRequestApplications)
+                if (!HasValidComputerId || !ShowRequestApplications)
                 {
                     return new ObservableCollection<IRequestedApplicationViewModel>();
                 }
                 try
                 {
-                    requests = _serverRepository.ListClientRequests(ComputerId, _userName);
+                    requests = _serverRepository.ListClientRequests(ComputerId, UserName);
                 }
                 catch (Exception)
                 {
@@ -249,7 +249,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
                 {
                     try
                     {
-                        _serverRepository.ProcessRequest(model.RequestId, model.ApplicationId, true, _userName);
+                        _serverRepository.ProcessRequest(model.RequestId, model.ApplicationId, true, UserName);
                         this.Publish(new UpdateRequestApplicationLists());
                     }
                     catch (Exception)
@@ -343,7 +343,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
                 {
                     try
                     {
-                        _serverRepository.ProcessRequest(model.RequestId, model.ApplicationId, false, _userName);
+                        _serverRepository.ProcessRequest(model.RequestId, model.ApplicationId, false, UserName);
                         this.Publish(new UpdateRequestApplicationLists());
                     }
                     catch (Exception)
@@ -382,7 +382,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
         {
             return () =>
             {
-                if (!_hasValidComputerId)
+                if (!HasValidComputerId)
                     return;
 
                 // The flag is set before the server call so the command disables at once. It is
@@ -415,7 +415,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
         {
             return () =>
             {
-                if (!_hasValidComputerId)
+                if (!HasValidComputerId)
                     return;
 
                 model.IsMarkedForReinstall = true;
@@ -440,7 +440,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
         {
             return () =>
             {
-                if (!_hasValidComputerId)
+                if (!HasValidComputerId)
                     return;
 
                 model.IsRequested = true;
@@ -448,7 +448,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
                 {
                     try
                     {
-                        _serverRepository.AddClientRequest(ComputerId, new List<Guid> { model.ApplicationId }, _userName);
+                        _serverRepository.AddClientRequest(ComputerId, new List<Guid> { model.ApplicationId }, UserName);
                         this.Publish(new UpdateRequestApplicationLists());
                     }
                     catch (Exception)
@@ -464,7 +464,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
         {
             return () =>
             {
-                if (!_hasValidComputerId)
+                if (!HasValidComputerId)
                     return;
 
                 model.IsMarkedForUninstall = true;
