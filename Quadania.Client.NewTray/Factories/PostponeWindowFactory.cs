@@ -81,12 +81,12 @@ namespace Quadania.Client.NewTray.Factories
         {
             var countDownRemainder = countDownTicks - countDown;
 
-            // Minutes and seconds left, e.g. 130 ticks minus 5 elapsed gives 125, so m = 2 and s =
-            // 5. A negative remainder truncates toward zero.
-            int m = (int)(countDownRemainder / 60.0f);
-            int s = countDownRemainder - m * 60;
+            // Minutes and seconds left, e.g. 130 ticks minus 5 elapsed gives 125, so minutes = 2 and
+            // seconds = 5. A negative remainder truncates toward zero.
+            int minutes = (int)(countDownRemainder / 60.0f);
+            int seconds = countDownRemainder - minutes * 60;
 
-            return string.Format(templateText, action, m, s);
+            return string.Format(templateText, action, minutes, seconds);
         }
 
         private void CountDownEnded()

@@ -34,7 +34,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
             // choice.
             var remindMeOptions = GetRemindMeOptions(applicationId);
 
-            var maxmin = _serverRepository.GetApplicationCountDownValue(applicationId);
+            var countDownMinutes = _serverRepository.GetApplicationCountDownValue(applicationId);
 
             return new PostponeViewModel(action, applicationName)
             {
@@ -43,7 +43,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
                 SelectedValue = remindMeOptions[0],
                 PostponeCommand = postponeCommand,
                 InstallCommand = installCommand,
-                ProgressMaxValue = maxmin * 60,
+                ProgressMaxValue = countDownMinutes * 60,
             };
         }
 
@@ -84,7 +84,7 @@ namespace Quadania.Client.NewTray.ModelBuilder
                 return $"{numberOfMinutes} {FirstLetterToUpper(LocalizedText.Minutes)}";
             }
 
-            var hours = Math.Floor((double)numberOfMinutes / (double)60);
+            var hours = Math.Floor((double)numberOfMinutes / 60);
             var minutes = numberOfMinutes - (hours * 60);
             return $"{hours} {LocalizedText.Hour} {minutes} {LocalizedText.Minutes}";
         }
