@@ -33,7 +33,7 @@ namespace Quadania.Client.NewTray.Models
         private readonly Timer _checkUserDetailsTimer;
         private DispatcherTimer _applicationListTimer;
         private Type _currentPage;
-        private bool MainWindowIsVisible;
+        private bool _mainWindowIsVisible;
         private int _updateTaskCounter = 0;
         private const int UPDATE_TASK_LIMIT = 30;
         #endregion Fields
@@ -166,7 +166,7 @@ namespace Quadania.Client.NewTray.Models
                 _currentPage = p.Page.GetType();
             });
 
-            this.Subscribe<WindowVisibleStatus>(w => MainWindowIsVisible = w.IsVisible);
+            this.Subscribe<WindowVisibleStatus>(w => _mainWindowIsVisible = w.IsVisible);
 
             // Polling of user details continues only until they load.
             this.Subscribe<UserInformationStatus>(p =>
@@ -198,7 +198,7 @@ namespace Quadania.Client.NewTray.Models
         /// </summary>
         private async void SystemInformationTimer_Tick(object sender, EventArgs e)
         {
-            if (IsInformationPageActive && MainWindowIsVisible)
+            if (IsInformationPageActive && _mainWindowIsVisible)
             {
                 _updateTaskCounter++;
                 var updateTaskLimitReached = _updateTaskCounter > UPDATE_TASK_LIMIT;

@@ -24,7 +24,7 @@ namespace Quadania.Client.NewTray.ViewModel
         private IMenuItem _selectedOptionsItem;
         private IMenuItem _selectedItem;
 
-        private bool connectionStatus = true;
+        private bool hasConnection = true;
         private bool hasComputerId = true;
 
         #endregion Fields
@@ -101,14 +101,14 @@ namespace Quadania.Client.NewTray.ViewModel
             // missing; each handler uses its own new value plus the other stored flag.
             this.Subscribe<ConnectionStatus>(status =>
             {
-                connectionStatus = status.IsConnected;
+                hasConnection = status.IsConnected;
                 notificationMenuItem.IsEnabled = !status.IsConnected || !hasComputerId;
             });
 
             this.Subscribe<ComputerIdStatus>(status =>
             {
                 hasComputerId = status.HasId;
-                notificationMenuItem.IsEnabled = !status.HasId || !connectionStatus;
+                notificationMenuItem.IsEnabled = !status.HasId || !hasConnection;
             });
             Title = settingsHelper.GetApplicationTitle();
         }
