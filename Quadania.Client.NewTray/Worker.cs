@@ -358,9 +358,9 @@ namespace Quadania.Client.NewTray
                   
                 // bool.TryParse ignores case, so "True" and "true" both count; any value that does
                 // not parse is ignored.
-                if (!string.IsNullOrEmpty(shutdownOrAbort) && bool.TryParse(shutdownOrAbort, out var Shutdown))
+                if (!string.IsNullOrEmpty(shutdownOrAbort) && bool.TryParse(shutdownOrAbort, out var shutdown))
                 {
-                    if (Shutdown)
+                    if (shutdown)
                     {
                         logger.Info("Prepare for energy shutdown");
 

@@ -24,7 +24,7 @@ namespace Quadania.Client.NewTray.Factories
 
 
         public ICloseProcessesWindow CreateCloseProcessesWindow(string processesToClose,
-            string processesBlockingApplicationName, Action OkDelegate)
+            string processesBlockingApplicationName, Action okDelegate)
         {
             // A closed window cannot be shown again, so after one is closed the next call makes a new one.
             if (_window == null) { _window = _kernel.Get<ICloseProcessesWindow>(); _window.Closed += (s, e) => _window = null; }
@@ -33,7 +33,7 @@ namespace Quadania.Client.NewTray.Factories
             {
                 ProcessesToCloseList = processesToClose.Split(';').ToList(),
                 ProcessesBlockingApplicationName = processesBlockingApplicationName,
-                OkCommand = new DelegateCommand(OkDelegate)
+                OkCommand = new DelegateCommand(okDelegate)
             };
 
             window.DataContext = viewModel;

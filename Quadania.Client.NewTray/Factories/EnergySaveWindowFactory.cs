@@ -41,12 +41,12 @@ namespace Quadania.Client.NewTray.Factories
         private static extern bool SetSuspendState(bool hiberate, bool forceCritical, bool disableWakeEvent);
 
         public EnergySaveWindowFactory(ILogger logger, ISystemService systemService,
-            IEnergySaveViewModelBuilder EnergySaveViewModelBuilder,
+            IEnergySaveViewModelBuilder energySaveViewModelBuilder,
             IKernel kernel)
         {
             _logger = logger;
             _systemService = systemService;
-            _energySaveViewModelBuilder = EnergySaveViewModelBuilder;
+            _energySaveViewModelBuilder = energySaveViewModelBuilder;
             _kernel = kernel;
         }
 

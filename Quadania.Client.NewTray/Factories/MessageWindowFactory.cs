@@ -52,10 +52,10 @@ namespace Quadania.Client.NewTray.Factories
             _colorScheme = _settingsHelper.ColorScheme();
         }
 
-        public IMessageWindow CreateWindow((List<MessageData> Messages, bool Urgent) p)
+        public IMessageWindow CreateWindow((List<MessageData> Messages, bool Urgent) messages)
         {
             // A null or empty list shows nothing and returns null, and callers must handle that.
-            if (p.Messages?.Any() != true)
+            if (messages.Messages?.Any() != true)
                 return null;
 
             // A closed window cannot be shown again, so after one is closed the next call makes a new one.
@@ -64,14 +64,14 @@ namespace Quadania.Client.NewTray.Factories
 
             // Replaces any earlier view model. The hide and OK buttons are wired to this factory's
             // handlers.
-            _messagesViewModel = _messagesViewModelBuilder.Build(p.Messages, p.Urgent, new DelegateCommand(HideCommand), new DelegateCommand(OkCommand));
+            _messagesViewModel = _messagesViewModelBuilder.Build(messages.Messages, messages.Urgent, new DelegateCommand(HideCommand), new DelegateCommand(OkCommand));
 
             _window.DataContext = _messagesViewModel;
             _window.Width = _messagesViewModel.Width;
             _window.Height = _messagesViewModel.Height;
             // Urgent notices are centred, kept on top and coloured by the scheme; other notices
             // undo that in a reused window. Left and Top below are applied in both cases.
-            if (p.Urgent)
+            if (messages.Urgent)
             {
                 _window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                 _window.Topmost = true;

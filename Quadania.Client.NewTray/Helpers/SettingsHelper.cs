@@ -114,16 +114,16 @@ namespace Quadania.Client.NewTray.Helpers
         /// </summary>
         public CultureInfo GetCulture()
         {
-            var cultureInfo = _localRepository.GetSetting("Culture", false);
+            var cultureName = _localRepository.GetSetting("Culture", false);
 
-            if (string.IsNullOrEmpty(cultureInfo))
+            if (string.IsNullOrEmpty(cultureName))
             {
                 return CultureInfo.CurrentUICulture;
             }
 
             try
             {
-                return CultureInfo.CreateSpecificCulture(cultureInfo);
+                return CultureInfo.CreateSpecificCulture(cultureName);
             }
             catch
             {

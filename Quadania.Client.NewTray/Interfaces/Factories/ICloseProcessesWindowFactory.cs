@@ -9,6 +9,6 @@ namespace Quadania.Client.NewTray.Interfaces.Factories
         /// processesToClose is one string, though ICloseProcessesViewModel keeps the names as a
         /// list.
         /// </summary>
-        ICloseProcessesWindow CreateCloseProcessesWindow(string processesToClose, string processesBlockingApplicationName, Action OkDelegate);
+        ICloseProcessesWindow CreateCloseProcessesWindow(string processesToClose, string processesBlockingApplicationName, Action okDelegate);
     }
 }

@@ -9,6 +9,6 @@ namespace Quadania.Client.NewTray.Interfaces.Factories
         /// <summary>
         /// MessageWindowFactory returns null for a null or empty list, so check the result.
         /// </summary>
-        IMessageWindow CreateWindow((List<MessageData> Messages, bool Urgent) p);
+        IMessageWindow CreateWindow((List<MessageData> Messages, bool Urgent) messages);
     }
 }
