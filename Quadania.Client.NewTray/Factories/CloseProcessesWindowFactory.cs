@@ -28,7 +28,6 @@ namespace Quadania.Client.NewTray.Factories
         {
             // A closed window cannot be shown again, so after one is closed the next call makes a new one.
             if (_window == null) { _window = _kernel.Get<ICloseProcessesWindow>(); _window.Closed += (s, e) => _window = null; }
-            var window = _window;
             var viewModel = new CloseProcessesViewModel
             {
                 ProcessesToCloseList = processesToClose.Split(';').ToList(),
@@ -36,7 +35,7 @@ namespace Quadania.Client.NewTray.Factories
                 OkCommand = new DelegateCommand(okDelegate)
             };
 
-            window.DataContext = viewModel;
+            _window.DataContext = viewModel;
             // Shown and activated here so the prompt comes to the front.
             _window.Show();
             _window.Activate();

@@ -11,9 +11,8 @@ namespace Quadania.Client.NewTray.Helpers
         /// </summary>
         public bool IsValidEmail(string emailAddress)
         {
-            var actualMatch = Regex.Match(emailAddress,
-                @"^[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?$", RegexOptions.IgnoreCase);
-            return actualMatch.Success;
+            return Regex.Match(emailAddress,
+                @"^[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?$", RegexOptions.IgnoreCase).Success;
         }
     }
 }

@@ -39,15 +39,13 @@ namespace Quadania.Client.NewTray.ModelBuilder
         {
             // Same labels as the postpone defaults, but in seconds: 900 s is 15 minutes, 14400 s
             // is 4 hours.
-            var list = new List<ValueItem>()
+            return new List<ValueItem>()
             {
                 new ValueItem(){ Text = LocalizedText.Minutes15, Value = 900 },
                 new ValueItem(){ Text = LocalizedText.Minutes30, Value = 1800 },
                 new ValueItem(){ Text = LocalizedText.Hour1, Value = 3600 },
                 new ValueItem(){ Text = LocalizedText.Hour4, Value = 14400 },
             };
-
-            return list;
         }
 
         /// <summary>

@@ -76,8 +76,7 @@ namespace Quadania.Client.NewTray.Views
             }
             catch (Exception e)
             {
-                string error = e.Message;
-                await this._dialogHelper.ShowDialog(LocalizedText.ChangePassword, error);
+                await this._dialogHelper.ShowDialog(LocalizedText.ChangePassword, e.Message);
             }
         }
 
