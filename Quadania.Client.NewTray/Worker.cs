@@ -137,14 +137,14 @@ namespace Quadania.Client.NewTray
         /// Starts as " " and StopPending so that the first pass always differs from the cache and
         /// raises StatusChanged.
         /// </summary>
-        private string scMessage = " ";
-        private ServiceControllerStatus scStatus = ServiceControllerStatus.StopPending;
+        private string _lastStatusMessage = " ";
+        private ServiceControllerStatus _lastStatus = ServiceControllerStatus.StopPending;
         /// <summary>
         /// MinValue lets the close-processes dialog show at once; adding one minute to it stays in
         /// range.
         /// </summary>
         private DateTime _userClosedProcessesDialogAt = DateTime.MinValue;
-        private Thread _worker;
+        private Thread _workerThread;
         private readonly ISubscriberService _subscriberService;
         private CancellationTokenSource _tokenSource;
         public event EventHandler<RestartArgs> ApplicationChangeRestart;
@@ -205,9 +205,9 @@ namespace Quadania.Client.NewTray
 
             logger.Debug("Worker starts");
             // Background thread, so it does not keep the process alive at exit.
-            _worker = new Thread(StartWork) {IsBackground = true};
+            _workerThread = new Thread(StartWork) {IsBackground = true};
             
-            _worker.Start();
+            _workerThread.Start();
         }
 
         public void Stop()
@@ -337,17 +337,17 @@ namespace Quadania.Client.NewTray
 
             // A change in either the service status or the Action text raises one event that
             // carries both.
-            if (scStatus != this.scStatus || message != scMessage)
+            if (scStatus != _lastStatus || message != _lastStatusMessage)
             {
-                if (this.scStatus == ServiceControllerStatus.StopPending && scStatus == ServiceControllerStatus.Running)
+                if (_lastStatus == ServiceControllerStatus.StopPending && scStatus == ServiceControllerStatus.Running)
                 {
                     showToolTip = false;
                 }
 
-                this.scStatus = scStatus;
-                scMessage = message;
+                _lastStatus = scStatus;
+                _lastStatusMessage = message;
 
-                StatusChanged.Invoke(this, new StatusChangedArgs(this.scStatus, scMessage, showToolTip));
+                StatusChanged.Invoke(this, new StatusChangedArgs(_lastStatus, _lastStatusMessage, showToolTip));
             }
 
             // Only one of shutdown or restart is pending at a time. Shutdown is checked first and

@@ -71,7 +71,7 @@ namespace Quadania.Client.NewTray.Factories
         private int _postponedAction;
         private bool isClosing;
         private NamedPipeServerStream pipeServerStream;
-        private Thread ServerThread;
+        private Thread _serverThread;
         private readonly ISystemService _systemService;
 
         public MainWindowFactory(INavigation navigation, ILogger logger, ISettingsHelper settings, IMainWindow window,
@@ -183,8 +183,8 @@ namespace Quadania.Client.NewTray.Factories
 
             // launching the server on a background thread, so that its wait for a connection does
             // not keep the process alive after shutdown
-            ServerThread = new Thread(new ParameterizedThreadStart(PipeServer)) { IsBackground = true };
-            ServerThread.Start();
+            _serverThread = new Thread(new ParameterizedThreadStart(PipeServer)) { IsBackground = true };
+            _serverThread.Start();
 
             // Setting isClosing ends the pipe server loop after its next connection. It also makes
             // later Close commands no-ops.
