@@ -24,19 +24,18 @@ namespace Quadania.Client.NewTray.Factories
 
 
         public ICloseProcessesWindow CreateCloseProcessesWindow(string processesToClose,
-            string processesBlockingApplicationName, Action OkDelegate)
+            string processesBlockingApplicationName, Action okDelegate)
         {
             // A closed window cannot be shown again, so after one is closed the next call makes a new one.
             if (_window == null) { _window = _kernel.Get<ICloseProcessesWindow>(); _window.Closed += (s, e) => _window = null; }
-            var window = _window;
             var viewModel = new CloseProcessesViewModel
             {
                 ProcessesToCloseList = processesToClose.Split(';').ToList(),
                 ProcessesBlockingApplicationName = processesBlockingApplicationName,
-                OkCommand = new DelegateCommand(OkDelegate)
+                OkCommand = new DelegateCommand(okDelegate)
             };
 
-            window.DataContext = viewModel;
+            _window.DataContext = viewModel;
             // Shown and activated here so the prompt comes to the front.
             _window.Show();
             _window.Activate();
