@@ -109,7 +109,7 @@ namespace Quadania.Client.Manager
                 _logger.Error("Exception caught when downloading from OneDrive image for application: {0} Error: {1}", _application.Name, exception.Message);
                 try
                 {
-                    _serverRepository.Log(3, $"Exception caught when downloading from OneDrive {_application.Name} from {_baseUrl}", computerId, _application.Id);
+                    _serverRepository.Log(LogLevel.Warn, $"Exception caught when downloading from OneDrive {_application.Name} from {_baseUrl}", computerId, _application.Id);
                 }
                 catch
                 {
@@ -169,7 +169,7 @@ namespace Quadania.Client.Manager
                 _logger.Error("Exception caught when downloading image for application: {0} Error: {1}", _application.Name, exception.Message);
                 try
                 {
-                    _serverRepository.Log(3, $"Exception caught when downloading {_application.Name} from {_baseUrl}", computerId, _application.Id);
+                    _serverRepository.Log(LogLevel.Warn, $"Exception caught when downloading {_application.Name} from {_baseUrl}", computerId, _application.Id);
                 }
                 catch
                 {
@@ -290,7 +290,7 @@ namespace Quadania.Client.Manager
 
                 try
                 {
-                    _serverRepository.Log(2, "Starting download of application", _computerId, _application.Id, null);
+                    _serverRepository.Log(LogLevel.Info, "Starting download of application", _computerId, _application.Id, null);
                 }
                 catch
                 {
@@ -329,7 +329,7 @@ namespace Quadania.Client.Manager
 
                 try
                 {
-                    _serverRepository.Log(2, "Ended download of application", _computerId, _application.Id, null);
+                    _serverRepository.Log(LogLevel.Info, "Ended download of application", _computerId, _application.Id, null);
                 }
                 catch
                 {

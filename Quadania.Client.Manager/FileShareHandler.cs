@@ -47,7 +47,7 @@ namespace Quadania.Client.Manager
                     {
                         _logger.Debug("Start() Copy {0} to {1}", remotePath, localPath);
                         var message = string.Format("Starting copying application");
-                        _serverRepository.Log(2, message, computerId, application.Id);
+                        _serverRepository.Log(LogLevel.Info, message, computerId, application.Id);
                         try
                         {
                             File.Copy(remotePath, localPath, true);
@@ -58,7 +58,7 @@ namespace Quadania.Client.Manager
                         }
                         _logger.Debug("Start() End copying file");
                         message = string.Format("Ended copying application");
-                        _serverRepository.Log(2, message, computerId, application.Id);
+                        _serverRepository.Log(LogLevel.Info, message, computerId, application.Id);
                         Thread.Sleep(1000);
 
                         if (File.Exists(localPath))
@@ -94,7 +94,7 @@ namespace Quadania.Client.Manager
                     {
                         var message = String.Format("Application image file is missing on SMB distributionpoint {0}", distributionPoint.Name);
                         _logger.Info(message);
-                        _serverRepository.Log(3, message, computerId, application.Id);
+                        _serverRepository.Log(LogLevel.Warn, message, computerId, application.Id);
                         var success = NetworkDriver.DisconnectNetworkDrive(driveLetter);
                         _logger.Info("Unmount driveletter {0}", success ? "successfully" : "failed");
                     }

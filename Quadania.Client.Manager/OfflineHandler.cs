@@ -129,7 +129,7 @@ namespace Quadania.Client.Manager
                     _logger.Debug("Start() Copy {0} to {1}", remotePath, localPath);
 
                     string logMsg = "Starting copying application from USB";
-                    _serverRepository.Log(2, logMsg, computerId, application.Id);
+                    _serverRepository.Log(LogLevel.Info, logMsg, computerId, application.Id);
 
                     try
                     {
@@ -145,7 +145,7 @@ namespace Quadania.Client.Manager
                     _logger.Debug("Start() End copying file");
 
                     logMsg = "Ended copying application from USB";
-                    _serverRepository.Log(2, logMsg, computerId, application.Id);
+                    _serverRepository.Log(LogLevel.Info, logMsg, computerId, application.Id);
 
                     // Short pause before checking that the copied file is visible at the local
                     // path.
@@ -185,7 +185,7 @@ namespace Quadania.Client.Manager
                 string logMsg = string.Format("Application image file is missing on USB distributionpoint {0}", distributionPoint.Name);
 
                 _logger.Info(logMsg);
-                _serverRepository.Log(3, logMsg, computerId, application.Id);
+                _serverRepository.Log(LogLevel.Warn, logMsg, computerId, application.Id);
             }
         }
     }
