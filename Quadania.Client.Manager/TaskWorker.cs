@@ -105,7 +105,7 @@ namespace Quadania.Client.Manager
                         else
                         {
                             _logger.Info("Client restart/shutdown is prevented by rule.");
-                            _serverRepository.Log((byte)LogLevel.Information, "Client restart/shutdown is prevented by rule.", ComputerId);
+                            _serverRepository.Log(LogLevel.Information, "Client restart/shutdown is prevented by rule.", ComputerId);
                         }
                         break;
                     case (byte)FunctionType.Inventory:
@@ -207,7 +207,7 @@ namespace Quadania.Client.Manager
             {
                 string msg = "Computer has been renamed to " + task.ClientParameter;
                 _logger.Info(msg);
-                _serverRepository.Log((byte)LogLevel.Information, msg, ComputerId);
+                _serverRepository.Log(LogLevel.Information, msg, ComputerId);
                 //Task sikeres volt, futás után restartot csinálunk.
                 CreateRestartTask(task.Name);
             }
@@ -215,7 +215,7 @@ namespace Quadania.Client.Manager
             {
                 string msg = "Failed to rename computer!";
                 _logger.Error(msg);
-                _serverRepository.Log((byte)LogLevel.Error, msg, ComputerId);
+                _serverRepository.Log(LogLevel.Error, msg, ComputerId);
                 CreateRestartTask("Try " + task.Name.ToLower());
                 // The restart's result does not make the failed rename a success.
                 Result.Success = false;
@@ -248,7 +248,7 @@ namespace Quadania.Client.Manager
 
             string msg = "Client inventory started";
             _logger.Info(msg);
-            _serverRepository.Log((byte)LogLevel.Information, msg, ComputerId);
+            _serverRepository.Log(LogLevel.Information, msg, ComputerId);
 
             #region Reliability Metrics
             try
@@ -271,7 +271,7 @@ namespace Quadania.Client.Manager
             {
                 msg = "Inventory client reliability metrics failed with the following error: " + Util.GetExceptionMessage(ex);
                 _logger.Info(msg);
-                _serverRepository.Log((byte)LogLevel.Information, msg, ComputerId);
+                _serverRepository.Log(LogLevel.Information, msg, ComputerId);
             }
             #endregion
 
@@ -296,7 +296,7 @@ namespace Quadania.Client.Manager
             {
                 msg = "Inventory client reliability details failed with the following error: " + Util.GetExceptionMessage(ex);
                 _logger.Info(msg);
-                _serverRepository.Log((byte)LogLevel.Information, msg, ComputerId);
+                _serverRepository.Log(LogLevel.Information, msg, ComputerId);
             }
 
             #endregion
@@ -313,7 +313,7 @@ namespace Quadania.Client.Manager
             {
                 msg = "Inventory client hardware failed with the following error: " + Util.GetExceptionMessage(ex);
                 _logger.Info(msg);
-                _serverRepository.Log((byte)LogLevel.Information, msg, ComputerId);
+                _serverRepository.Log(LogLevel.Information, msg, ComputerId);
             }
             #endregion
 
@@ -328,7 +328,7 @@ namespace Quadania.Client.Manager
             {
                 msg = "Inventory client software failed with the following error: " + Util.GetExceptionMessage(ex);
                 _logger.Info(msg);
-                _serverRepository.Log((byte)LogLevel.Information, msg, ComputerId);
+                _serverRepository.Log(LogLevel.Information, msg, ComputerId);
             }
             #endregion
 
@@ -342,7 +342,7 @@ namespace Quadania.Client.Manager
             {
                 msg = "Inventory client updates (fixes) failed with the following error: " + Util.GetExceptionMessage(ex);
                 _logger.Info(msg);
-                _serverRepository.Log((byte)LogLevel.Information, msg, ComputerId);
+                _serverRepository.Log(LogLevel.Information, msg, ComputerId);
             }
             #endregion
 
@@ -363,13 +363,13 @@ namespace Quadania.Client.Manager
             {
                 msg = "Inventory client missing updates failed with the following error: " + Util.GetExceptionMessage(ex);
                 _logger.Info(msg);
-                _serverRepository.Log((byte)LogLevel.Information, msg, ComputerId);
+                _serverRepository.Log(LogLevel.Information, msg, ComputerId);
             }
             #endregion
 
             msg = "Client inventory ended";
             _logger.Info(msg);
-            _serverRepository.Log((byte)LogLevel.Information, msg, ComputerId);
+            _serverRepository.Log(LogLevel.Information, msg, ComputerId);
         }
 
         private void ExecuteClientCommand(TaskData task)
@@ -382,7 +382,7 @@ namespace Quadania.Client.Manager
 
             message = "Executing command in task: " + task.Name;
             _logger.Info(message);
-            _serverRepository.Log((byte)LogLevel.Information, message, ComputerId);
+            _serverRepository.Log(LogLevel.Information, message, ComputerId);
 
             //check parameters
             if (!String.IsNullOrEmpty(task.ClientParameter))
@@ -420,13 +420,13 @@ namespace Quadania.Client.Manager
             {
                 message = "Command in task: " + task.Name + " executed successfully.";
                 _logger.Info(message);
-                _serverRepository.Log((byte)LogLevel.Information, message, ComputerId);
+                _serverRepository.Log(LogLevel.Information, message, ComputerId);
             }
             else
             {
                 message = string.Format("Command in task: {0} executed with errorcode: {1}.", task.Name, exitCode);
                 _logger.Warn(message);
-                _serverRepository.Log((byte)LogLevel.Warning, message, ComputerId);
+                _serverRepository.Log(LogLevel.Warning, message, ComputerId);
             }
         }
 
@@ -441,7 +441,7 @@ namespace Quadania.Client.Manager
                 case (byte)FunctionType.Shutdown:
                     message = "Initiating shutdown task: " + task.Name;
                     _logger.Info(message);
-                    _serverRepository.Log((byte)LogLevel.Information, message, ComputerId);
+                    _serverRepository.Log(LogLevel.Information, message, ComputerId);
 
                     //shutdown the operating system
                     if (!_systemService.ShutdownSystem((uint)ShutdownFlag.Shutdown | (uint)ShutdownFlag.ForceIfHung))
@@ -454,7 +454,7 @@ namespace Quadania.Client.Manager
                 case (byte)FunctionType.Restart:
                     message = "Initiating restart task: " + task.Name;
                     _logger.Info(message);
-                    _serverRepository.Log((byte)LogLevel.Information, message, ComputerId);
+                    _serverRepository.Log(LogLevel.Information, message, ComputerId);
 
                     _logger.Info("Disabling bitlocker");
                     if (!_systemService.DisableSystemDriveBitLocker(1))
@@ -479,7 +479,7 @@ namespace Quadania.Client.Manager
                 case (byte)FunctionType.RestartToSOS:
                     message = "Initiating restart to SOS task: " + task.Name;
                     _logger.Info(message);
-                    _serverRepository.Log((byte)LogLevel.Information, message, ComputerId);
+                    _serverRepository.Log(LogLevel.Information, message, ComputerId);
 
                     _logger.Info("Disabling bitlocker");
                     if (!_systemService.DisableSystemDriveBitLocker(1))
@@ -519,7 +519,7 @@ namespace Quadania.Client.Manager
                 case (byte)FunctionType.EnergyShutdown:
                     message = "Initiating energy shutdown task: " + task.Name;
                     _logger.Info(message);
-                    _serverRepository.Log((byte)LogLevel.Information, message, ComputerId);
+                    _serverRepository.Log(LogLevel.Information, message, ComputerId);
 
                     //chech if user is logged in.
                     UserInformation userInformation = _systemService.GetLoggedInUser();
@@ -527,7 +527,7 @@ namespace Quadania.Client.Manager
                     {
                         message = string.Format("User is logged on: {0} (Logon Time: {1})", userInformation.UserName, userInformation.LogonTime);
                         _logger.Info(message);
-                        _serverRepository.Log((byte)LogLevel.Information, message, ComputerId);
+                        _serverRepository.Log(LogLevel.Information, message, ComputerId);
 
                         //save setting, check at job setup if some user is logged in
                         _localRepository.SaveSetting("EnergyShutdown", "True");
@@ -551,7 +551,7 @@ namespace Quadania.Client.Manager
             if (failed)
             {
                 _logger.Error(message);
-                _serverRepository.Log((byte)LogLevel.Error, message, ComputerId);
+                _serverRepository.Log(LogLevel.Error, message, ComputerId);
                 Result.Success = false;
             }
             else
