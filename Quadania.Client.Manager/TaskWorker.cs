@@ -228,7 +228,7 @@ namespace Quadania.Client.Manager
             TaskData task = new TaskData()
             {
                 Name = restartMessage,
-                FunctionType = 4 //Restart
+                FunctionType = (int)FunctionType.Restart
             };
             ExecuteRestart(task);
         }
