@@ -39,10 +39,10 @@ namespace Quadania.Client.Manager
 
         private bool _isBusy { get; set; }
 
-        public TaskWorker(IServerRepository serverRepository, ILocalRepository localRepositor, ISystemService systemService, ILogger logger, IInventoryHandler inventoryHandler)
+        public TaskWorker(IServerRepository serverRepository, ILocalRepository localRepository, ISystemService systemService, ILogger logger, IInventoryHandler inventoryHandler)
         {
             _serverRepository = serverRepository;
-            _localRepository = localRepositor;
+            _localRepository = localRepository;
             _systemService = systemService;
             _logger = logger;
             WorkerSupportsCancellation = true;
@@ -140,22 +140,22 @@ namespace Quadania.Client.Manager
             string quadaniapath = Settings.GetQuadaNiaPath();
             if (Directory.Exists(quadaniapath))
             {
-                string numericalPassowrd;
+                string numericalPassword;
                 try
                 {
-                    numericalPassowrd = _systemService.GetSystemDriveBitLockerNumericalPassword();
+                    numericalPassword = _systemService.GetSystemDriveBitLockerNumericalPassword();
                 }
                 catch(Exception ex)
                 {
                     _logger.Warn("NumericalPassword for bitlocker could not be retrieved. " + ex.Message);
-                    numericalPassowrd = string.Empty;
+                    numericalPassword = string.Empty;
                 }
                 
-                if (numericalPassowrd.Length > 0)
+                if (numericalPassword.Length > 0)
                 {
                     try
                     {
-                        File.WriteAllText(quadaniapath + "\\Bitlocker.txt", numericalPassowrd);
+                        File.WriteAllText(quadaniapath + "\\Bitlocker.txt", numericalPassword);
                     }
                     catch(Exception ex)
                     {
@@ -577,15 +577,15 @@ namespace Quadania.Client.Manager
 
         private string ExpandVariable(Match m)
         {
-            string r = "";
+            string expandedVariable = "";
             try
             {
-                r = Environment.ExpandEnvironmentVariables(m.ToString());
+                expandedVariable = Environment.ExpandEnvironmentVariables(m.ToString());
             }
             catch
             { }
 
-            return r;
+            return expandedVariable;
         }
 
         event RunWorkerCompletedEventHandler ITaskWorker.RunWorkerCompleted
