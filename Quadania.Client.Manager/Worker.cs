@@ -987,7 +987,7 @@ namespace Quadania.Client.Manager
             // A user-context install that the server already reports as installed for this SID is
             // skipped silently. No message is logged and the blocked-report throttle is not
             // touched.
-            if (application.Action == (int)ActionType.Install && application.InstallInUserContext && _serverRepository.GetApplicationStatusForUser(_computerId, application.Id, sid).IsInstalled)
+            if (application.Action == ActionType.Install && application.InstallInUserContext && _serverRepository.GetApplicationStatusForUser(_computerId, application.Id, sid).IsInstalled)
             {
                 return;
             }
@@ -1033,7 +1033,7 @@ namespace Quadania.Client.Manager
                 if (!_ignoreEnvironment)
                 {
                     string statusText = "install";
-                    if (application.Action == (int)ActionType.Uninstall)
+                    if (application.Action == ActionType.Uninstall)
                     {
                         statusText = "uninstall";
                     }
@@ -1165,7 +1165,7 @@ namespace Quadania.Client.Manager
             // will not show anything if silent installation
             if (!application.IsSilentInstall)
             {
-                message = application.Action == (int)ActionType.Install ? $"Installing {application.Name} ({application.Version})"
+                message = application.Action == ActionType.Install ? $"Installing {application.Name} ({application.Version})"
                                                          : $"Uninstalling {application.Name} ({application.Version})";
                 _localRepository.Save("Action", message);
             }
@@ -1238,7 +1238,7 @@ namespace Quadania.Client.Manager
                             // next queued item overwrites it below. It therefore names the
                             // application that just finished.
                             _applicationRequireReboot = _applicationWorker.Application.Name;
-                            _serverRepository.Log(LogType.Information, $"{(result.Action == (int)ActionType.Install ? "Installed" : "Uninstalled")} application {result.ApplicationName} require reboot. Reboot initiated!"
+                            _serverRepository.Log(LogType.Information, $"{(result.Action == ActionType.Install ? "Installed" : "Uninstalled")} application {result.ApplicationName} require reboot. Reboot initiated!"
                             , _computerId);
                             _pendingForReboot = true;
                         }
