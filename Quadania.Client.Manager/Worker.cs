@@ -178,7 +178,6 @@ namespace Quadania.Client.Manager
             // status is below Ready. Step 1 is the steady polling phase. Nothing sets the step
             // back to 0, so the startup phase runs only once per service start.
             int wakeupStep = 0;
-            DateTime _ = DateTime.Now;
             var wakeup = GetNextWakeUp(_startupTimeout);
             DateTime offsiteDue = DateTime.Now;
 
