@@ -1568,7 +1568,7 @@ namespace Quadania.Client.Manager
                 // further updating.
                 if (_localRepository.GetSetting(WSUSUPDATECOUNTER, 0) > 10)
                 {
-                    _logger.Info($"HandleWsus() {"Computer applied updates to many times. Proceed without further updating."}");
+                    _logger.Info("HandleWsus() Computer applied updates to many times. Proceed without further updating.");
                     _serverRepository.Log(LogType.Information, "Computer applied updates to many times. Proceed without further updating.", _computerId);
                     _serverRepository.SetStatus(_computerId, (int)StatusType.Ready);
                     return true;
@@ -1587,7 +1587,7 @@ namespace Quadania.Client.Manager
                     // connection the computer is marked Ready instead of being restarted again.
                     if (counter == 5)
                     {
-                        _logger.Info($"HandleWsus() {"Computer failed to connect WSUS server to many times. Proceed without further retries."}");
+                        _logger.Info("HandleWsus() Computer failed to connect WSUS server to many times. Proceed without further retries.");
                         _serverRepository.Log(LogType.Information, "Computer failed to connect WSUS server to many times. Proceed without further retries.", _computerId);
                         _serverRepository.SetStatus(_computerId, (int)StatusType.Ready);
                         return true;
