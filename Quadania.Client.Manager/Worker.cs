@@ -889,15 +889,15 @@ namespace Quadania.Client.Manager
         {
             try
             {
-                string download_folder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-                download_folder = Path.Combine(download_folder, "mount");
+                string mountFolder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+                mountFolder = Path.Combine(mountFolder, "mount");
                 // Mount folders are kept per account name. Only the subfolder for the service's
                 // own account is cleaned.
-                download_folder = Path.Combine(download_folder, Environment.UserName);
-                if (Directory.Exists(download_folder))
+                mountFolder = Path.Combine(mountFolder, Environment.UserName);
+                if (Directory.Exists(mountFolder))
                 {
-                    _logger.Debug("CleanMountDir() Trying to clean up mount dir at service start, path: {0}", download_folder);
-                    string[] directories = Directory.GetDirectories(download_folder);
+                    _logger.Debug("CleanMountDir() Trying to clean up mount dir at service start, path: {0}", mountFolder);
+                    string[] directories = Directory.GetDirectories(mountFolder);
 
                     if (directories != null && directories.Length > 0)
                     {
@@ -909,7 +909,7 @@ namespace Quadania.Client.Manager
                 }
                 else
                 {
-                    _logger.Debug("CleanMountDir() Directory does not exist, skipping path: {0}", download_folder);
+                    _logger.Debug("CleanMountDir() Directory does not exist, skipping path: {0}", mountFolder);
                 }
             }
             catch (Exception ex)
