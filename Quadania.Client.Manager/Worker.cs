@@ -770,8 +770,8 @@ namespace Quadania.Client.Manager
                 mos = query.Get();
             }
 
-            string opath = string.Empty;
-            string osid = string.Empty;
+            string ownerName = string.Empty;
+            string ownerSid = string.Empty;
 
             foreach (ManagementObject mo in mos.OfType<ManagementObject>())
             {
@@ -783,18 +783,18 @@ namespace Quadania.Client.Manager
                 // empty SID or name.
                 if (Convert.ToInt32(mo.InvokeMethod("GetOwner", methodres)) == 0)
                 {
-                    opath = methodres[0];
+                    ownerName = methodres[0];
                 }
 
                 string[] methodres2 = new string[] { string.Empty };
                 if (Convert.ToInt32(mo.InvokeMethod("GetOwnerSid", methodres2)) == 0)
                 {
-                    osid = methodres2[0];
+                    ownerSid = methodres2[0];
                 }
             }
 
             // The tuple order is (sid, user name). The caller deconstructs it in that order.
-            return (osid, opath);
+            return (ownerSid, ownerName);
         }
 
         private void UpdateUltraVncStatus(Guid computerId)
