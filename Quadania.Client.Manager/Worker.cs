@@ -981,7 +981,7 @@ namespace Quadania.Client.Manager
             _localRepository.Save("ProcessesToClose", "");
         }
 
-        private void HandleApplication(ApplicationData application, int? proccessId = null, string sid = "", string username = "")
+        private void HandleApplication(ApplicationData application, int? processId = null, string sid = "", string username = "")
         {
             // A user-context install that the server already reports as installed for this SID is
             // skipped silently. No message is logged and the blocked-report throttle is not
@@ -1181,7 +1181,7 @@ namespace Quadania.Client.Manager
                 applicationWorkQueue.Add(new ApplicationWorkItem
                 {
                     Application = application,
-                    ProccessId = proccessId,
+                    ProcessId = processId,
                     ComputerId = _computerId,
                     DoNotCleanMountDir = _doNotCleanMountDir,
                     Sid = sid,
@@ -1190,7 +1190,7 @@ namespace Quadania.Client.Manager
             }
             else
             {
-                _applicationWorker.ProcessId = proccessId;
+                _applicationWorker.ProcessId = processId;
                 _applicationWorker.Application = application;
                 _applicationWorker.ComputerId = _computerId;
                 _applicationWorker.DoNotCleanMountDir = _doNotCleanMountDir;
@@ -1266,7 +1266,7 @@ namespace Quadania.Client.Manager
                 // handler runs once per finished item, so each completion starts exactly one
                 // further item until the queue is empty.
                 var item = applicationWorkQueue[0];
-                _applicationWorker.ProcessId = item.ProccessId;
+                _applicationWorker.ProcessId = item.ProcessId;
                 _applicationWorker.Application = item.Application;
                 _applicationWorker.ComputerId = item.ComputerId;
                 _applicationWorker.DoNotCleanMountDir = item.DoNotCleanMountDir;
@@ -2105,7 +2105,7 @@ namespace Quadania.Client.Manager
         /// </summary>
         private class ApplicationWorkItem
         {
-            public int? ProccessId { get; set; }
+            public int? ProcessId { get; set; }
             public ApplicationData Application { get; set; }
             public Guid ComputerId { get; set; }
             public bool DoNotCleanMountDir { get; set; }
