@@ -9,7 +9,6 @@ using Quadania.Client.Manager.Interfaces;
 using Quadania.Client.Repository;
 using Quadania.Common.DataContract;
 using WUApiLib;
-using EventTypes = Quadania.Client.LogLevel;
 
 namespace Quadania.Client.Manager
 {
@@ -374,7 +373,7 @@ namespace Quadania.Client.Manager
                 {
                     var msg = "Inventory client hardware namespace '" + item.Class + "' does not have properties specified";
                     _logger.Info(msg);
-                    _serverRepository.Log((int)EventTypes.Warning, msg, ComputerId);
+                    _serverRepository.Log(LogLevel.Warning, msg, ComputerId);
                     continue;
                 }
                 var ids = new List<IntStringData>();
@@ -447,7 +446,7 @@ namespace Quadania.Client.Manager
                 {
                     var msg = "Inventory client hardware could not fetch '" + query + "' : " + Common.Util.GetExceptionMessage(ex);
                     _logger.Info(msg);
-                    _serverRepository.Log((int) EventTypes.Warning, msg, ComputerId);
+                    _serverRepository.Log(LogLevel.Warning, msg, ComputerId);
                 }
             }
             return allData;
