@@ -293,9 +293,8 @@ namespace Quadania.Client.Manager
             var allData = new List<InventoryUpdateData>();
 
             // Creates the Update Session COM object from its CLSID instead of the interop class.
-            var list = Activator.CreateInstance(
+            UpdateSession session = (UpdateSession)Activator.CreateInstance(
                System.Runtime.InteropServices.Marshal.GetTypeFromCLSID(new Guid("4CB43D7F-7EEE-4906-8698-60DA1C38F2FE")));
-            UpdateSession session = (UpdateSession)list;
             IUpdateSearcher searcher = session.CreateUpdateSearcher();
             var searchString = "IsInstalled=0 and Type='Software'";
             _logger.Debug("Getting missing updates with searchstring: {0}", searchString);
