@@ -50,7 +50,7 @@ namespace Quadania.Client.Manager
 
             var allData = new List<InventorySoftwareData>();
             // Acts as a set of data.Id values; the values stored are always null.
-            var none32Values = new Dictionary<int, InventorySoftwareData>();
+            var knownIds = new Dictionary<int, InventorySoftwareData>();
             var containsGuidList = new List<InventorySoftwareData>();
             var hasNoGuidList = new List<InventorySoftwareData>();
             var uninstallKeys = new[] { UNINSTALLKEY, UNINSTALLKEY32 };
@@ -114,9 +114,9 @@ namespace Quadania.Client.Manager
                             // Id comes from the object's hash code, so two entries whose fields
                             // all hash the same count as duplicates and only the first is kept.
                             data.Id = data.GetHashCode();
-                            if (!none32Values.ContainsKey(data.Id))
+                            if (!knownIds.ContainsKey(data.Id))
                             {
-                                none32Values.Add(data.Id, null);
+                                knownIds.Add(data.Id, null);
                                 // A GUID-named subkey (typically an MSI product code) replaces
                                 // ProductID with the normalized GUID string.
                                 if (Guid.TryParse(subkeyName, out guid))
@@ -171,8 +171,8 @@ namespace Quadania.Client.Manager
                     if (obj["TimeGenerated"] != null)
                     {
                         var date = ManagementDateTimeConverter.ToDateTime(obj["TimeGenerated"].ToString());
-                        var metro = new InventoryReliabilityMetricData { Value = ssi, DateTime = date };
-                        allData.Add(metro);
+                        var metric = new InventoryReliabilityMetricData { Value = ssi, DateTime = date };
+                        allData.Add(metric);
                     }
                 }
             }
@@ -307,13 +307,13 @@ namespace Quadania.Client.Manager
                 {
                     continue;
                 }
-                string activityId = string.Empty;
+                string classification = string.Empty;
                 // All classification category names are joined with no separator.
                 for (int j = 0; j < updateList[i].Categories.Count; j++)
                 {
                     if (updateList[i].Categories[j].Type == "UpdateClassification")
                     {
-                        activityId += updateList[i].Categories[j].Name;
+                        classification += updateList[i].Categories[j].Name;
                     }
                 }
 
@@ -340,7 +340,7 @@ namespace Quadania.Client.Manager
                 allData.Add(new InventoryUpdateData()
                 {
                     HotFixId = id,
-                    Type = activityId,
+                    Type = classification,
                     Information = info,
                     Status = string.Empty
                 });
