@@ -679,9 +679,9 @@ namespace Quadania.Client.Manager
         private int StartMSIInstallation(string msiFile, string workingDir, string commandLine, bool allUsers)
         {
             var result = MsiError.Success;
-            IntPtr zero = IntPtr.Zero;
+            IntPtr windowHandle = IntPtr.Zero;
             // Set UI handler
-            var uiLevelReceived = MsiInterop.MsiSetInternalUI(MsiInstallUILevel.None | MsiInstallUILevel.SourceResOnly, ref zero);
+            var uiLevelReceived = MsiInterop.MsiSetInternalUI(MsiInstallUILevel.None | MsiInstallUILevel.SourceResOnly, ref windowHandle);
             MsiInstallUIHandler externalUi = null;
             try
             {
@@ -707,7 +707,7 @@ namespace Quadania.Client.Manager
             {
                 // The handler before ours is set again, or none when there was none.
                 MsiInterop.MsiSetExternalUI(externalUi, MsiInstallLogMode.None, IntPtr.Zero);
-                MsiInterop.MsiSetInternalUI(uiLevelReceived, ref zero);
+                MsiInterop.MsiSetInternalUI(uiLevelReceived, ref windowHandle);
                 _InstallProgressBarMax = 0;
                 _InstallProgressBarValue = 0;
                 _localRepository.Save("InstallProgressBarMax", "");
