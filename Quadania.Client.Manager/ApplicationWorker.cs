@@ -818,54 +818,54 @@ namespace Quadania.Client.Manager
             return 0;
         }
 
-        private string[] ParseCommonData(string s)
+        private string[] ParseCommonData(string message)
         {
             // Create string[]
             string[] result = new string[3];
-            string tempS = s.Trim();
-            if (tempS.StartsWith("message type:", StringComparison.OrdinalIgnoreCase))
+            string trimmedMessage = message.Trim();
+            if (trimmedMessage.StartsWith("message type:", StringComparison.OrdinalIgnoreCase))
             {
                 // message type: 0, message text, argument: mess2
                 // message type: 1, message name, argument: Acrobat Reader
                 // message type: 2, message version, argument: 11.0.12
                 // message type: 3, message version, argument: ORATEST/64BIT
-                int found = tempS.IndexOf(",");
+                int found = trimmedMessage.IndexOf(",");
                 if (found > 0)
                 {
-                    string typeString = tempS.Substring(13, tempS.IndexOf(',') - 13).Trim();
+                    string typeString = trimmedMessage.Substring(13, trimmedMessage.IndexOf(',') - 13).Trim();
                     result[0] = typeString;
                 }
-                found = tempS.IndexOf("argument:", StringComparison.OrdinalIgnoreCase);
+                found = trimmedMessage.IndexOf("argument:", StringComparison.OrdinalIgnoreCase);
                 if (found > 0)
                 {
-                    string argument = tempS.Substring(tempS.IndexOf("argument:", StringComparison.OrdinalIgnoreCase) + 9, tempS.Length - (found + 9)).Trim();
+                    string argument = trimmedMessage.Substring(trimmedMessage.IndexOf("argument:", StringComparison.OrdinalIgnoreCase) + 9, trimmedMessage.Length - (found + 9)).Trim();
                     result[1] = argument;
                 }
             }
             else
             {
                 // First field is message subtype
-                string[] memstream = s.Replace(":", "").Trim().Split(" ".ToCharArray());
-                if (memstream.Length < 2)
+                string[] fields = message.Replace(":", "").Trim().Split(" ".ToCharArray());
+                if (fields.Length < 2)
                 {
                     return null;
                 }
                 for (int i = 0; i < 3; i++)
                 {
                     // Check if there are enough items in the stream
-                    if (i * 2 + 1 > memstream.Length - 1) break;
-                    result[i] = memstream[i * 2 + 1];
+                    if (i * 2 + 1 > fields.Length - 1) break;
+                    result[i] = fields[i * 2 + 1];
                 }
             }
             return result;
         }
 
-        private string[] ParseProgressString(string s)
+        private string[] ParseProgressString(string message)
         {
             string[] result = new string[4];
-            Regex r = new Regex(@"\d:\s\d+\s");
+            Regex progressPattern = new Regex(@"\d:\s\d+\s");
             int i = 0;
-            foreach (Match match in r.Matches(s))
+            foreach (Match match in progressPattern.Matches(message))
             {
                 if (i > 4) return null;
                 result[i++] = match.Value.Substring(match.Value.IndexOf(":") + 2).Trim();
