@@ -59,8 +59,7 @@ namespace Quadania.Client.Manager
         private void Init()
         {
             // Report interval in seconds, defaulting to 120.
-            int interval = _localRepository.GetSetting("MeteringReportInterval", 120);
-            _interval = interval;
+            _interval = _localRepository.GetSetting("MeteringReportInterval", 120);
         }
 
         /*! \brief Starts the Reporting thread.
