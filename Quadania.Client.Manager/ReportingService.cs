@@ -282,10 +282,10 @@ namespace Quadania.Client.Manager
             }
         }
 
-        private List<MeteringApplicationData> MapToApplicationData( List<ApplicationInformation> applictions)
+        private List<MeteringApplicationData> MapToApplicationData( List<ApplicationInformation> applications)
         {
             List<MeteringApplicationData> appData = new List<MeteringApplicationData>();
-            foreach (var app in applictions)
+            foreach (var app in applications)
             {
                 MeteringApplicationData item = new MeteringApplicationData
                 {
