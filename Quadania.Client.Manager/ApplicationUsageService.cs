@@ -195,12 +195,12 @@ namespace Quadania.Client.Manager
                     {
                         string[] sid = new string[1];
                         string[] argList = new string[] { string.Empty, string.Empty };
-                        Process.InvokeMethod("GetOwner", (object[])argList);
+                        Process.InvokeMethod("GetOwner", argList);
                         string processName = (string)Process["Name"];
                         user = argList[0] ?? string.Empty;
                         domain = argList[1] ?? string.Empty;
 
-                        Process.InvokeMethod("GetOwnerSid", (object[])sid);
+                        Process.InvokeMethod("GetOwnerSid", sid);
                         return sid[0];
                     }
                 }
