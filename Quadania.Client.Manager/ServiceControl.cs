@@ -34,9 +34,7 @@ namespace Quadania.Client.Manager
             }
             else
             {
-                // The cast is needed because the object is resolved as its own type through
-                // Ninject.
-                ServiceBase.Run((ServiceBase) serviceControl);
+                ServiceBase.Run(serviceControl);
             }
         }
 
