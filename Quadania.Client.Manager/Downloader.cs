@@ -94,7 +94,7 @@ namespace Quadania.Client.Manager
                 }
                 else if (search.Result.Count == 1)
                 {
-                    var task = graphClient.Me.Drive.Items[search.Result.Single().Id].Content.Request().GetAsync();;
+                    var task = graphClient.Me.Drive.Items[search.Result.Single().Id].Content.Request().GetAsync();
 
                     task.Wait();
 
