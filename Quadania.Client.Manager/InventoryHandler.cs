@@ -9,7 +9,6 @@ using Quadania.Client.Manager.Interfaces;
 using Quadania.Client.Repository;
 using Quadania.Common.DataContract;
 using WUApiLib;
-using EventTypes = Quadania.Client.LogLevel;
 
 namespace Quadania.Client.Manager
 {
@@ -51,7 +50,7 @@ namespace Quadania.Client.Manager
 
             var allData = new List<InventorySoftwareData>();
             // Acts as a set of data.Id values; the values stored are always null.
-            var none32Values = new Dictionary<int, InventorySoftwareData>();
+            var knownIds = new Dictionary<int, InventorySoftwareData>();
             var containsGuidList = new List<InventorySoftwareData>();
             var hasNoGuidList = new List<InventorySoftwareData>();
             var uninstallKeys = new[] { UNINSTALLKEY, UNINSTALLKEY32 };
@@ -115,9 +114,9 @@ namespace Quadania.Client.Manager
                             // Id comes from the object's hash code, so two entries whose fields
                             // all hash the same count as duplicates and only the first is kept.
                             data.Id = data.GetHashCode();
-                            if (!none32Values.ContainsKey(data.Id))
+                            if (!knownIds.ContainsKey(data.Id))
                             {
-                                none32Values.Add(data.Id, null);
+                                knownIds.Add(data.Id, null);
                                 // A GUID-named subkey (typically an MSI product code) replaces
                                 // ProductID with the normalized GUID string.
                                 if (Guid.TryParse(subkeyName, out guid))
@@ -172,8 +171,8 @@ namespace Quadania.Client.Manager
                     if (obj["TimeGenerated"] != null)
                     {
                         var date = ManagementDateTimeConverter.ToDateTime(obj["TimeGenerated"].ToString());
-                        var metro = new InventoryReliabilityMetricData { Value = ssi, DateTime = date };
-                        allData.Add(metro);
+                        var metric = new InventoryReliabilityMetricData { Value = ssi, DateTime = date };
+                        allData.Add(metric);
                     }
                 }
             }
@@ -294,9 +293,8 @@ namespace Quadania.Client.Manager
             var allData = new List<InventoryUpdateData>();
 
             // Creates the Update Session COM object from its CLSID instead of the interop class.
-            var list = Activator.CreateInstance(
+            UpdateSession session = (UpdateSession)Activator.CreateInstance(
                System.Runtime.InteropServices.Marshal.GetTypeFromCLSID(new Guid("4CB43D7F-7EEE-4906-8698-60DA1C38F2FE")));
-            UpdateSession session = (UpdateSession)list;
             IUpdateSearcher searcher = session.CreateUpdateSearcher();
             var searchString = "IsInstalled=0 and Type='Software'";
             _logger.Debug("Getting missing updates with searchstring: {0}", searchString);
@@ -309,13 +307,13 @@ namespace Quadania.Client.Manager
                 {
                     continue;
                 }
-                string activityId = string.Empty;
+                string classification = string.Empty;
                 // All classification category names are joined with no separator.
                 for (int j = 0; j < updateList[i].Categories.Count; j++)
                 {
                     if (updateList[i].Categories[j].Type == "UpdateClassification")
                     {
-                        activityId += updateList[i].Categories[j].Name;
+                        classification += updateList[i].Categories[j].Name;
                     }
                 }
 
@@ -342,7 +340,7 @@ namespace Quadania.Client.Manager
                 allData.Add(new InventoryUpdateData()
                 {
                     HotFixId = id,
-                    Type = activityId,
+                    Type = classification,
                     Information = info,
                     Status = string.Empty
                 });
@@ -374,7 +372,7 @@ namespace Quadania.Client.Manager
                 {
                     var msg = "Inventory client hardware namespace '" + item.Class + "' does not have properties specified";
                     _logger.Info(msg);
-                    _serverRepository.Log((int)EventTypes.Warning, msg, ComputerId);
+                    _serverRepository.Log(LogLevel.Warning, msg, ComputerId);
                     continue;
                 }
                 var ids = new List<IntStringData>();
@@ -447,7 +445,7 @@ namespace Quadania.Client.Manager
                 {
                     var msg = "Inventory client hardware could not fetch '" + query + "' : " + Common.Util.GetExceptionMessage(ex);
                     _logger.Info(msg);
-                    _serverRepository.Log((int) EventTypes.Warning, msg, ComputerId);
+                    _serverRepository.Log(LogLevel.Warning, msg, ComputerId);
                 }
             }
             return allData;

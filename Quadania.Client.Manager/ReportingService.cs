@@ -59,8 +59,7 @@ namespace Quadania.Client.Manager
         private void Init()
         {
             // Report interval in seconds, defaulting to 120.
-            int interval = _localRepository.GetSetting("MeteringReportInterval", 120);
-            _interval = interval;
+            _interval = _localRepository.GetSetting("MeteringReportInterval", 120);
         }
 
         /*! \brief Starts the Reporting thread.
@@ -283,10 +282,10 @@ namespace Quadania.Client.Manager
             }
         }
 
-        private List<MeteringApplicationData> MapToApplicationData( List<ApplicationInformation> applictions)
+        private List<MeteringApplicationData> MapToApplicationData( List<ApplicationInformation> applications)
         {
             List<MeteringApplicationData> appData = new List<MeteringApplicationData>();
-            foreach (var app in applictions)
+            foreach (var app in applications)
             {
                 MeteringApplicationData item = new MeteringApplicationData
                 {

@@ -178,7 +178,6 @@ namespace Quadania.Client.Manager
             // status is below Ready. Step 1 is the steady polling phase. Nothing sets the step
             // back to 0, so the startup phase runs only once per service start.
             int wakeupStep = 0;
-            DateTime _ = DateTime.Now;
             var wakeup = GetNextWakeUp(_startupTimeout);
             DateTime offsiteDue = DateTime.Now;
 
@@ -771,8 +770,8 @@ namespace Quadania.Client.Manager
                 mos = query.Get();
             }
 
-            string opath = string.Empty;
-            string osid = string.Empty;
+            string ownerName = string.Empty;
+            string ownerSid = string.Empty;
 
             foreach (ManagementObject mo in mos.OfType<ManagementObject>())
             {
@@ -784,18 +783,18 @@ namespace Quadania.Client.Manager
                 // empty SID or name.
                 if (Convert.ToInt32(mo.InvokeMethod("GetOwner", methodres)) == 0)
                 {
-                    opath = methodres[0];
+                    ownerName = methodres[0];
                 }
 
                 string[] methodres2 = new string[] { string.Empty };
                 if (Convert.ToInt32(mo.InvokeMethod("GetOwnerSid", methodres2)) == 0)
                 {
-                    osid = methodres2[0];
+                    ownerSid = methodres2[0];
                 }
             }
 
             // The tuple order is (sid, user name). The caller deconstructs it in that order.
-            return (osid, opath);
+            return (ownerSid, ownerName);
         }
 
         private void UpdateUltraVncStatus(Guid computerId)
@@ -890,15 +889,15 @@ namespace Quadania.Client.Manager
         {
             try
             {
-                string download_folder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-                download_folder = Path.Combine(download_folder, "mount");
+                string mountFolder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+                mountFolder = Path.Combine(mountFolder, "mount");
                 // Mount folders are kept per account name. Only the subfolder for the service's
                 // own account is cleaned.
-                download_folder = Path.Combine(download_folder, Environment.UserName);
-                if (Directory.Exists(download_folder))
+                mountFolder = Path.Combine(mountFolder, Environment.UserName);
+                if (Directory.Exists(mountFolder))
                 {
-                    _logger.Debug("CleanMountDir() Trying to clean up mount dir at service start, path: {0}", download_folder);
-                    string[] directories = Directory.GetDirectories(download_folder);
+                    _logger.Debug("CleanMountDir() Trying to clean up mount dir at service start, path: {0}", mountFolder);
+                    string[] directories = Directory.GetDirectories(mountFolder);
 
                     if (directories != null && directories.Length > 0)
                     {
@@ -910,7 +909,7 @@ namespace Quadania.Client.Manager
                 }
                 else
                 {
-                    _logger.Debug("CleanMountDir() Directory does not exist, skipping path: {0}", download_folder);
+                    _logger.Debug("CleanMountDir() Directory does not exist, skipping path: {0}", mountFolder);
                 }
             }
             catch (Exception ex)
@@ -982,12 +981,12 @@ namespace Quadania.Client.Manager
             _localRepository.Save("ProcessesToClose", "");
         }
 
-        private void HandleApplication(ApplicationData application, int? proccessId = null, string sid = "", string username = "")
+        private void HandleApplication(ApplicationData application, int? processId = null, string sid = "", string username = "")
         {
             // A user-context install that the server already reports as installed for this SID is
             // skipped silently. No message is logged and the blocked-report throttle is not
             // touched.
-            if (application.Action == (int)ActionType.Install && application.InstallInUserContext && _serverRepository.GetApplicationStatusForUser(_computerId, application.Id, sid).IsInstalled)
+            if (application.Action == ActionType.Install && application.InstallInUserContext && _serverRepository.GetApplicationStatusForUser(_computerId, application.Id, sid).IsInstalled)
             {
                 return;
             }
@@ -1033,7 +1032,7 @@ namespace Quadania.Client.Manager
                 if (!_ignoreEnvironment)
                 {
                     string statusText = "install";
-                    if (application.Action == (int)ActionType.Uninstall)
+                    if (application.Action == ActionType.Uninstall)
                     {
                         statusText = "uninstall";
                     }
@@ -1165,7 +1164,7 @@ namespace Quadania.Client.Manager
             // will not show anything if silent installation
             if (!application.IsSilentInstall)
             {
-                message = application.Action == (int)ActionType.Install ? $"Installing {application.Name} ({application.Version})"
+                message = application.Action == ActionType.Install ? $"Installing {application.Name} ({application.Version})"
                                                          : $"Uninstalling {application.Name} ({application.Version})";
                 _localRepository.Save("Action", message);
             }
@@ -1182,7 +1181,7 @@ namespace Quadania.Client.Manager
                 applicationWorkQueue.Add(new ApplicationWorkItem
                 {
                     Application = application,
-                    ProccessId = proccessId,
+                    ProcessId = processId,
                     ComputerId = _computerId,
                     DoNotCleanMountDir = _doNotCleanMountDir,
                     Sid = sid,
@@ -1191,7 +1190,7 @@ namespace Quadania.Client.Manager
             }
             else
             {
-                _applicationWorker.ProcessId = proccessId;
+                _applicationWorker.ProcessId = processId;
                 _applicationWorker.Application = application;
                 _applicationWorker.ComputerId = _computerId;
                 _applicationWorker.DoNotCleanMountDir = _doNotCleanMountDir;
@@ -1238,7 +1237,7 @@ namespace Quadania.Client.Manager
                             // next queued item overwrites it below. It therefore names the
                             // application that just finished.
                             _applicationRequireReboot = _applicationWorker.Application.Name;
-                            _serverRepository.Log(LogType.Information, $"{(result.Action == (int)ActionType.Install ? "Installed" : "Uninstalled")} application {result.ApplicationName} require reboot. Reboot initiated!"
+                            _serverRepository.Log(LogType.Information, $"{(result.Action == ActionType.Install ? "Installed" : "Uninstalled")} application {result.ApplicationName} require reboot. Reboot initiated!"
                             , _computerId);
                             _pendingForReboot = true;
                         }
@@ -1267,7 +1266,7 @@ namespace Quadania.Client.Manager
                 // handler runs once per finished item, so each completion starts exactly one
                 // further item until the queue is empty.
                 var item = applicationWorkQueue[0];
-                _applicationWorker.ProcessId = item.ProccessId;
+                _applicationWorker.ProcessId = item.ProcessId;
                 _applicationWorker.Application = item.Application;
                 _applicationWorker.ComputerId = item.ComputerId;
                 _applicationWorker.DoNotCleanMountDir = item.DoNotCleanMountDir;
@@ -1569,7 +1568,7 @@ namespace Quadania.Client.Manager
                 // further updating.
                 if (_localRepository.GetSetting(WSUSUPDATECOUNTER, 0) > 10)
                 {
-                    _logger.Info($"HandleWsus() {"Computer applied updates to many times. Proceed without further updating."}");
+                    _logger.Info("HandleWsus() Computer applied updates to many times. Proceed without further updating.");
                     _serverRepository.Log(LogType.Information, "Computer applied updates to many times. Proceed without further updating.", _computerId);
                     _serverRepository.SetStatus(_computerId, (int)StatusType.Ready);
                     return true;
@@ -1588,7 +1587,7 @@ namespace Quadania.Client.Manager
                     // connection the computer is marked Ready instead of being restarted again.
                     if (counter == 5)
                     {
-                        _logger.Info($"HandleWsus() {"Computer failed to connect WSUS server to many times. Proceed without further retries."}");
+                        _logger.Info("HandleWsus() Computer failed to connect WSUS server to many times. Proceed without further retries.");
                         _serverRepository.Log(LogType.Information, "Computer failed to connect WSUS server to many times. Proceed without further retries.", _computerId);
                         _serverRepository.SetStatus(_computerId, (int)StatusType.Ready);
                         return true;
@@ -2106,7 +2105,7 @@ namespace Quadania.Client.Manager
         /// </summary>
         private class ApplicationWorkItem
         {
-            public int? ProccessId { get; set; }
+            public int? ProcessId { get; set; }
             public ApplicationData Application { get; set; }
             public Guid ComputerId { get; set; }
             public bool DoNotCleanMountDir { get; set; }
