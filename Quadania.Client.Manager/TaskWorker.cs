@@ -14,7 +14,6 @@ using Quadania.Common;
 using Quadania.Common.DataContract;
 using Quadania.Common.WakeOnLan;
 using System.Collections.Generic;
-using Quadania.Common.Data;
 using ShutdownFlag = Quadania.Client.EShutDownTypes;
 
 

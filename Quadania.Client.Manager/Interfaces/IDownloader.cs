@@ -1,6 +1,5 @@
 using System;
 using Quadania.Client.Data;
-using Quadania.Client.Manager.Downloaders;
 using Quadania.Common.DataContract;
 
 namespace Quadania.Client.Manager.Interfaces
